@@ -22,3 +22,25 @@ public sealed record ResultadoDaBusca(
 /// Resultado do download do instalador: o desfecho e, quando houver, o caminho do arquivo baixado.
 /// </summary>
 public sealed record ResultadoDoDownload(DesfechoDoDownload Desfecho, string? Caminho = null);
+
+/// <summary>Como terminou uma busca por atualizações.</summary>
+public enum DesfechoDaBusca
+{
+    EstaAtualizado,
+    VersaoNova,
+    /// <summary>Há versão nova, mas ela pede um Windows mais novo que este.</summary>
+    SistemaAntigo,
+    Falhou,
+}
+
+/// <summary>Como terminou o download do instalador; só <see cref="Conferido"/> deixa arquivo.</summary>
+public enum DesfechoDoDownload
+{
+    Conferido,
+    Recusado,
+    FalhaDeRede,
+    FalhaNoDisco,
+    TamanhoErrado,
+    AssinaturaInvalida,
+    VersaoDiferente,
+}

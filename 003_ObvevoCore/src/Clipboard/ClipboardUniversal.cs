@@ -132,7 +132,7 @@ public sealed class ClipboardUniversal : IDisposable
             // This is a copied list: the sends after the lock use this fixed set even if
             // ConnectedPeers changes in the meantime.
             var vivos = new List<Par>();
-            vivos.AddRange(_servidor.ConnectedPeers.Where(p => !exame.Exceto.Contains(p.Id)));
+            vivos.AddRange(_servidor.ConnectedPeers.Where(p => !exame.Exceto.Contains(p.DeviceId)));
             destinos = vivos;
             if (destinos.Count == 0)
             {
@@ -269,7 +269,7 @@ public sealed class ClipboardUniversal : IDisposable
         var resultado = await _servidor.SendClipboardManualAsync(deviceId, texto, sensivel, ct);
         // Par is a value tuple, so an unknown id yields default with a null Nome, and the log
         // falls back to the id.
-        var nome = _servidor.ConnectedPeers.FirstOrDefault(p => p.Id == deviceId).Nome ?? deviceId;
+        var nome = _servidor.ConnectedPeers.FirstOrDefault(p => p.DeviceId == deviceId).Nome ?? deviceId;
         _log($"clipboard avulso para {nome}: {Encoding.UTF8.GetByteCount(texto)} bytes" +
              $"{(resultado.Cortado ? ", cortado no teto de 256 KiB" : "")}{(sensivel ? ", marcado como senha" : "")}" +
              $" — {resultado.Desfecho}{(resultado.Motivo is null ? "" : " (" + resultado.Motivo + ")")}");

@@ -159,7 +159,7 @@ public sealed class CoresDasBordas : IEquatable<CoresDasBordas>
         foreach (DragSide borda in DragSides.Todas)
         {
             // White edges are left out, so on reading their key is absent.
-            if (this[borda] != CorDaBorda.Branco)
+            if (this[borda] != CorDaBorda.White)
             {
                 cores[DragSides.ParaFio(borda)] = CoresDaBorda.ParaFio(this[borda]);
             }

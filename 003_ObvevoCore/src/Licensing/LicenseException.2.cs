@@ -16,6 +16,15 @@ public sealed class LicenseException : Exception
 
     public LicenseFailure Motivo { get; }
 
+    /// <summary>Os aparelhos que ocupam a licença, quando o servidor os lista.</summary>
+    public IReadOnlyList<LicenseSeat> Aparelhos { get; init; } = Array.Empty<LicenseSeat>();
+
+    /// <summary>Quantas trocas de aparelho ainda restam, quando o servidor diz.</summary>
+    public int? TrocasRestantes { get; init; }
+
+    /// <summary>Daqui a quantos dias vale tentar de novo, quando o servidor diz.</summary>
+    public int? DiasParaTentar { get; init; }
+
     /// <summary>O que mostrar numa caixa de diálogo. Em português, porque é isto que o cliente lê.</summary>
     public string Amigavel => Motivo switch
     {

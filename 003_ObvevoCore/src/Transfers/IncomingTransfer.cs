@@ -366,7 +366,7 @@ public sealed class IncomingTransfer(TransferOffer oferta, string destino) : IDi
         // Base64url without padding, the same form OutgoingTransfer.Base64Url produces.
         var obtido = Convert.ToBase64String(SHA256.HashData(fluxo))
             .Replace('+', '-').Replace('/', '_').TrimEnd('=');
-        return obtido == esperadoBase64Url ? FileOutcome.Verified : FileOutcome.ChecksumMismatch;
+        return obtido == esperadoBase64Url ? FileOutcome.Ok : FileOutcome.ChecksumMismatch;
     }
 
     /// <summary>

@@ -469,7 +469,7 @@ public sealed class ControlServer : IDisposable
 
         var oferta = new ScreenChannelOffer(
             aceito,
-            origem is ConnectionOrigin.Loopback ? ScreenTransportKind.DirectLoopback : ScreenTransportKind.Network,
+            origem is ConnectionOrigin.Loopback ? ScreenTransportKind.Usb : ScreenTransportKind.Wifi,
             (origem as ConnectionOrigin.Loopback)?.RemotePort,
             autorizacao,
             hello.Strings("capabilities") ?? []);

@@ -125,7 +125,7 @@ public sealed class PairRequester(
                 var reason = result.Field("reason") ?? "rejected_by_user";
                 return new PairAttempt(reason == "unsupported_method"
                     ? PairOutcome.Unsupported
-                    : PairOutcome.Rejected, null, reason);
+                    : PairOutcome.Declined, null, reason);
             }
 
             // The stored fingerprint is the one seen in this handshake, not anything the phone

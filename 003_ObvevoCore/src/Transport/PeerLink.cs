@@ -47,7 +47,7 @@ public sealed class PeerLink : IDisposable
     {
         // A rede anuncia todo mundo, inclusive este computador; só o Android
         // de outra identidade interessa aqui.
-        if (aparelho.Record.Role != TureRole.Android) return;
+        if (aparelho.Record.Platform != Protocol.DevicePlatform.Android) return;
         var fingerprint = Convert.ToHexStringLower(aparelho.Record.Fingerprint);
         // Hex strings are compared here because byte arrays would compare by reference.
         if (fingerprint == Convert.ToHexStringLower(_identidade.Fingerprint)) return;

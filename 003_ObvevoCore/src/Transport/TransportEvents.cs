@@ -2,6 +2,7 @@
 // Transport/TransportEvents.cs — eventos publicados por el coordinador
 // hacia las capas superiores (host IPC, UI).
 // =====================================================================
+using Obvevo.Core.Identity;
 using Obvevo.Core.Transfers;
 
 namespace Obvevo.Core.Transport;
@@ -73,8 +74,12 @@ public sealed record TransferFinishedEvent(
     IReadOnlyList<FileReceipt> Receipts);
 
 /// <summary>Error de una invitación de pantalla.</summary>
-public sealed class ScreenInviteException : Exception
+public sealed class ScreenInviteException(ScreenInviteFailure failure, string? deviceId)
+    : Exception($"convite de tela recusado: {failure}")
 {
-    public ScreenInviteFailure Failure { get; }
-    public string? DeviceId { get; }
+    public ScreenInviteFailure Failure { get; } = failure;
+    public string? DeviceId { get; } = deviceId;
 }
+
+/// <summary>Um aparelho acabou de parear e já está no repositório de confiança.</summary>
+public sealed record PairedEvent(TrustedPeer Peer);
