@@ -92,7 +92,7 @@ public sealed class ScreenHost : IScreenHosting, IAsyncDisposable
     /// </summary>
     private readonly HashSet<string> _avisadosSemOutroMonitor = new(StringComparer.Ordinal);
     private readonly HashSet<string> _querEstender = new(StringComparer.Ordinal);
-    private ScreenPauseReason _motivoDaCortesia = ScreenPauseReason.TransportDown;
+    private ScreenPauseReason _motivoDaCortesia = ScreenPauseReason.Dropped;
 
     public ScreenHost(ScreenHostConfig config, DependenciasDoHost dependencias)
     {
@@ -131,7 +131,7 @@ public sealed class ScreenHost : IScreenHosting, IAsyncDisposable
 
     /// <summary>Em estender sem o driver do monitor virtual pronto o pedido cai no espelho.</summary>
     public ScreenMode ModoEfetivo(ScreenMode pedido) =>
-        pedido == ScreenMode.Extend && _dep.OutrosMonitores.State != DriverState.Ready
+        pedido == ScreenMode.Extend && _dep.OutrosMonitores.State != DriverState.Instalado
             ? ScreenMode.Mirror
             : pedido;
 
@@ -179,12 +179,12 @@ public sealed class ScreenHost : IScreenHosting, IAsyncDisposable
         var sessao = Aceitar(canal, offer);
         if (sessao is null)
             return EsperarEscritaAsync(canal);
-        // Cancelling the token ends the session with HostLeaving. EsperarFimAsync disposes the
+        // Cancelling the token ends the session with Normal. EsperarFimAsync disposes the
         // registration.
         var registro = ct.Register(() =>
             sessao.Encerrar(
                 new MotivoDeFim.Encerramento(),
-                new ScreenBye(ScreenByeCode.HostLeaving, "o Obvevo no PC está saindo")));
+                new ScreenBye(ScreenByeCode.Normal, "o Obvevo no PC está saindo")));
         return EsperarFimAsync(sessao, canal, registro);
     }
 
@@ -225,7 +225,7 @@ public sealed class ScreenHost : IScreenHosting, IAsyncDisposable
             // No-op handlers let the channel run just long enough to write the BYE before closing
             // with 200 ms.
             canal.Iniciar(static (_, _) => { }, static _ => { });
-            canal.Enviar(31, new ScreenBye(ScreenByeCode.HostLeaving,
+            canal.Enviar(31, new ScreenBye(ScreenByeCode.Normal,
                 "o Obvevo no PC está saindo").Encode(), true, null);
             canal.Fechar(TimeSpan.FromMilliseconds(200));
             return null;
@@ -266,7 +266,7 @@ public sealed class ScreenHost : IScreenHosting, IAsyncDisposable
         {
             _registro.Registrar($"sessao {s.Id} erro na decisão: {ex}");
             s.Encerrar(new MotivoDeFim.FalhaNoPreparo(ex.Message),
-                new ScreenBye(ScreenByeCode.RejectedByPc, "erro no PC"));
+                new ScreenBye(ScreenByeCode.Internal, "erro no PC"));
             EmitirFase(new ScreenPhase.Failed(new ScreenFailure.Internal(ex.Message)));
         }
     }
@@ -279,7 +279,7 @@ public sealed class ScreenHost : IScreenHosting, IAsyncDisposable
         // Only protocol 1 is accepted. Any other version gets ProtoMismatch.
         if (h.Proto != 1)
         {
-            s.Recusar(ScreenByeCode.ProtoMismatch,
+            s.Recusar(ScreenByeCode.VersionMismatch,
                 $"proto {h.Proto} incompatível; o PC fala 1");
             EmitirFase(new ScreenPhase.Failed(new ScreenFailure.TabletOutdated()));
             return;
@@ -300,7 +300,7 @@ public sealed class ScreenHost : IScreenHosting, IAsyncDisposable
         if (!_dep.IsEntitled())
         {
             Auditar($"recusado {nome} ({deviceId}): licença");
-            s.Recusar(ScreenByeCode.NotEntitled, "licença do PC expirou");
+            s.Recusar(ScreenByeCode.LicenceExpired, "licença do PC expirou");
             return;
         }
         // O modo que o dono escolheu vale antes do que o tablet pede.
@@ -352,11 +352,11 @@ public sealed class ScreenHost : IScreenHosting, IAsyncDisposable
             case ScreenAuthorization.Loopback:
                 if (s.PortaLoopback is { } porta && _dep.Usb.OriginForLoopbackPort(porta) is { } origem)
                 {
-                    // Only an Aoa origin yields a serial, which makes PC20 use the three-button
+                    // Only an Automatic origin yields a serial, which makes PC20 use the three-button
                     // cable dialog.
-                    if (origem.Kind == UsbOriginKind.Aoa)
+                    if (origem.Kind == UsbOriginKind.Automatic)
                         serialDoCabo = origem.Serial;
-                    if (origem.Kind == UsbOriginKind.Ugo)
+                    if (origem.Kind == UsbOriginKind.Clicked)
                     {
                         Auditar($"autorizado {nome} ({deviceId}) pelo cabo, clique, serial {origem.Serial}");
                         Emitir(new ScreenEvent.UsbBound(origem.Serial, deviceId));
@@ -412,7 +412,7 @@ public sealed class ScreenHost : IScreenHosting, IAsyncDisposable
             if (bloqueado)
             {
                 Auditar($"recusado {nome} ({deviceId}): recusado há menos de 5 min");
-                s.Recusar(ScreenByeCode.NoConsent, "recusado no PC");
+                s.Recusar(ScreenByeCode.Declined, "recusado no PC");
                 return;
             }
             var resposta = await PedirConsentimentoAsync(s, modo, serialDoCabo)
@@ -421,7 +421,7 @@ public sealed class ScreenHost : IScreenHosting, IAsyncDisposable
             // is already closing.
             if (resposta is null)
                 return;
-            if (resposta.Resposta == ConsentAnswer.Deny)
+            if (resposta.Resposta == ConsentAnswer.Decline)
             {
                 RecusarPeloPc20(s, resposta, serialDoCabo);
                 return;
@@ -488,7 +488,7 @@ public sealed class ScreenHost : IScreenHosting, IAsyncDisposable
         using (_trava.EnterScope())
             sessaoId = ++_contadorDeSessoes;
         s.MarcarEstado(EstadoDaSessao.Preparando);
-        s.EnviarEstado(ScreenStateName.Preparing,
+        s.EnviarEstado(ScreenStateName.PreparingDisplay,
             semOutroMonitor ? "extend-sem-outro-monitor: espelho" : null);
         TelaAberta aquecida;
         ScreenMode modo2;
@@ -514,7 +514,7 @@ public sealed class ScreenHost : IScreenHosting, IAsyncDisposable
                     .ConfigureAwait(false);
                 if (respostaEspelho is null)
                     return;
-                if (respostaEspelho.Resposta == ConsentAnswer.Deny)
+                if (respostaEspelho.Resposta == ConsentAnswer.Decline)
                 {
                     RecusarPeloPc20(s, respostaEspelho, serialDoCabo);
                     return;
@@ -524,12 +524,12 @@ public sealed class ScreenHost : IScreenHosting, IAsyncDisposable
                 using (_trava.EnterScope())
                     _aprovados[deviceId] = cobre;
                 s.MarcarEstado(EstadoDaSessao.Preparando);
-                s.EnviarEstado(ScreenStateName.Preparing, "extend-sem-outro-monitor: espelho");
+                s.EnviarEstado(ScreenStateName.PreparingDisplay, "extend-sem-outro-monitor: espelho");
             }
             catch (Exception ex) when (ex is not OperationCanceledException || !s.EstaEncerrando)
             {
                 s.Encerrar(new MotivoDeFim.FalhaNoPreparo(ex.Message),
-                    new ScreenBye(ScreenByeCode.RejectedByPc, $"tela: {ex.Message}"));
+                    new ScreenBye(ScreenByeCode.Internal, $"tela: {ex.Message}"));
                 EmitirFase(new ScreenPhase.Failed(new ScreenFailure.Internal(ex.Message)));
                 return;
             }
@@ -655,7 +655,7 @@ public sealed class ScreenHost : IScreenHosting, IAsyncDisposable
     {
         // "Agora não" on a cable ignores that cable until unplugged and does not block the device.
         // Every other denial blocks the device for BloqueioAposRecusa (5 min).
-        if (resposta.Escolha == EscolhaDoCabo.Ignorar && serialDoCabo is { } serial)
+        if (resposta.Escolha == EscolhaDoCabo.AgoraNao && serialDoCabo is { } serial)
         {
             Auditar($"{s.Nome} ({s.DeviceId}): agora não pelo cabo, serial {serial}; sem bloqueio, ignorado até desligar o cabo");
             try
@@ -667,14 +667,14 @@ public sealed class ScreenHost : IScreenHosting, IAsyncDisposable
         else
             using (_trava.EnterScope())
                 _bloqueados[s.DeviceId] = _dep.Relogio.GetUtcNow() + BloqueioAposRecusa;
-        s.Recusar(ScreenByeCode.NoConsent, "recusado no PC");
+        s.Recusar(ScreenByeCode.Declined, "recusado no PC");
     }
 
     /// <summary>O "sempre"/"só agora" do PC20 sobre o cabo.</summary>
     private void GravarEscolhaDoCabo(Sessao.Sessao s, RespostaDoCabo resposta, string? serialDoCabo)
     {
         // "Agora não" is a denial, and without a serial there is no cable choice to record.
-        if (serialDoCabo is null || resposta.Escolha == EscolhaDoCabo.Ignorar)
+        if (serialDoCabo is null || resposta.Escolha == EscolhaDoCabo.AgoraNao)
             return;
         var sempre = resposta.Escolha == EscolhaDoCabo.Sempre;
         Auditar($"autorizado {s.Nome} ({s.DeviceId}) pelo cabo, {TextoDaEscolha(resposta.Escolha)}, serial {serialDoCabo}");
@@ -686,7 +686,7 @@ public sealed class ScreenHost : IScreenHosting, IAsyncDisposable
     private static string TextoDaEscolha(EscolhaDoCabo escolha) => escolha switch
     {
         EscolhaDoCabo.Sempre => "sempre neste tablet",
-        EscolhaDoCabo.Ignorar => "agora não",
+        EscolhaDoCabo.AgoraNao => "agora não",
         _ => "só agora",
     };
 
@@ -728,9 +728,9 @@ public sealed class ScreenHost : IScreenHosting, IAsyncDisposable
             var extra = serialDoCabo is null ? string.Empty : ", três botões, serial " + serialDoCabo;
             Auditar($"PC20 {ScreenWireNames.Of(modo)} pedido por {s.Nome} ({s.DeviceId}) pelo {meio}{extra}");
             s.MarcarEstado(EstadoDaSessao.AguardandoConsentimento);
-            s.EnviarEstado(ScreenStateName.WaitingConsent);
+            s.EnviarEstado(ScreenStateName.AwaitingApproval);
             PublicarFase();
-            var negado = new RespostaDoCabo(ConsentAnswer.Deny, EscolhaDoCabo.UmaVez);
+            var negado = new RespostaDoCabo(ConsentAnswer.Decline, EscolhaDoCabo.SoAgora);
             RespostaDoCabo resposta;
             try
             {
@@ -742,7 +742,7 @@ public sealed class ScreenHost : IScreenHosting, IAsyncDisposable
                         await _dep.Ui.AskConsentAsync(
                             new PeerInfo(s.DeviceId, s.Nome, s.Transporte), modo, cancelar.Token)
                             .WaitAsync(cancelar.Token).ConfigureAwait(false),
-                        EscolhaDoCabo.UmaVez)
+                        EscolhaDoCabo.SoAgora)
                     : await _dep.Ui.AskCableConsentAsync(
                         new PeerInfo(s.DeviceId, s.Nome, s.Transporte),
                         modo, serialDoCabo, cancelar.Token)
@@ -976,8 +976,8 @@ public sealed class ScreenHost : IScreenHosting, IAsyncDisposable
                 // The reason is inferred from the deadline value: exactly PrazoDePausa means a
                 // lost pause acknowledgement, and anything else means the transport dropped.
                 _motivoDaCortesia = prazo.Value == MotivoDeFim.PrazoDePausa
-                    ? ScreenPauseReason.PauseAckLost
-                    : ScreenPauseReason.TransportDown;
+                    ? ScreenPauseReason.Paused
+                    : ScreenPauseReason.Dropped;
                 _timerCortesia?.Dispose();
                 var tela = emCortesia;
                 // The timer captures this screen. ExpirarCortesia does nothing if the screen was
@@ -1172,7 +1172,7 @@ public sealed class ScreenHost : IScreenHosting, IAsyncDisposable
                     // of the courtesy deadline, or PrazoDeQueda when there is none.
                     if (m is not MotivoDeFim.Substituida)
                     {
-                        var precisa = m is MotivoDeFim.ByeRecebido { Codigo: ScreenByeCode.UserExit }
+                        var precisa = m is MotivoDeFim.ByeRecebido { Codigo: (byte)ScreenByeCode.Normal }
                             or MotivoDeFim.Desconectada or MotivoDeFim.Encerramento;
                         if (precisa)
                             _janelas.Remove(s.DeviceId);
@@ -1269,7 +1269,7 @@ public sealed class ScreenHost : IScreenHosting, IAsyncDisposable
         if (segurando is { } ate && chave is not null)
             return new ScreenPhase.Paused(
                 ultimaInfo ?? new ScreenSessionInfo(chave.DeviceId, chave.DeviceId,
-                    ScreenTransportKind.Wireless, chave.Modo),
+                    ScreenTransportKind.Wifi, chave.Modo),
                 ate, motivo);
         return new ScreenPhase.Idle();
     }
@@ -1322,7 +1322,7 @@ public sealed class ScreenHost : IScreenHosting, IAsyncDisposable
                 break;
             case EventoDoPc.PerdeuConsole:
                 ativa?.Encerrar(new MotivoDeFim.PausaDoPc(),
-                    new ScreenBye(ScreenByeCode.HostLeaving, "o PC saiu da console"));
+                    new ScreenBye(ScreenByeCode.Paused, "o PC saiu da console"));
                 break;
             case EventoDoPc.TelaApagou:
                 _toque.TelaApagada = true;
@@ -1470,7 +1470,7 @@ public sealed class ScreenHost : IScreenHosting, IAsyncDisposable
         Auditar("desconectar o monitor");
         foreach (var s in v)
             s.Encerrar(new MotivoDeFim.Desconectada(),
-                new ScreenBye(ScreenByeCode.UserExit, "desconectado no PC"));
+                new ScreenBye(ScreenByeCode.Normal, "desconectado no PC"));
         RemoverAgora();
     }
 
@@ -1499,7 +1499,7 @@ public sealed class ScreenHost : IScreenHosting, IAsyncDisposable
         if (pendente is { } id)
             CancelarConsentimento(id);
         foreach (var s in guardados)
-            s.Encerrar(new MotivoDeFim.Desconectada(), new ScreenBye(ScreenByeCode.UserExit, "aparelho esquecido no PC"));
+            s.Encerrar(new MotivoDeFim.Desconectada(), new ScreenBye(ScreenByeCode.Normal, "aparelho esquecido no PC"));
         // Checked after the sessions end, and the screen is dropped only if it belongs to the
         // forgotten device.
         using (_trava.EnterScope())
@@ -1598,7 +1598,7 @@ public sealed class ScreenHost : IScreenHosting, IAsyncDisposable
         }
         foreach (var s in v)
             s.Encerrar(new MotivoDeFim.Encerramento(),
-                new ScreenBye(ScreenByeCode.HostLeaving, "o Obvevo no PC está saindo"));
+                new ScreenBye(ScreenByeCode.Normal, "o Obvevo no PC está saindo"));
         // Waits at most 1 s for the sessions to finish before dropping the screen.
         await Task.WhenAny(
             Task.WhenAll(v.Select(s => s.Fim)),

@@ -13,7 +13,7 @@ public sealed record DecisaoDeSaida(
     bool Avisar = false)
 {
     /// <summary>
-    /// Nasce no imponível e leva um freio no Rebaixado.
+    /// Pediu estender e levou espelho.
     /// </summary>
-    public bool Rebaixada => Querido == ScreenMode.Imponivel && Modo == ScreenMode.Rebaixado;
+    public bool Rebaixada => Querido == ScreenMode.Extend && Modo == ScreenMode.Mirror;
 }

@@ -15,7 +15,7 @@ public sealed class OutroMonitorDoPc : IVirtualDisplays
     public OutroMonitorDoPc(FonteDeMonitor fonte) => _fonte = fonte;
 
     // Sem outro monitor não há o que emprestar; com ele a fonte está pronta desde o começo.
-    public DriverState State => _fonte.TemOutroMonitor ? DriverState.Ready : DriverState.Unavailable;
+    public DriverState State => _fonte.TemOutroMonitor ? DriverState.Instalado : DriverState.Ausente;
 
     public Task<IVirtualMonitor> CreateAsync(MonitorSpec spec, CancellationToken ct)
     {

@@ -52,7 +52,7 @@ public static class RelatorioDeSaidas
                 r.AppendLine("    edid -");
         }
 
-        foreach (var pedido in new[] { ScreenMode.Arrasto, ScreenMode.Remoto })
+        foreach (var pedido in new[] { ScreenMode.Mirror, ScreenMode.Extend })
         {
             // The same two nulls go in for every mode, so each rule line shows the same inputs
             // apart from the mode asked for.

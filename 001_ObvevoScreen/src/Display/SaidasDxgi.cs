@@ -145,7 +145,7 @@ public sealed class SaidasDxgi : IEnumeradorDeSaidas
             if (rc != Win32Tela.ERROR_SUCCESS) { break; }
 
             var paths = new Win32Tela.DISPLAYCONFIG_PATH_INFO[nPaths];
-            var modes = new Win32Tela.DISPLAYCONFIG_MODE_INFO[nModes];
+            var modes = new MonitorVirtual.PrincipalDoWindows.ModoDoCcd[nModes];
             rc = Win32Tela.QueryDisplayConfig(Win32Tela.QDC_ONLY_ACTIVE_PATHS, ref nPaths, paths, ref nModes, modes, 0);
             // Other errors also end the loop, because the loop condition only retries on an
             // insufficient buffer.
@@ -191,9 +191,9 @@ public sealed class SaidasDxgi : IEnumeradorDeSaidas
                 double? hz = p.targetInfo.refreshRate.Denominator == 0 ? null
                     : Math.Round((double)p.targetInfo.refreshRate.Numerator / p.targetInfo.refreshRate.Denominator, 2);
 
-                // Only when bit 2u of flags is set is an EdidInfo built from the manufacturer and
-                // product codes; otherwise null.
-                var edid = (tgt.flags & 2u) != 0
+                // Only when edidIdsValid (bit 2, value 4u) of flags is set is an EdidInfo built from
+                // the manufacturer and product codes; otherwise null.
+                var edid = (tgt.flags & 4u) != 0
                     ? new EdidInfo(Edid.FabricanteDoQueryDisplayConfig(tgt.edidManufactureId),
                                    tgt.edidProductCodeId, 0, null, NuloSeVazio(tgt.monitorFriendlyDeviceName), 0, 0, null, null, null, false, 0, 0)
                     : null;

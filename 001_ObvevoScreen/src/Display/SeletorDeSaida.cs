@@ -54,25 +54,25 @@ public static class SeletorDeSaida
         SaidaLembrada? atual = null)
     {
         var principal = PrincipalDe(saidas);
-        // With no outputs at all, the decision is Extend with no output.
-        if (principal is null) { return new DecisaoDeSaida(querido, ScreenMode.Extend, null, MotivoDaSaida.SemSaida, false); }
+        // With no outputs at all, the decision is Mirror with no output.
+        if (principal is null) { return new DecisaoDeSaida(querido, ScreenMode.Mirror, null, MotivoDaSaida.SemSaida, false); }
 
-        // Extend always uses the primary output, whatever is remembered.
-        if (querido == ScreenMode.Extend) { return new DecisaoDeSaida(querido, ScreenMode.Extend, principal, MotivoDaSaida.Espelho, false); }
+        // Mirror always uses the primary output, whatever is remembered.
+        if (querido == ScreenMode.Mirror) { return new DecisaoDeSaida(querido, ScreenMode.Mirror, principal, MotivoDaSaida.Espelho, false); }
 
         var outras = OutrasDe(saidas);
 
         // 1) a saída lembrada, se ainda existe
         var casada = MaisParecida(outras, lembrada);
-        if (casada is not null) { return new DecisaoDeSaida(querido, ScreenMode.Take, casada, MotivoDaSaida.OutroMonitorLembrado, false); }
+        if (casada is not null) { return new DecisaoDeSaida(querido, ScreenMode.Extend, casada, MotivoDaSaida.OutroMonitorLembrado, false); }
 
         // 2) a saída em uso agora
         var emUso = MaisParecida(outras, atual);
-        if (emUso is not null) { return new DecisaoDeSaida(querido, ScreenMode.Take, emUso, MotivoDaSaida.OutroMonitorAtual, false); }
+        if (emUso is not null) { return new DecisaoDeSaida(querido, ScreenMode.Extend, emUso, MotivoDaSaida.OutroMonitorAtual, false); }
 
         // This is the leftmost, then topmost, non-primary output.
-        if (outras.Count > 0)   { return new DecisaoDeSaida(querido, ScreenMode.Take, outras[0], MotivoDaSaida.OutroMonitor, false); }
-        return new DecisaoDeSaida(querido, ScreenMode.Extend, principal, MotivoDaSaida.EstenderSemOutroMonitor, false);
+        if (outras.Count > 0)   { return new DecisaoDeSaida(querido, ScreenMode.Extend, outras[0], MotivoDaSaida.OutroMonitor, false); }
+        return new DecisaoDeSaida(querido, ScreenMode.Mirror, principal, MotivoDaSaida.EstenderSemOutroMonitor, false);
     }
 
     /// <summary>
@@ -82,8 +82,8 @@ public static class SeletorDeSaida
     /// </summary>
     public static AcaoDeSaida Reavaliar(DecisaoDeSaida atual, IReadOnlyList<SaidaDeVideo> saidas, SaidaLembrada? lembrada)
     {
-        // The output in use counts only in Take mode; in Extend nothing is passed as current.
-        var usada = atual.Modo == ScreenMode.Take && atual.Saida is not null ? SaidaLembrada.De(atual.Saida) : null;
+        // The output in use counts only in Extend mode; in Mirror nothing is passed as current.
+        var usada = atual.Modo == ScreenMode.Extend && atual.Saida is not null ? SaidaLembrada.De(atual.Saida) : null;
         var nova = Resolver(saidas, atual.Querido, lembrada, usada);
 
         // sem saída antes e depois: nada a fazer

@@ -1,8 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using Obvevo.Core.Constants;
-using Obvevo.Core.Logging;
-using static Obvevo.Screen.Display.Win32Tela;
 
 namespace Obvevo.Screen.MonitorVirtual;
 

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Obvevo.Core.Constants;
-using Obvevo.Core.Logging;
 using static Obvevo.Screen.Display.Win32Tela;
 
 namespace Obvevo.Screen.MonitorVirtual;

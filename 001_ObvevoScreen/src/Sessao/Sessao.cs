@@ -177,7 +177,7 @@ public sealed class Sessao
         var helloTimer = _tempo.CreateTimer(_ =>
         {
             if (Estado == EstadoDaSessao.Aberta) Encerrar(new MotivoDeFim.SemHello(),
-                new ScreenBye(ScreenByeCode.Superseded, $"sem screen.hello em {_prazos.SemHello.TotalSeconds:0} s"));
+                new ScreenBye(ScreenByeCode.Timeout, $"sem screen.hello em {_prazos.SemHello.TotalSeconds:0} s"));
         }, null, _prazos.SemHello, Timeout.InfiniteTimeSpan);
 
         bool emDuplicidade;
@@ -200,11 +200,11 @@ public sealed class Sessao
         // then 10000000000 ns. Fractions of a millisecond are dropped.
         if (_tempo.Ns() - _canal.UltimaLeitura > (long)_prazos.SemTrafego.TotalMilliseconds * 1000000)
         {
-            Encerrar(new MotivoDeFim.SemTrafego(), new ScreenBye(ScreenByeCode.Superseded,
+            Encerrar(new MotivoDeFim.SemTrafego(), new ScreenBye(ScreenByeCode.Timeout,
                 $"sem tráfego em {_prazos.SemTrafego.TotalSeconds:0} s"));
             return;
         }
-        _canal.Enviar(ScreenMessageType.Ping, ScreenPing.Encode(_tempo.Ns()), guardaBackpressure: true);
+        _canal.Enviar(ScreenFrameType.Ping, ScreenPing.Encode(_tempo.Ns()), guardaBackpressure: true);
     }
 
     // ------------------------------------------------------------------ chegada
@@ -219,12 +219,12 @@ public sealed class Sessao
         {
             switch (quadro.Type)
             {
-                case ScreenMessageType.Pong:
+                case ScreenFrameType.Pong:
                     var pong = ScreenPong.Decode(quadro.Payload);
                     Relogio.Adicionar(pong.T1, pong.T2, pong.T3, tLido);
                     break;
 
-                case ScreenMessageType.FrameStats:
+                case ScreenFrameType.FrameStats:
                     Telemetria? tel;
                     using (_trava.EnterScope()) tel = _tel;
                     // A primeira contagem de exibidos marca o primeiro quadro exibido no tablet.
@@ -233,27 +233,27 @@ public sealed class Sessao
                     break;
                 // If an IDR is already in flight, its key unit clears this request too, so no
                 // second IDR is forced.
-                case ScreenMessageType.RefreshRequest:
+                case ScreenFrameType.RequestIdr:
                     // O tablet pediu um IDR: sai no próximo quadro entregue.
                     using (_trava.EnterScope()) _idrPendente = true;
                     break;
 
-                case ScreenMessageType.Bye:
+                case ScreenFrameType.Bye:
                     var byeRecebido = ScreenBye.Decode(quadro.Payload);
                     Encerrar(new MotivoDeFim.ByeRecebido(byeRecebido.Code), null);
                     break;
 
-                case ScreenMessageType.InputEvent:
+                case ScreenFrameType.Input:
                     ReceberToque(ScreenInputEvent.Decode(quadro.Payload), tLido);
                     break;
 
-                case ScreenMessageType.Json:
+                case ScreenFrameType.Json:
                     ReceberJson(quadro.Payload);
                     break;
 
-                case ScreenMessageType.VideoConfig:
-                case ScreenMessageType.VideoFrame:
-                case ScreenMessageType.Ping:
+                case ScreenFrameType.CodecConfig:
+                case ScreenFrameType.Frame:
+                case ScreenFrameType.Ping:
                     // Estes tipos só vão para o tablet, nunca vêm dele.
                     Encerrar(new MotivoDeFim.Protocolo($"0x{quadro.Type:x2} vindo do tablet"),
                         new ScreenBye(ScreenByeCode.ProtocolError, "mensagem fora de ordem"));
@@ -353,7 +353,7 @@ public sealed class Sessao
     // ------------------------------------------------------------------ envio
 
     public void EnviarJson(string tipo, byte[] payload)
-        => _canal.Enviar(ScreenMessageType.Json, EnvelopeDoScreen.Codificar(tipo, payload, _tempo));
+        => _canal.Enviar(ScreenFrameType.Json, EnvelopeDoScreen.Codificar(tipo, payload, _tempo));
 
     public void EnviarEstado(ScreenStateName nome, string? detalhe = null)
     {
@@ -369,10 +369,10 @@ public sealed class Sessao
     }
 
     /// <summary>
-    /// Whenever input is off, the reason sent is always RemoteDisabled.
+    /// Whenever input is off, the reason sent is always Disabled.
     /// </summary>
     public ScreenInputState EstadoDoToqueNoFio() => _toque.Ligado
-        ? new ScreenInputState(true) : new ScreenInputState(false, ScreenInputOffReason.RemoteDisabled);
+        ? new ScreenInputState(true) : new ScreenInputState(false, ScreenInputOffReason.Disabled);
 
     public void AtualizarEstado()
     {
@@ -383,8 +383,8 @@ public sealed class Sessao
             naAreaSegura = _areaSegura;
         }
         // A área segura também prende o toque.
-        if (_toque.Bloqueado || naAreaSegura) EnviarEstado(ScreenStateName.InputBlocked);
-        else if (_toque.TelaApagada) EnviarEstado(ScreenStateName.LocalDisplayOff);
+        if (_toque.Bloqueado || naAreaSegura) EnviarEstado(ScreenStateName.MacLocked);
+        else if (_toque.TelaApagada) EnviarEstado(ScreenStateName.MacAsleep);
         else EnviarEstado(ScreenStateName.Streaming);
     }
 
@@ -413,7 +413,7 @@ public sealed class Sessao
             {
                 if (Estado == EstadoDaSessao.Preparando)
                     Encerrar(new MotivoDeFim.FalhaNoPreparo("preparando acima do prazo"),
-                        new ScreenBye(ScreenByeCode.InternalError, "preparando acima do prazo"));
+                        new ScreenBye(ScreenByeCode.Internal, "preparando acima do prazo"));
             }, null, _prazos.Preparando, Timeout.InfiniteTimeSpan);
             using (_trava.EnterScope())
             {
@@ -453,8 +453,8 @@ public sealed class Sessao
         // Uma aba já usada antes é reaproveitada: o primeiro quadro sai como refresco.
         if (aCortesia) _registro.Registrar(
             $"sessao {Id} reatou a tela em cortesia (IDR no primeiro quadro)");
-        EnviarJson("screen.session", new ScreenSessionPayload(1, numero, ScreenCodec.Hevc, ScreenMime.VideoHevc,
-            p.Width, p.Height, p.Fps, p.BitrateKbps, modo, ScreenRefresh.IntraRefresh, p.Content, EstadoDoToqueNoFio()).ToJson());
+        EnviarJson("screen.session", new ScreenSessionPayload(1, numero, ScreenCodec.H264, ScreenMime.Avc,
+            p.Width, p.Height, p.Fps, p.BitrateKbps, modo, ScreenRefresh.Idr, p.Content, EstadoDoToqueNoFio()).ToJson());
         _registro.Registrar($"sessao {Id} n={numero} modo={ScreenWireNames.Of(modo)} alvo={p.Alvo.GdiName} tamanho={p.Width}x{p.Height} " +
                           $"fps={p.Fps} bitrate_kbps={p.BitrateKbps} content={p.Content.W}x{p.Content.H}+{p.Content.X}+{p.Content.Y} " +
                           $"codificador=\"{tela.Video.Codificador.Name}\" hw={(tela.Video.Codificador.IsHardware ? 1 : 0)}");
@@ -506,7 +506,7 @@ public sealed class Sessao
             case FrameSourceEvent.AccessLost:
                 _registro.Registrar($"sessao {Id} captura perdeu o acesso (DXGI_ERROR_ACCESS_LOST): recriando");
                 break;
-            case FrameSourceEvent.AccessRestored:
+            case FrameSourceEvent.Recovered:
                 // The capture was recreated, so the next frame must be an IDR. The secure-area
                 // block is lifted.
                 using (_trava.EnterScope()) { _idrPendente = true; _areaSegura = false; }
@@ -514,7 +514,7 @@ public sealed class Sessao
                 AtualizarEstado();
                 _ganchos.MudouEstado(this);
                 break;
-            case FrameSourceEvent.MacLocked:
+            case FrameSourceEvent.SecureDesktop:
                 using (_trava.EnterScope()) _areaSegura = true;
                 _registro.Registrar($"sessao {Id} área segura ou sessão bloqueada: mac-locked");
                 // O toque em andamento é solto aqui, na thread da captura.
@@ -522,9 +522,9 @@ public sealed class Sessao
                 AtualizarEstado();
                 _ganchos.MudouEstado(this);
                 break;
-            case FrameSourceEvent.CaptureAborted:
+            case FrameSourceEvent.Failed:
                 Encerrar(new MotivoDeFim.FalhaNaCaptura("a captura não voltou"),
-                    new ScreenBye(ScreenByeCode.InternalError, "captura parou"));
+                    new ScreenBye(ScreenByeCode.Internal, "captura parou"));
                 break;
         }
     }
@@ -535,7 +535,7 @@ public sealed class Sessao
     private void FalhaDoCodificador(string texto)
     {
         Encerrar(new MotivoDeFim.FalhaNoPreparo("codificador: " + texto),
-            new ScreenBye(ScreenByeCode.InternalError, "erro no codificador"));
+            new ScreenBye(ScreenByeCode.Internal, "erro no codificador"));
     }
 
     // ------------------------------------------------------------- cortesia
@@ -625,8 +625,7 @@ public sealed class Sessao
             bool aceito;
             try
             {
-                var entrada = quadro;
-                entrada.TCapNs = tCap;
+                var entrada = quadro with { TCapNs = tCap };
                 var nv12 = tela.Video.Conversor.Converter(in entrada);
                 if (mandarIdr) codificador.ForceIdr();
                 aceito = codificador.Encode(ref nv12, refresco);
@@ -634,7 +633,7 @@ public sealed class Sessao
             catch (Exception e)
             {
                 Encerrar(new MotivoDeFim.FalhaNoPreparo("conversão/codificação: " + e.Message),
-                    new ScreenBye(ScreenByeCode.InternalError, "erro no codificador"));
+                    new ScreenBye(ScreenByeCode.Internal, "erro no codificador"));
                 return;
             }
 
@@ -818,12 +817,12 @@ public sealed class Sessao
         {
             // A configuração do codec vai antes de cada IDR.
             var cfg = tela.UltimaConfig;
-            if (cfg is not null) _canal.Enviar(ScreenMessageType.VideoConfig, cfg);
+            if (cfg is not null) _canal.Enviar(ScreenFrameType.CodecConfig, cfg);
         }
         var cabeca = new ScreenFrameHeader(frameId, flags, au.TCapNs, au.TCodNs, 0);
         // The send callback closes over this transmission's telemetry, so the written time goes to
         // the right one.
-        _canal.Enviar(ScreenMessageType.VideoFrame, cabeca.Encode(au.AnnexB), onSent: tEnv => tel.RegistrarEscrito(frameId, tEnv));
+        _canal.Enviar(ScreenFrameType.Frame, cabeca.Encode(au.AnnexB), onSent: tEnv => tel.RegistrarEscrito(frameId, tEnv));
 
         if (primeiroQuadro) ComecouATransmitir(tel);
     }
@@ -883,7 +882,7 @@ public sealed class Sessao
         _registro.Registrar($"sessao {Id} fim motivo={m.Texto} estado={anterior}");
 
         // O bye sai pela disciplina do envio, antes de o canal fechar.
-        if (bye is not null) _canal.Enviar(ScreenMessageType.Bye, ((ScreenBye)bye).Encode(), guardaBackpressure: true);
+        if (bye is not null) _canal.Enviar(ScreenFrameType.Bye, ((ScreenBye)bye).Encode(), guardaBackpressure: true);
         // The timers are disposed after the bye is queued and before the channel is closed.
         foreach (var t in timers) t?.Dispose();
         if (tela is not null) Desligar(tela);

@@ -53,9 +53,9 @@ public sealed class TelaAberta
 
     private void AoMudarAFonte(FrameSourceEvent e)
     {
-        // Only Ended counts, and the exchange lets just the first one through, so Morreu fires at
-        // most once even if Ended repeats or arrives on two threads.
-        if (e != FrameSourceEvent.Ended || Interlocked.Exchange(ref _morta, 1) != 0) return;
+        // Only Failed counts, and the exchange lets just the first one through, so Morreu fires at
+        // most once even if Failed repeats or arrives on two threads.
+        if (e != FrameSourceEvent.Failed || Interlocked.Exchange(ref _morta, 1) != 0) return;
         Morreu?.Invoke();
     }
 

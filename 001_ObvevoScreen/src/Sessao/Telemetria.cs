@@ -79,7 +79,7 @@ public sealed class Telemetria : IDisposable
             var idr = (r.Flags & 1) != 0;
             // Each sent frame counts 32 bytes beyond its encoded size.
             _seg.Env++; _seg.Bytes += 32 + r.Bytes; if (idr) _seg.Idr++;
-            _totais.QuadrosEnviados++; if (idr) _totais.Idr++;
+            _totais = _totais with { QuadrosEnviados = _totais.QuadrosEnviados + 1 }; if (idr) _totais = _totais with { Idr = _totais.Idr + 1 };
             if (ContaNoResumo(r.TCap)) { _res.Env++; if (idr) _res.Idr++; }
         }
     }
@@ -87,13 +87,13 @@ public sealed class Telemetria : IDisposable
     /// <summary>Conta um quadro descartado no codificador.</summary>
     public void ContarDescCodificador(long tCap)
     {
-        lock (_trava) { _seg.DescCod++; _totais.DescCodificador++; if (ContaNoResumo(tCap)) _res.DescCod++; }
+        lock (_trava) { _seg.DescCod++; _totais = _totais with { DescCodificador = _totais.DescCodificador + 1 }; if (ContaNoResumo(tCap)) _res.DescCod++; }
     }
 
     /// <summary>Conta um quadro descartado na rede.</summary>
     public void ContarDescRede(long tCap)
     {
-        lock (_trava) { _seg.DescRede++; _totais.DescRede++; if (ContaNoResumo(tCap)) _res.DescRede++; }
+        lock (_trava) { _seg.DescRede++; _totais = _totais with { DescRede = _totais.DescRede + 1 }; if (ContaNoResumo(tCap)) _res.DescRede++; }
     }
 
     /// <summary>Conta um quadro descartado na fonte, antes do codificador.</summary>
@@ -101,7 +101,7 @@ public sealed class Telemetria : IDisposable
     {
         // No capture time is given here, so source drops always enter the summary, warm-up
         // included.
-        lock (_trava) { _seg.DescFonte++; _res.DescFonte++; _totais.DescFonte++; }
+        lock (_trava) { _seg.DescFonte++; _res.DescFonte++; _totais = _totais with { DescFonte = _totais.DescFonte + 1 }; }
     }
 
     /// <summary>Latência de um toque, em ms; guarda as 20 000 mais recentes.</summary>
@@ -128,7 +128,7 @@ public sealed class Telemetria : IDisposable
             // nothing.
             if (!_registros.Remove(s.FrameId, out var r)) return false;
 
-            ren = s.Status == ScreenFrameStatus.Rendered;
+            ren = s.Status == ScreenFrameStatsStatus.Rendered;
 
             // Os tempos do aparelho passam para o relógio local pelo offset do relógio remoto.
             var contaNoResumo = ContaNoResumo(r.TCap);
@@ -143,7 +143,7 @@ public sealed class Telemetria : IDisposable
 
             if (ren)
             {
-                _seg.Ren++; _totais.Renderizados++;
+                _seg.Ren++; _totais = _totais with { Renderizados = _totais.Renderizados + 1 };
                 if (contaNoResumo)
                 {
                     _res.Ren++;
@@ -156,7 +156,7 @@ public sealed class Telemetria : IDisposable
                     Somar(_resEstagios, capCod, codRec, recDec, decRen, total);
                 }
             }
-            else { _seg.DescCli++; _totais.DescCliente++; if (contaNoResumo) _res.DescCli++; }
+            else { _seg.DescCli++; _totais = _totais with { DescCliente = _totais.DescCliente + 1 }; if (contaNoResumo) _res.DescCli++; }
 
             if (_csv is not null)
                 linha = string.Join(',',

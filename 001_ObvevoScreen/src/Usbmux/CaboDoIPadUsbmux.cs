@@ -40,7 +40,7 @@ public sealed class CaboDoIPadUsbmux : ICaboDoIPad, IAsyncDisposable
     private ITimer? _timer;
     private int _portaDoLoopback;
     private bool _iniciado, _parado;
-    private EstadoDoCaboDoIPad _estado = EstadoDoCaboDoIPad.Aguardando;
+    private EstadoDoCaboDoIPad _estado = EstadoDoCaboDoIPad.SemAparelho;
 
     public CaboDoIPadUsbmux(Func<bool> temParIos, Action<string>? log = null, OpcoesDoCaboDoIPad? opcoes = null)
     {
@@ -88,7 +88,7 @@ public sealed class CaboDoIPadUsbmux : ICaboDoIPad, IAsyncDisposable
 
     public void Iniciar(int portaDoLoopback)
     {
-        // On other machines Iniciar is a no-op, and Estado stays Aguardando.
+        // On other machines Iniciar is a no-op, and Estado stays SemAparelho.
         if (!UsbmuxNoAr)
         {
             _log("cabo do iPad desligado: este PC não é x64 nativo");
@@ -349,11 +349,11 @@ public sealed class CaboDoIPadUsbmux : ICaboDoIPad, IAsyncDisposable
         {
             // Priority order: not started, then service known to be down (null means unknown and
             // falls through), then a firm tunnel with a session, then any device attached.
-            novo = !_iniciado ? EstadoDoCaboDoIPad.Aguardando
-                : _vigia.ServicoNoAr == false ? EstadoDoCaboDoIPad.Desligado
+            novo = !_iniciado ? EstadoDoCaboDoIPad.SemAparelho
+                : _vigia.ServicoNoAr == false ? EstadoDoCaboDoIPad.SemServicoDaApple
                 : _tuneis.Values.Any(t => t.Firme && !t.SemSessao) ? EstadoDoCaboDoIPad.Conectado
-                : _ritmo.Ligados.Count > 0 ? EstadoDoCaboDoIPad.Disponivel
-                : EstadoDoCaboDoIPad.Aguardando;
+                : _ritmo.Ligados.Count > 0 ? EstadoDoCaboDoIPad.AparelhoLigado
+                : EstadoDoCaboDoIPad.SemAparelho;
             // Mudou fires only on a real change, and outside the lock.
             if (novo == _estado) return;
             _estado = novo;

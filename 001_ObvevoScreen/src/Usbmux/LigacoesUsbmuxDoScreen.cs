@@ -32,7 +32,7 @@ public sealed class LigacoesUsbmuxDoScreen : IUsbScreenLinks
     public UsbOrigin? OriginForLoopbackPort(int port)
     {
         using (_trava.EnterScope())
-            return _vivas.TryGetValue(port, out var udid) ? new UsbOrigin(udid, UsbOriginKind.App) : null;
+            return _vivas.TryGetValue(port, out var udid) ? new UsbOrigin(udid, UsbOriginKind.Automatic) : null;
     }
 
     public void SetPolicy(UsbPolicy policy) { using (_trava.EnterScope()) _politica = policy; }

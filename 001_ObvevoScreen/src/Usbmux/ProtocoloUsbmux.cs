@@ -115,12 +115,12 @@ public static class ProtocoloUsbmux
     public static byte[] Embrulhar(uint tag, IReadOnlyDictionary<string, object?> plist)
     {
         var corpo = PlistXml.Escrever(plist);
-        var mensagem = new byte[CabecalhoUsbmux.Tamanho + corpo.Length];
+        var mensagem = new byte[CabecalhoUsbmux.Bytes + corpo.Length];
         // The length field counts the whole message, header included, so a 300-byte body gives
         // 316.
         new CabecalhoUsbmux((uint)mensagem.Length, VersaoPlist, MensagemPlist, tag)
             .Escrever(mensagem);
-        corpo.CopyTo(mensagem.AsSpan(CabecalhoUsbmux.Tamanho));
+        corpo.CopyTo(mensagem.AsSpan(CabecalhoUsbmux.Bytes));
         return mensagem;
     }
 

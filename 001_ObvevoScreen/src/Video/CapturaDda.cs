@@ -185,7 +185,7 @@ public sealed partial class CapturaDda : IFrameSource, IAsyncDisposable
                 // ms.
                 if (ex is SharpGenException g && g.ResultCode.Code is DXGI_ERROR_DEVICE_REMOVED or DXGI_ERROR_DEVICE_RESET)
                 {
-                    StateChanged?.Invoke(FrameSourceEvent.MotorMorreu);
+                    StateChanged?.Invoke(FrameSourceEvent.Failed);
                     break;
                 }
                 Thread.Sleep(5);
@@ -391,14 +391,14 @@ public sealed partial class CapturaDda : IFrameSource, IAsyncDisposable
         if (hr is DXGI_ERROR_DEVICE_REMOVED or DXGI_ERROR_DEVICE_RESET)
         {
             _registro?.Invoke("dda dispositivo removido; a sessão recria o motor");
-            StateChanged?.Invoke(FrameSourceEvent.MotorMorreu);
+            StateChanged?.Invoke(FrameSourceEvent.Failed);
             _parar = true;
             return;
         }
 
         // Any other loss starts the back-off that Recuperar advances.
         _recuo.Comecar(agora);
-        StateChanged?.Invoke(FrameSourceEvent.SairamDaTela);
+        StateChanged?.Invoke(FrameSourceEvent.AccessLost);
     }
 
     private void Recuperar()
@@ -408,22 +408,22 @@ public sealed partial class CapturaDda : IFrameSource, IAsyncDisposable
         // Every attempt, successful or not, is reported to the back-off.
         var passo = _recuo.Depois(r, Relogio.AgoraNs());
 
-        if (r == ResultadoDaTentativa.Certo)
+        if (r == ResultadoDaTentativa.Ok)
         {
             _registro?.Invoke($"dda recuperado saida={GdiName} em_ms={(Relogio.AgoraNs() - agora) / 1_000_000}");
-            StateChanged?.Invoke(FrameSourceEvent.VoltaramParaTela);
+            StateChanged?.Invoke(FrameSourceEvent.Recovered);
             return;
         }
         if (passo.EntrouNaAreaSegura)
         {
             _registro?.Invoke($"dda area segura saida={GdiName} hr=0x{hr:X8}");
-            StateChanged?.Invoke(FrameSourceEvent.FoiParaAreaSegura);
+            StateChanged?.Invoke(FrameSourceEvent.SecureDesktop);
         }
 
         if (passo.Desistir)
         {
             _registro?.Invoke($"dda desistiu saida={GdiName} hr=0x{hr:X8} depois de 25 s");
-            StateChanged?.Invoke(FrameSourceEvent.MotorMorreu);
+            StateChanged?.Invoke(FrameSourceEvent.Failed);
             _parar = true;
             return;
         }

@@ -108,7 +108,7 @@ public sealed class CodificadorMf : IVideoEncoder, IAsyncDisposable
                 // capture produces.
                 _gerente = MFCreateDXGIDeviceManager();
                 _gerente.ResetDevice(dispositivo);
-                mft.ProcessMessage(TMessageType.SetD3DManager, (nuint)_gerente.NativePointer);
+                mft.ProcessMessage(TMessageType.MessageSetD3DManager, (nuint)_gerente.NativePointer);
             }
             _api = CodecApi.De(mft.NativePointer);
             Configurar();
@@ -123,8 +123,8 @@ public sealed class CodificadorMf : IVideoEncoder, IAsyncDisposable
             }
             // Streaming is started before the event thread, so the first NEED_INPUT events arrive
             // after setup is complete.
-            mft.ProcessMessage(TMessageType.NotifyBeginStreaming, 0);
-            mft.ProcessMessage(TMessageType.NotifyStartOfStream, 0);
+            mft.ProcessMessage(TMessageType.MessageNotifyBeginStreaming, 0);
+            mft.ProcessMessage(TMessageType.MessageNotifyStartOfStream, 0);
             _threadEventos?.Start();
         }
         catch
@@ -780,14 +780,14 @@ public sealed class CodificadorMf : IVideoEncoder, IAsyncDisposable
         {
             try
             {
-                _mft.ProcessMessage(TMessageType.NotifyEndOfStream, 0);
+                _mft.ProcessMessage(TMessageType.MessageNotifyEndOfStream, 0);
             }
             catch (SharpGenException)
             {
             }
             try
             {
-                _mft.ProcessMessage(TMessageType.NotifyEndStreaming, 0);
+                _mft.ProcessMessage(TMessageType.MessageNotifyEndStreaming, 0);
             }
             catch (SharpGenException)
             {

@@ -209,9 +209,9 @@ public sealed class ConversorNv12 : IDisposable
                 _rotacao is not (ModeRotation.Unspecified or ModeRotation.Identity),
                 _rotacao switch
                 {
-                    ModeRotation.Rotate90 => VideoProcessorRotation.Rotate90,
-                    ModeRotation.Rotate180 => VideoProcessorRotation.Rotate180,
-                    ModeRotation.Rotate270 => VideoProcessorRotation.Rotate270,
+                    ModeRotation.Rotate90 => VideoProcessorRotation.Rotation90,
+                    ModeRotation.Rotate180 => VideoProcessorRotation.Rotation180,
+                    ModeRotation.Rotate270 => VideoProcessorRotation.Rotation270,
                     _ => VideoProcessorRotation.Identity
                 });
             // The input is full-range RGB (RGB_Range 0) with the BT.709 matrix.

@@ -131,7 +131,7 @@ public sealed class MotorDeVideo : IAsyncDisposable {
     }
 
     private void AoEstado(FrameSourceEvent e) {
-        if (e == FrameSourceEvent.DesktopSwitched) PedirIdr();   // troca de área de trabalho — vira quadro-chave
+        if (e == FrameSourceEvent.Recovered) PedirIdr();   // troca de área de trabalho — vira quadro-chave
         StateChanged?.Invoke(e);
     }
 

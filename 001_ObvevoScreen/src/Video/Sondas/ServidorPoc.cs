@@ -302,7 +302,7 @@ public static class ServidorPoc
             // Com o HELLO validado, os parâmetros efetivos saem na própria SESSION.
             var opcoes = new OpcoesDeVideo(
                 GdiName: _op.GdiName, Largura: w, Altura: h, Fps: fps, TaxaKbps: kbps,
-                SemHeartbeat: true, DumpYuv: false, UsarNvenc: true);
+                PreferirHardware: true);
             var motor = MotorDeVideo.CriarAsync(opcoes, _registro, CancellationToken.None).GetAwaiter().GetResult();
             _motor = motor;
             try
@@ -368,7 +368,7 @@ public static class ServidorPoc
                     _totalS.Limpar();
                 };
                 motor.Failed += t => { _motivoFim ??= "codificador " + t; _fim = true; };
-                motor.StateChanged += e => { _registro($"poc fonte {e}"); if (e == FrameSourceEvent.Stopped) Bye(6, "captura parou"); };
+                motor.StateChanged += e => { _registro($"poc fonte {e}"); if (e == FrameSourceEvent.Failed) Bye(6, "captura parou"); };
                 while (!_fim && Relogio.AgoraNs() < _fimProcesso) Thread.Sleep(50);
                 _registro($"poc transmitir fim enviados={env} desc_rede={descRede}");
                 _registro(motor.Resumo());

@@ -167,6 +167,7 @@ public enum ScreenMode
 {
     Extend,
     Mirror,
+    Debug,
 }
 
 public enum ScreenOrientation

@@ -1,0 +1,131 @@
+using System.Runtime.InteropServices;
+using System.Runtime.Versioning;
+
+namespace Obvevo.Screen.Display;
+
+/// <summary>
+/// O <see cref="ISinalDeTela"/> do Windows: uma janela escondida, numa thread própria, que recebe o
+/// WM_DISPLAYCHANGE. Tem de ser janela de topo: as janelas só de mensagem não recebem o aviso.
+/// </summary>
+[SupportedOSPlatform("windows")]
+public sealed class SinalDeTelaWin32 : ISinalDeTela
+{
+    private const uint WM_DESTROY = 0x0002;
+    private const uint WM_CLOSE = 0x0010;
+    private const uint WM_DISPLAYCHANGE = 0x007E;
+
+    [UnmanagedFunctionPointer(CallingConvention.Winapi)]
+    private delegate nint ProcedimentoDeJanela(nint janela, uint mensagem, nint w, nint l);
+
+    // Guardado num campo: o Windows chama pelo ponteiro dele enquanto a janela existir.
+    private readonly ProcedimentoDeJanela _procedimento;
+    private readonly ManualResetEventSlim _pronta = new();
+    private Thread? _thread;
+    private nint _janela;
+
+    public SinalDeTelaWin32() => _procedimento = Procedimento;
+
+    public event Action? Sinal;
+
+    public void Iniciar()
+    {
+        if (_thread is not null) return;
+        _thread = new Thread(Laco) { IsBackground = true, Name = "screen-sinal-de-tela" };
+        _thread.Start();
+        _pronta.Wait();
+    }
+
+    private void Laco()
+    {
+        // Uma classe por instância: a classe guarda o procedimento de quem a registrou.
+        var classe = "ObvevoSinalDeTela-" + Guid.NewGuid().ToString("N");
+        var wc = new WNDCLASSEXW
+        {
+            cbSize = (uint)Marshal.SizeOf<WNDCLASSEXW>(),
+            lpfnWndProc = Marshal.GetFunctionPointerForDelegate(_procedimento),
+            hInstance = GetModuleHandleW(null),
+            lpszClassName = classe,
+        };
+        RegisterClassExW(ref wc);
+        _janela = CreateWindowExW(0, classe, "", 0, 0, 0, 0, 0, 0, 0, wc.hInstance, 0);
+        _pronta.Set();
+        if (_janela == 0) return;
+        while (GetMessageW(out var msg, 0, 0, 0) > 0) DispatchMessageW(ref msg);
+        UnregisterClassW(classe, wc.hInstance);
+    }
+
+    private nint Procedimento(nint janela, uint mensagem, nint w, nint l)
+    {
+        if (mensagem == WM_DISPLAYCHANGE) Sinal?.Invoke();
+        else if (mensagem == WM_DESTROY) PostQuitMessage(0);
+        return DefWindowProcW(janela, mensagem, w, l);
+    }
+
+    public void Dispose()
+    {
+        // O WM_CLOSE destrói a janela na thread dela, e o WM_DESTROY encerra o laço.
+        if (_janela != 0) PostMessageW(_janela, WM_CLOSE, 0, 0);
+        _thread?.Join(2000);
+        _pronta.Dispose();
+    }
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct WNDCLASSEXW
+    {
+        public uint cbSize;
+        public uint style;
+        public nint lpfnWndProc;
+        public int cbClsExtra;
+        public int cbWndExtra;
+        public nint hInstance;
+        public nint hIcon;
+        public nint hCursor;
+        public nint hbrBackground;
+        public string? lpszMenuName;
+        public string lpszClassName;
+        public nint hIconSm;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct MSG
+    {
+        public nint hwnd;
+        public uint message;
+        public nint wParam;
+        public nint lParam;
+        public uint time;
+        public int x;
+        public int y;
+        public uint lPrivate;
+    }
+
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+    private static extern nint GetModuleHandleW(string? modulo);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    private static extern ushort RegisterClassExW(ref WNDCLASSEXW classe);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool UnregisterClassW(string classe, nint instancia);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    private static extern nint CreateWindowExW(uint estiloEx, string classe, string titulo, uint estilo,
+        int x, int y, int largura, int altura, nint pai, nint menu, nint instancia, nint parametro);
+
+    [DllImport("user32.dll")]
+    private static extern int GetMessageW(out MSG msg, nint janela, uint de, uint ate);
+
+    [DllImport("user32.dll")]
+    private static extern nint DispatchMessageW(ref MSG msg);
+
+    [DllImport("user32.dll")]
+    private static extern nint DefWindowProcW(nint janela, uint mensagem, nint w, nint l);
+
+    [DllImport("user32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool PostMessageW(nint janela, uint mensagem, nint w, nint l);
+
+    [DllImport("user32.dll")]
+    private static extern void PostQuitMessage(int codigo);
+}
