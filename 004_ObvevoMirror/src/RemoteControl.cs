@@ -3,7 +3,7 @@ using Obvevo.Core.Transport;
 
 namespace Obvevo.Mirror;
 
-public enum ControlKey { Back, Home, Recents, Notifications, Enter, Backspace }
+public enum ControlKey { Back, Home, Recents, Notifications, Enter, Backspace, Tab }
 
 /// <summary>
 /// Controle remoto, do lado do PC: pede ao aparelho para virar a base que recebe toques pelo
@@ -158,6 +158,7 @@ public sealed class RemoteControl
         ControlKey.Recents => "recents",
         ControlKey.Notifications => "notifications",
         ControlKey.Enter => "enter",
+        ControlKey.Tab => "tab",
         _ => "backspace",
     };
 

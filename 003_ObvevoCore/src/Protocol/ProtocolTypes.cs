@@ -10,6 +10,8 @@ public enum DevicePlatform
     Windows,
     Ios,
     Android,
+    Linux,
+    ChromeOs,
 }
 
 /// <summary>
