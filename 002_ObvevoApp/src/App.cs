@@ -280,7 +280,7 @@ public class App : Application
     {
         // The picker needs an owner: Settings if open, else the curtain. With neither, no picker
         // opens and null is returned.
-        Window? janela = _ajustes ?? _cortina;
+        Window? janela = (Window?)_ajustes ?? _cortina;
         if (janela is null) return null;
         // While the count is above zero, JanelaDoAppEmUso reports the app as in use. The finally
         // keeps it balanced when the picker throws or is cancelled.
@@ -303,7 +303,7 @@ public class App : Application
 
     private async Task<IReadOnlyList<string>> EscolherArquivosAsync()
     {
-        Window? janela = _decisao ?? _ajustes ?? _cortina;
+        Window? janela = _decisao ?? (Window?)_ajustes ?? _cortina;
         if (janela is null) return Array.Empty<string>();
         _seletoresAbertos++;
         try

@@ -5,7 +5,6 @@ using Obvevo.App.ViewModels;
 using Obvevo.Core;
 using Obvevo.Core.Pairing;
 using Obvevo.Core.Protocol;
-using Obvevo.Mirror.Core;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
 
@@ -289,8 +288,7 @@ internal static partial class ComandosDeTeste
             TimeSpan.FromMilliseconds(900));
         DispatcherTimer.RunOnce(() => vista.Descarta(dragId), TimeSpan.FromSeconds(3));
         Diagnostico.Escrever(FormattableString.Invariant(
-            $"teste: chegada-notebook pela borda {DragSides.ParaFio(DragSides.Oposta(borda))} de {tela.Nome}, "
-            + $"ajuste {emMilimetros:0.##} mm, em {entrada.X:0},{entrada.Y:0} DIP"));
+            $"teste: chegada-notebook pela borda {DragSides.ParaFio(DragSides.Oposta(borda))} de {tela.Nome}, ajuste {emMilimetros:0.##} mm, em {entrada.X:0},{entrada.Y:0} DIP"));
     }
 
     private static void DemonstrarArrasto(MainViewModel modelo, string pasta)

@@ -105,14 +105,16 @@ public sealed class AmbienteWindows : IAmbienteDoPc, IDisposable
 
     private void Rodar()
     {
+        var classe = new WNDCLASSEXW();
         try
         {
-            var classe = new WNDCLASSEXW
+            classe = new WNDCLASSEXW
             {
                 cbSize = (uint)Marshal.SizeOf<WNDCLASSEXW>(),
                 lpfnWndProc = Marshal.GetFunctionPointerForDelegate(_procedimento),
                 hInstance = GetModuleHandleW(null),
-                lpszClassName = "ObvevoAmbienteDoPc",
+                // One class per instance, so a class never points at another instance's procedure.
+                lpszClassName = "ObvevoAmbienteDoPc" + Guid.NewGuid().ToString("N"),
             };
             RegisterClassExW(ref classe);
             _janela = CreateWindowExW(0, classe.lpszClassName, "", 0, 0, 0, 0, 0, 0, 0, classe.hInstance, 0);
@@ -132,6 +134,7 @@ public sealed class AmbienteWindows : IAmbienteDoPc, IDisposable
             TranslateMessage(ref msg);
             DispatchMessageW(ref msg);
         }
+        UnregisterClassW(classe.lpszClassName, classe.hInstance);
     }
 
     private nint Procedimento(nint janela, uint mensagem, nint w, nint l)
@@ -282,6 +285,7 @@ public sealed class AmbienteWindows : IAmbienteDoPc, IDisposable
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern ushort RegisterClassExW(ref WNDCLASSEXW classe);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern nint CreateWindowExW(uint estiloEx, string classe, string nome, uint estilo, int x, int y, int largura, int altura, nint pai, nint menu, nint instancia, nint parametro);
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern bool UnregisterClassW(string classe, nint instancia);
     [DllImport("user32.dll")] private static extern bool DestroyWindow(nint janela);
     [DllImport("user32.dll")] private static extern nint DefWindowProcW(nint janela, uint mensagem, nint w, nint l);
     [DllImport("user32.dll")] private static extern int GetMessageW(out MSG msg, nint janela, uint de, uint ate);

@@ -19,8 +19,8 @@ public static class FaixasDaBorda
     /// <summary>Se tem a barra de tarefas do lado da parede.</summary>
     public static bool BarraNaLateral(DragSide lado, TelaDoArrasto tela) => lado switch
     {
-        DragSide.Esquerda => tela.AreaUtil.X > tela.Pixels.X,
-        DragSide.Direita => tela.AreaUtil.X + tela.AreaUtil.Width < tela.Pixels.X + tela.Pixels.Width,
+        DragSide.Left => tela.AreaUtil.X > tela.Pixels.X,
+        DragSide.Right => tela.AreaUtil.X + tela.AreaUtil.Width < tela.Pixels.X + tela.Pixels.Width,
         _ => false,
     };
 
@@ -41,7 +41,7 @@ public static class FaixasDaBorda
         {
             // De cima ou de baixo: tira fina em y, e em x cortada pela área útil
             // e recuada da espessura nas duas pontas, para não pegar o canto.
-            var y = parede.Lado == DragSide.Cima ? maior.Y : maior.Y + maior.Height - esp;
+            var y = parede.Lado == DragSide.Top ? maior.Y : maior.Y + maior.Height - esp;
             // The strip is pulled in by the thickness at both ends so that it never covers a
             // corner pixel.
             var de = Math.Max(Math.Max(faixa.De, util.X), maior.X + esp);
@@ -52,7 +52,7 @@ public static class FaixasDaBorda
         }
 
         // Da esquerda ou da direita: tira fina em x, e em y cortada pela área útil.
-        var x = parede.Lado == DragSide.Esquerda ? maior.X : maior.X + maior.Width - esp;
+        var x = parede.Lado == DragSide.Left ? maior.X : maior.X + maior.Width - esp;
         var ini = Math.Max(faixa.De, util.Y);
         var fim = Math.Min(faixa.Ate, util.Y + util.Height);
         return new PixelRect(x, ini, esp, Math.Max(1, fim - ini));
@@ -75,9 +75,9 @@ public static class FaixasDaBorda
         // the last pixel counts as 0.
         var perto = lado switch
         {
-            DragSide.Esquerda => cursor.X - quadro.X,
-            DragSide.Direita => quadro.X + quadro.Width - 1 - cursor.X,
-            DragSide.Cima => cursor.Y - quadro.Y,
+            DragSide.Left => cursor.X - quadro.X,
+            DragSide.Right => quadro.X + quadro.Width - 1 - cursor.X,
+            DragSide.Top => cursor.Y - quadro.Y,
             _ => quadro.Y + quadro.Height - 1 - cursor.Y,
         };
         // The reach scales with the screen: 64 DIPs at 150% is 96 px.

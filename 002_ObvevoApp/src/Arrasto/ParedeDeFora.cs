@@ -69,7 +69,7 @@ public sealed record ParedeDeFora(DragSide Lado, int Tela, int Coordenada, Trech
         {
             // A parede que segura o cursor é a que mais sobressai do bloco de monitores: a menor
             // coordenada à esquerda e em cima, a maior à direita e embaixo.
-            var duraPraCima = lado is DragSide.Left or DragSide.Up;
+            var duraPraCima = lado is DragSide.Left or DragSide.Top;
             var maisDeFora = duraPraCima
                 ? candidatas.Min(i => Borda(lado, telas[i]))
                 : candidatas.Max(i => Borda(lado, telas[i]));
@@ -150,8 +150,8 @@ public sealed record ParedeDeFora(DragSide Lado, int Tela, int Coordenada, Trech
     {
         DragSide.Left => tela.X,
         DragSide.Right => tela.X + tela.Width,
-        DragSide.Up => tela.Y,
-        DragSide.Down => tela.Y + tela.Height,
+        DragSide.Top => tela.Y,
+        DragSide.Bottom => tela.Y + tela.Height,
         _ => throw new ArgumentOutOfRangeException(nameof(lado), lado, "borda que não existe"),
     };
 

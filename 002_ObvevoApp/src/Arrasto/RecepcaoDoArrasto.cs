@@ -140,7 +140,7 @@ public sealed class RecepcaoDoArrasto
             _ = _mandar(de, new DragRefuse(inicio.DragId, motivo));
             _log($"arrasto de {de} recusado: {DragRefuseReasons.ParaFio(motivo)}");
             // Only the license refusal opens the notice, and it is marshalled to the UI thread.
-            if (motivo == DragRefuseReason.SemLicenca)
+            if (motivo == DragRefuseReason.License)
                 _naInterface(_semLicenca);
             return;
         }
@@ -376,7 +376,7 @@ public sealed class RecepcaoDoArrasto
             return false;
 
         foreach (var recibo in fim.Receipts)
-            if (recibo.Outcome != FileOutcome.Failed && Modelo.Gravou(fim.TransferId, recibo.Path) is { } pronta)
+            if (recibo.Outcome != FileOutcome.ChecksumMismatch && Modelo.Gravou(fim.TransferId, recibo.Path) is { } pronta)
             {
                 _log($"arrasto de {pronta.DeviceId} gravado: {pronta.Gravados.Count} arquivo(s), a foto pousa");
                 Pousar(pronta);

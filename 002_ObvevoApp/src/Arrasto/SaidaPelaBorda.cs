@@ -1,9 +1,7 @@
 using System.Globalization;
-using Obvevo.App.Arrasto.Vista;
 using Obvevo.App.ViewModels;
 using Obvevo.Core.Drag;
 using Obvevo.Core.Protocol;
-using Obvevo.Core.Transfer;
 
 namespace Obvevo.App.Arrasto;
 

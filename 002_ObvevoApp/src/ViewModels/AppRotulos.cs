@@ -1,4 +1,3 @@
-using Obvevo.Core.Mirroring;
 
 namespace Obvevo.App.ViewModels;
 

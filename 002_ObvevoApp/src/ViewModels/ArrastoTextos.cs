@@ -115,17 +115,17 @@ public static class ArrastoTextos
     public static string F(string pt, params object[] valores) => ScreenTextos.Preencher(T(pt), valores);
 
     /// <summary>
-    /// Arm order matters: the doMac guards must come before the plain FeatureOff arm. NotLicensed
+    /// Arm order matters: the doMac guards must come before the plain Disabled arm. License
     /// from a device that isn't a Mac shows RecusaFalhou, and so does any reason without an arm,
     /// including values added to the enum.
     /// </summary>
     public static string DaRecusa(DragRefuseReason motivo, bool doMac = false) => T(motivo switch
     {
         // A falta de licença só tem texto próprio quando a recusa vem do Mac.
-        DragRefuseReason.NotLicensed when doMac   => RecusaLicencaDoMac,
-        DragRefuseReason.FeatureOff when doMac    => RecusaDesligadoNoMac,
-        DragRefuseReason.FeatureOff               => RecusaDesligado,
-        DragRefuseReason.TargetBusy               => RecusaOcupado,             // o aparelho já está recebendo outro arrasto
+        DragRefuseReason.License when doMac   => RecusaLicencaDoMac,
+        DragRefuseReason.Disabled when doMac    => RecusaDesligadoNoMac,
+        DragRefuseReason.Disabled               => RecusaDesligado,
+        DragRefuseReason.Busy               => RecusaOcupado,             // o aparelho já está recebendo outro arrasto
         _                                         => RecusaFalhou,
     });
 
@@ -146,13 +146,13 @@ public static class ArrastoTextos
     /// </summary>
     public static string NomeDaCor(CorDaBorda cor) => T(cor switch
     {
-        CorDaBorda.Vermelho => Vermelho,
-        CorDaBorda.Laranja  => Laranja,
-        CorDaBorda.Amarelo  => Amarelo,
-        CorDaBorda.Verde    => Verde,
-        CorDaBorda.Azul     => Azul,
-        CorDaBorda.Lilas    => Lilas,
-        CorDaBorda.Rosa     => Rosa,
+        CorDaBorda.Red => Vermelho,
+        CorDaBorda.Orange => Laranja,
+        CorDaBorda.Yellow => Amarelo,
+        CorDaBorda.Green => Verde,
+        CorDaBorda.Blue => Azul,
+        CorDaBorda.Lilac => Lilas,
+        CorDaBorda.Pink => Rosa,
         _                   => Branco,
     });
 

@@ -84,16 +84,16 @@ public static class AtualizacaoTextos
     /// </summary>
     public static string Falha(DesfechoDoDownload desfecho)
     {
-        // Hash, signature and size mismatches all get one message, because the user can act on
+        // Version, signature and size mismatches all get one message, because the user can act on
         // them the same way. Any outcome not listed, including ones added later, falls back to the
         // generic download message.
         var texto = desfecho switch
         {
-            DesfechoDoDownload.HashDiferente
+            DesfechoDoDownload.VersaoDiferente
                 or DesfechoDoDownload.AssinaturaInvalida
-                or DesfechoDoDownload.TamanhoDiferente => NaoPassouNaConferencia,
-            DesfechoDoDownload.ArquiteturaErrada => NaoServeParaEstePc,
-            DesfechoDoDownload.FalhaAoGravar => NaoDeuParaGravar,
+                or DesfechoDoDownload.TamanhoErrado => NaoPassouNaConferencia,
+            DesfechoDoDownload.Recusado => NaoServeParaEstePc,
+            DesfechoDoDownload.FalhaNoDisco => NaoDeuParaGravar,
             _ => NaoDeuParaBaixar,
         };
         return T(texto);

@@ -163,7 +163,7 @@ public sealed partial class AtualizacaoDaJanela : ObservableObject, IDisposable
         catch (Exception ex)
         {
             Diagnostico.Escrever("atualização: o download falhou: " + ex.Message);
-            resultado = new ResultadoDoDownload(DesfechoDoDownload.SemRede, null);
+            resultado = new ResultadoDoDownload(DesfechoDoDownload.FalhaDeRede, null);
         }
 
         _downloadVoltou = true;
@@ -172,7 +172,7 @@ public sealed partial class AtualizacaoDaJanela : ObservableObject, IDisposable
             Diagnostico.Escrever("atualização: a janela fechou antes de o instalador abrir; nada instalado");
             return;
         }
-        if (resultado is { Desfecho: DesfechoDoDownload.Ok, Caminho: { } caminho })
+        if (resultado is { Desfecho: DesfechoDoDownload.Conferido, Caminho: { } caminho })
         {
             Progresso = 100;
             Estado = AtualizacaoTextos.T("Abrindo o instalador…");

@@ -133,7 +133,7 @@ public sealed partial class AtualizacaoDoApp : ObservableObject, IDisposable
                 await BaixarSozinhoAsync(busca);
             else VersaoNovaAchada?.Invoke(busca, true);
         }
-        else if (busca is { Desfecho: DesfechoDaBusca.TemVersaoNova, Item: { } pulada })
+        else if (busca is { Desfecho: DesfechoDaBusca.VersaoNova, Item: { } pulada })
             Diagnostico.Escrever($"atualização: a {pulada.Versao} foi pulada nos Ajustes; sem aviso");
     }
 
@@ -142,7 +142,7 @@ public sealed partial class AtualizacaoDoApp : ObservableObject, IDisposable
     {
         var busca = await ProcurarAMaoAsync();
         // Pedida por quem usa: avisa mesmo de uma versão pulada.
-        if (busca is { Desfecho: DesfechoDaBusca.TemVersaoNova, Item: not null })
+        if (busca is { Desfecho: DesfechoDaBusca.VersaoNova, Item: not null })
             VersaoNovaAchada?.Invoke(busca, false);
     }
 
@@ -154,13 +154,13 @@ public sealed partial class AtualizacaoDoApp : ObservableObject, IDisposable
         var busca = await BuscarAsync();
         switch (busca.Desfecho)
         {
-            case DesfechoDaBusca.TemVersaoNova when busca.Item is { } nova:
+            case DesfechoDaBusca.VersaoNova when busca.Item is { } nova:
                 Estado = AtualizacaoTextos.F("A versão %s está disponível.", nova.Versao.ToString());
                 break;
-            case DesfechoDaBusca.EmDia:
+            case DesfechoDaBusca.EstaAtualizado:
                 Estado = AtualizacaoTextos.T("Você já tem a versão mais nova.");
                 break;
-            case DesfechoDaBusca.TemVersaoNovaMasExigeWindowsNovo when busca.Item is { } travada:
+            case DesfechoDaBusca.SistemaAntigo when busca.Item is { } travada:
                 EstadoEhProblema = true;
                 Estado = AtualizacaoTextos.F("A versão %s precisa de um Windows mais novo que o deste PC.", travada.Versao.ToString());
                 break;
@@ -195,7 +195,7 @@ public sealed partial class AtualizacaoDoApp : ObservableObject, IDisposable
             Diagnostico.Escrever($"atualização: a {item.Versao} já estava baixada e conferida; sem baixar de novo");
             // Full progress at once, since nothing is left to download.
             progresso?.Report(1);
-            return new ResultadoDoDownload(DesfechoDoDownload.Pronto, baixada.Caminho);
+            return new ResultadoDoDownload(DesfechoDoDownload.Conferido, baixada.Caminho);
         }
         if (_downloadEmCurso is { } emCurso && emCurso.Versao == item.Versao)
         {
@@ -233,13 +233,13 @@ public sealed partial class AtualizacaoDoApp : ObservableObject, IDisposable
         catch (Exception ex)
         {
             Diagnostico.Escrever("atualização: o download sozinho falhou: " + ex.Message);
-            resultadoBaixado = new ResultadoDoDownload(DesfechoDoDownload.Falhou, null);
+            resultadoBaixado = new ResultadoDoDownload(DesfechoDoDownload.FalhaDeRede, null);
         }
         finally { BaixandoSozinho = false; }
         // The state may have changed during the await: disposed, install already requested, or the
         // window stored its own version. The background result must not replace any of these.
         if (_descartado || _pedida || _pronta is { PelaJanela: true }) return;
-        if (resultadoBaixado is { Desfecho: DesfechoDoDownload.Pronto, Caminho: { } caminho })
+        if (resultadoBaixado is { Desfecho: DesfechoDoDownload.Conferido, Caminho: { } caminho })
             Guardar(new Pronta(resultado, caminho, PelaJanela: false));
         else
         {

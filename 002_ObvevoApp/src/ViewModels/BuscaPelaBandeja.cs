@@ -39,14 +39,14 @@ public sealed partial class BuscaPelaBandeja : ObservableObject
         {
             // A found outcome with a null Item is not announced. It reaches default and shows the
             // generic failure.
-            case DesfechoDaBusca.TemItemParaMaquina when resultado.Item is not null:
+            case DesfechoDaBusca.VersaoNova when resultado.Item is not null:
                 VersaoNovaAchada?.Invoke(resultado);
                 FecharPedido?.Invoke();
                 break;
-            case DesfechoDaBusca.JaEstouNaMaisNova:
+            case DesfechoDaBusca.EstaAtualizado:
                 Mensagem = AtualizacaoTextos.T(AtualizacaoTextos.EstaAtualizado);
                 break;
-            case DesfechoDaBusca.TemNovidadeParaNaoPoder when resultado.Item is { } queExige:
+            case DesfechoDaBusca.SistemaAntigo when resultado.Item is { } queExige:
                 EhProblema = true;
                 // The literal must equal PrecisaDeWindowsNovo exactly for the English text to be
                 // used.

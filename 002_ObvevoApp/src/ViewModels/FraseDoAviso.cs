@@ -25,7 +25,7 @@ public sealed record FraseDoAviso(string Pt, string NaTela)
         // Only a rejection carrying a reason other than "not_connected" swaps that reason for its
         // on-screen form; every other outcome, and a null reason, reaches the screen phrase
         // unchanged.
-        ResultadoDoAvulso naTela = resultado.Desfecho == DesfechoDoAvulso.Rejeitado
+        ResultadoDoAvulso naTela = resultado.Desfecho == DesfechoDoAvulso.Recusado
                                    && resultado.Motivo is { } motivo and not "not_connected"
             ? resultado with { Motivo = ErroNaTela(motivo) }
             : resultado;

@@ -517,7 +517,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         ItemDoEspelho = new ItemDaCortina(
             "\uEBC6",
             string.Empty,
-            id => PedirEspelho(id, MirrorSource.ScreenCapture),
+            id => PedirEspelho(id, MirrorSource.Screen),
             FecharOutrasListas);
         ItemDaCamera = new ItemDaCortina(
             "\uE8B8",
@@ -831,6 +831,9 @@ public partial class MainViewModel : ViewModelBase, IDisposable
     public bool HasActive => Active.Count > 0;
     public bool HasRecent => Recent.Count > 0;
     public bool HasTransfers => HasActive || HasRecent;
+    public Avalonia.Media.IBrush StatusBrush => HasActive
+        ? Nocturne.Accent.S300Brush
+        : (HasDevices ? Nocturne.Semantic.PositiveBrush : Nocturne.Text.FaintBrush);
 
     /// <summary>Who the files go to.</summary>
     public string DestinationText => _servidor.ConnectedPeers.Count switch
@@ -1399,12 +1402,12 @@ public partial class MainViewModel : ViewModelBase, IDisposable
 
         _descoberta!.Advertise(
             new DiscoveryRecord(
-                Port: 1,
+                ProtocolVersion: 1,
                 DeviceId: _identidade.DeviceId,
                 Fingerprint: _identidade.Fingerprint,
                 DisplayName: DiscoveryTxt.TruncateDisplayName(Settings.DisplayName),
                 Platform: DevicePlatform.Windows,
-                Role: ServiceRole.Transfers),
+                Role: ServiceRole.Host),
             _servidor.Port,
             _endereco);
     }
@@ -1532,7 +1535,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
 
         switch (tentativa.Outcome)
         {
-            case PairOutcome.Paired:
+            case PairOutcome.Accepted:
                 aparelho.IsPaired = true;
                 _ligacoes.Reconsider();
                 RecarregarPareados();
@@ -1542,7 +1545,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             case PairOutcome.Declined:
                 PairStatus = AppTextos.F("%s recusou", aparelho.DisplayName);
                 break;
-            case PairOutcome.NotAccepting:
+            case PairOutcome.Unsupported:
                 PairStatus = AppTextos.T("esse computador ainda não aceita pareamento sem QR");
                 break;
             default:
@@ -1557,7 +1560,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
     /// A frase do motivo de uma tentativa de pareamento que não conectou.
     /// </summary>
     internal static string MotivoDoPareamento(PairAttempt tentativa) =>
-        tentativa.Pinning == PinningFailure.IdentityChanged
+        tentativa.Pinning == PinningFailure.FingerprintMismatch
             ? AppTextos.T("o certificado não confere com o anunciado")
             : AppTextos.OuGenerico(tentativa.Detail ?? "o diagnóstico tem os detalhes", "o diagnóstico tem os detalhes");
 
@@ -1762,7 +1765,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             {
                 // A receipt that failed integrity gets no Path, so it cannot be opened or
                 // revealed.
-                bool falhou = receipt.Outcome == FileOutcome.FailedIntegrity;
+                bool falhou = receipt.Outcome == FileOutcome.ChecksumMismatch;
                 TransferItem item = new(evento.TransferId, receipt.SavedAs, receipt.Bytes)
                 {
                     BytesTransferred = receipt.Bytes,
@@ -1794,14 +1797,14 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             {
                 // Only the first file that arrived intact is revealed.
                 FileReceipt? primeiro = evento.Receipts
-                    .FirstOrDefault(r => r.Outcome != FileOutcome.FailedIntegrity);
+                    .FirstOrDefault(r => r.Outcome != FileOutcome.ChecksumMismatch);
                 if (primeiro is not null)
                 {
                     Revelar(primeiro.Path);
                 }
             }
 
-            int concluidos = evento.Receipts.Count(r => r.Outcome != FileOutcome.FailedIntegrity);
+            int concluidos = evento.Receipts.Count(r => r.Outcome != FileOutcome.ChecksumMismatch);
             // Example: 3 receipts with 1 failing integrity gives "2 de 3 arquivos". With no
             // receipts, 0 equals 0 and the first phrase is used.
             Status = concluidos == evento.Receipts.Count
@@ -2347,7 +2350,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
     public bool CanMirrorAny => AlvosDeEspelho().Count > 0;
 
     [RelayCommand]
-    private void StartMirror() => Pedir(MirrorSource.ScreenCapture);
+    private void StartMirror() => Pedir(MirrorSource.Screen);
 
     [RelayCommand]
     private void StartCamera() => Pedir(MirrorSource.Camera);
@@ -2497,6 +2500,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
 
     private void NotificarCabecalho()
     {
+        OnPropertyChanged(nameof(StatusBrush));
         AtualizarCabecalhoDaCortina();
     }
 

@@ -143,10 +143,10 @@ public sealed partial class MirrorViewModel : ViewModelBase, IDisposable
             {
                 // Câmera e captura de tela passam pelo mesmo preâmbulo —
                 // a diferença é só quem mostra o aviso no aparelho.
-                MirrorPhase.AwaitingConsent => _origem == MirrorSource.Camera
+                MirrorPhase.Requesting => _origem == MirrorSource.Camera
                     ? AppTextos.T("Autorize no aparelho — ele vai pedir para usar a câmera.")
                     : AppTextos.T("Autorize no aparelho — o Android pede a captura no próprio sistema."),
-                MirrorPhase.Connecting => AppTextos.T("Estabelecendo a conexão de vídeo…"),
+                MirrorPhase.Negotiating => AppTextos.T("Estabelecendo a conexão de vídeo…"),
                 MirrorPhase.Live => AppTextos.T("Ao vivo"),
                 _ => Summary
             };

@@ -114,12 +114,12 @@ public static class ResolucaoDoMonitor
     {
         SaidaDeVideo? principal = Principal(saidas);
         // An explicit choice overrides the requested mode.
-        if ((escolha ?? (pedido == ScreenMode.Outro ? EscolhaDeModo.Outro : EscolhaDeModo.Principal)) == EscolhaDeModo.Principal)
-            return new AlvoDoMonitor(ScreenMode.Principal, principal!, false);
+        if ((escolha ?? (pedido == ScreenMode.Extend ? EscolhaDeModo.OutroMonitor : EscolhaDeModo.Espelhar)) == EscolhaDeModo.Espelhar)
+            return new AlvoDoMonitor(ScreenMode.Mirror, principal!, false);
         if (OutroMonitor(saidas, lembrado) is { } outro)
-            return new AlvoDoMonitor(ScreenMode.Outro, outro, false);
+            return new AlvoDoMonitor(ScreenMode.Extend, outro, false);
         // There is no other monitor, so the result falls back to the main screen and is flagged.
-        return new AlvoDoMonitor(ScreenMode.Principal, principal!, true);
+        return new AlvoDoMonitor(ScreenMode.Mirror, principal!, true);
     }
 
     /// <summary>

@@ -116,7 +116,7 @@ internal static class AjudanteDoMonitorVirtualNoApp
         if (!OperatingSystem.IsWindows())
         {
             registro.Escrever("o monitor virtual só existe no Windows");
-            saida = SaidaDoAjudante.Falha;
+            saida = SaidaDoAjudante.FalhaNaInstalacao;
         }
         else
         {
@@ -144,7 +144,7 @@ internal static class AjudanteDoMonitorVirtualNoApp
                 // Unexpected exceptions become a plain failure code, with the full exception kept
                 // in the log.
                 registro.Escrever($"erro inesperado: {ex}");
-                saida = SaidaDoAjudante.Falha;
+                saida = SaidaDoAjudante.FalhaNaInstalacao;
             }
         }
         // O número neutro já cabe no log, mas as palavras que mandam na tela são as da ScreenViewModel desse número.

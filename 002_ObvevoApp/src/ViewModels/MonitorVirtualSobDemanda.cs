@@ -206,9 +206,9 @@ internal sealed class MonitorVirtualSobDemanda : IDisposable
         var resultado = mv.Religar();
         var como = resultado.Texto;
 
-        // Falls back to Estender when Religar reports anything but Religou or Mudou, or when the
+        // Falls back to Estender when Religar reports anything but Religado or JaEstava, or when the
         // display has not appeared within 5 s. Worst case the wait is 5 + 10 = 15 s.
-        if (resultado.Como is not (ComoReligou.Religou or ComoReligou.Mudou)
+        if (resultado.Como is not (ComoReligou.Religado or ComoReligou.JaEstava)
             || !await EsperarOVddAsync(PrazoDoReligar, ct).ConfigureAwait(false))
         {
             var estendeu = mv.Estender();
@@ -345,7 +345,7 @@ internal sealed class MonitorVirtualSobDemanda : IDisposable
     // on unlock and when the console comes back.
     private void AoMudarOPc(EventoDoPc e)
     {
-        if (e is not (EventoDoPc.Desbloqueou or EventoDoPc.VoltouAConsole))
+        if (e is not (EventoDoPc.Desbloqueou or EventoDoPc.VoltouConsole))
             return;
 
         string? motivo;
@@ -622,7 +622,7 @@ internal sealed class MonitorVirtualSobDemanda : IDisposable
 
                 _log($"monitor virtual: solto ({rotulo}; {soltou.Texto})");
             }
-            else if (soltou?.Como == ComoSoltou.JaFora)
+            else if (soltou?.Como == ComoSoltou.JaEstavaSolto)
             {
                 _log($"monitor virtual: já fora da área de trabalho ({rotulo})");
             }

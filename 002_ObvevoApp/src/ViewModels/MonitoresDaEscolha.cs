@@ -32,13 +32,13 @@ internal sealed class MonitoresDaEscolha : IVirtualDisplays
     }
 
     /// <summary>
-    /// A pause always wins and reports Unavailable. Otherwise the state is Ready when the base is
-    /// Ready or a monitor can be pinned, and is the base's own state in any other case.
+    /// A pause always wins and reports Ausente. Otherwise the state is Instalado when the base is
+    /// Instalado or a monitor can be pinned, and is the base's own state in any other case.
     /// </summary>
     public DriverState State => _emPausa?.Invoke() == true
-        ? DriverState.Unavailable
-        : _base.State == DriverState.Ready || _podePrender?.Invoke() == true
-            ? DriverState.Ready
+        ? DriverState.Ausente
+        : _base.State == DriverState.Instalado || _podePrender?.Invoke() == true
+            ? DriverState.Instalado
             : _base.State;
 
     public async Task<IVirtualMonitor> CreateAsync(MonitorSpec spec, CancellationToken ct)
@@ -46,7 +46,7 @@ internal sealed class MonitoresDaEscolha : IVirtualDisplays
         SaidaDeVideo? preso = _preso?.Invoke();
         // The pinned output is matched by GdiName alone, ignoring case. If it is not among the
         // other monitors now, the remembered one is tried instead.
-        SaidaDeVideo? aEscolhida = preso is null
+        Obvevo.Screen.Display.SaidaDeVideo? aEscolhida = preso is null
             ? null
             : _fonte.Outras.FirstOrDefault(s => string.Equals(s.GdiName, preso.GdiName, StringComparison.OrdinalIgnoreCase));
         if (aEscolhida is not null)
@@ -58,7 +58,7 @@ internal sealed class MonitoresDaEscolha : IVirtualDisplays
             // The remembered monitor is matched by GdiName and Nome together, then by GdiName
             // alone, then by Nome alone (case-sensitive). If nothing matches, Escolher is not
             // called and the base decides.
-            SaidaDeVideo? a = _fonte.Outras.FirstOrDefault(s =>
+            Obvevo.Screen.Display.SaidaDeVideo? a = _fonte.Outras.FirstOrDefault(s =>
                 string.Equals(s.GdiName, lembrado.GdiName, StringComparison.OrdinalIgnoreCase)
                 && string.Equals(s.Nome, lembrado.Nome, StringComparison.Ordinal))
                 ?? _fonte.Outras.FirstOrDefault(s =>

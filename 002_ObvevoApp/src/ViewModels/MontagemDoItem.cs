@@ -82,13 +82,13 @@ public static class Cortina
     /// <summary>
     /// This must stay in step with TomDoPonto over the same cases, but the tones differ. While
     /// starting, the glyph is Apagado and the dot is Aviso. With zero connected, the glyph is
-    /// Padrao and the dot is Aviso.
+    /// Neutro and the dot is Aviso.
     /// </summary>
     public static TomDaCortina TomDoGlifo(FaseDoServidor fase, int conectados) => fase switch
     {
         FaseDoServidor.Iniciando => TomDaCortina.Apagado,
         FaseDoServidor.ForaDoAr  => TomDaCortina.Negativo,
-        _                        => conectados == 0 ? TomDaCortina.Padrao : TomDaCortina.Acento,
+        _                        => conectados == 0 ? TomDaCortina.Neutro : TomDaCortina.Acento,
     };
 
     /// <summary>

@@ -8,7 +8,6 @@ using Obvevo.Core.Transport;
 using Obvevo.Screen;
 using Obvevo.Screen.Display;
 using Obvevo.Screen.Sessao;
-using Obvevo.Screen.Touch;
 using Obvevo.Screen.Video;
 
 namespace Obvevo.App.ViewModels;
@@ -74,7 +73,7 @@ public sealed class MotorDoScreen : IDisposable
             OutrosMonitores = new MonitoresDaEscolha(_fonte, ajustes,
                 (deviceId, motivo) => AoTrocarMonitor(deviceId, motivo),
                 () => _sobDemanda.PodePrender,
-                () => _sobDemanda.Preso,
+                () => _sobDemanda.Preso is { } preso ? SaidasDoWindows.ParaAInterface(preso) : null,
                 () => _sobDemanda.EstenderEmPausa),
             Video = pecas.Video,
             Injetor = pecas.Injetor,
@@ -435,7 +434,7 @@ public sealed class MotorDoScreen : IDisposable
                 Diagnostico.Escrever($"screen: convite a {deviceId} não saiu: {e.Message}");
                 // No receiver means an outdated tablet; every other send failure counts as no
                 // reply.
-                return e.Failure == ScreenInviteFailure.NoReceiver ? ResultadoDoConvite.Desatualizado : ResultadoDoConvite.SemResposta;
+                return e.Failure == ScreenInviteFailure.PeerNotScreenClient ? ResultadoDoConvite.Desatualizado : ResultadoDoConvite.SemResposta;
             }
             Volatile.Write(ref screenId, convite.ScreenId);
 
@@ -460,7 +459,7 @@ public sealed class MotorDoScreen : IDisposable
                 return resp.Accepted ? ResultadoDoConvite.Aceito : resp.Reason switch
                 {
                     ScreenInviteDeclineReason.Busy => ResultadoDoConvite.Ocupado,
-                    ScreenInviteDeclineReason.CaptureUnavailable => ResultadoDoConvite.Desatualizado,
+                    ScreenInviteDeclineReason.Unsupported => ResultadoDoConvite.Desatualizado,
                     _ => ResultadoDoConvite.Recusado,
                 };
             }

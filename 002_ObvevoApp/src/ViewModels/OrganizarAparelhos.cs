@@ -343,10 +343,10 @@ public sealed partial class LinhaDoOrganizar : ObservableObject
 
     public IReadOnlyList<OpcaoDaBorda> Opcoes { get; } =
     [
-        new(ZonaDoOrganizar.Esquerda, ArrastoTextos.NomeDaBorda(DragSide.Esquerda)),
-        new(ZonaDoOrganizar.Direita, ArrastoTextos.NomeDaBorda(DragSide.Direita)),
-        new(ZonaDoOrganizar.EmCima, ArrastoTextos.NomeDaBorda(DragSide.Topo)),
-        new(ZonaDoOrganizar.Embaixo, ArrastoTextos.NomeDaBorda(DragSide.Baixo)),
+        new(ZonaDoOrganizar.Esquerda, ArrastoTextos.NomeDaBorda(DragSide.Left)),
+        new(ZonaDoOrganizar.Direita, ArrastoTextos.NomeDaBorda(DragSide.Right)),
+        new(ZonaDoOrganizar.EmCima, ArrastoTextos.NomeDaBorda(DragSide.Top)),
+        new(ZonaDoOrganizar.Embaixo, ArrastoTextos.NomeDaBorda(DragSide.Bottom)),
         new(ZonaDoOrganizar.SemBorda, ArrastoTextos.T("Sem borda")),
     ];
 
@@ -432,6 +432,7 @@ public sealed partial class LinhaDoOrganizar : ObservableObject
     public CorDaBorda? Cor { get; private set; }
     public IBrush PincelDaCor => Cor is { } cor ? CoresNaTela.Pincel(cor) : Brushes.Transparent;
     public string NomeDaCor => Cor is { } cor ? ArrastoTextos.NomeDaCor(cor) : "";
+    public bool TemCor => Cor is not null;
 
     private AparelhoDoOrganizar? _aparelho;
     private bool _recusado;

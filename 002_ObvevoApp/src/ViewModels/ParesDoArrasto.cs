@@ -21,7 +21,7 @@ internal sealed class ParesDoArrasto(
     /// <summary>Os alvos do arrasto: celulares e Macs conectados, ligados e com a capacidade de arrastar.</summary>
     public IReadOnlyList<ArranjoDasBordas.Alvo> Alvos()
     {
-        var conectados = this.conectados();
+        var vivos = conectados();
         var alvos = new List<ArranjoDasBordas.Alvo>();
         foreach (var p in pares())
         {
@@ -34,7 +34,7 @@ internal sealed class ParesDoArrasto(
             }
 
             // A paired device that is offline or switched off in the settings is never a target.
-            if (!conectados.Contains(deviceId) || !ajustes.Ligado(deviceId))
+            if (!vivos.Contains(deviceId) || !ajustes.Ligado(deviceId))
             {
                 continue;
             }
@@ -79,7 +79,7 @@ internal sealed class ParesDoArrasto(
                         ajustes.TelaDe(p.DeviceId), ajustes.Ligado(p.DeviceId));
                 }));
 
-        return new LoteCheioDoOrganizar<AparelhoDoOrganizar>(lista);
+        return lista;
     }
 
     /// <summary>Se o par é um Mac com <c>drag.computer</c>.</summary>

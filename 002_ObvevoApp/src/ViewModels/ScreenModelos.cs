@@ -1,4 +1,3 @@
-using Obvevo.Screen.Udp;
 
 namespace Obvevo.App.ViewModels;
 

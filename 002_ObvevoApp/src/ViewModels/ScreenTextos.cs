@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text;
-using Obvevo.Core.Localizacao;
 
 namespace Obvevo.App.ViewModels;
 

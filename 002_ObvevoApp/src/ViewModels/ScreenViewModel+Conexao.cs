@@ -68,7 +68,7 @@ public sealed partial class ScreenViewModel
 		// The dialog names a monitor only for Expand: the virtual monitor when it is ready and
 		// pinned, otherwise the other monitor. Mirror shows no monitor line.
 		saidas = _saidas.Listar();
-		saidaEscolhida = mode == ScreenMode.Expand
+		saidaEscolhida = mode == ScreenMode.Extend
 			? _vddPronto && ResolucaoDoMonitor.PrendeOMonitorVirtual(saidas, _ajustes.Monitor) ? MonitorDoVdd.Nome : ResolucaoDoMonitor.OutroMonitor(saidas, _ajustes.Monitor)?.Nome
 			: null;
 		string monitor = saidaEscolhida is null ? string.Empty : ScreenTextos.F("Monitor: %s", saidaEscolhida);
@@ -282,7 +282,7 @@ public sealed partial class ScreenViewModel
 			}
 		}
 
-		if (fase is ScreenPhase.Paused { Reason: ScreenPauseReason.ControlPlaneSilent })
+		if (fase is ScreenPhase.Paused { Reason: ScreenPauseReason.Paused })
 		{
 			AvisoPedido?.Invoke(new ScreenAviso(
 				TipoDeAviso.Pausado,
@@ -388,7 +388,7 @@ public sealed partial class ScreenViewModel
 			Diagnostico.Escrever($"screen: {deviceId} pediu {pedido}, sai Extend no monitor virtual, que volta no começo do estender");
 			// The virtual output comes up when extending starts, so no output is named yet. The
 			// fallback flag is false, so no adapter warning is queued.
-			return new(ScreenMode.Expand, null, false);
+			return new(ScreenMode.Extend, null, false);
 		}
 		if (alvo.SemOutroMonitor)
 		{

@@ -41,7 +41,7 @@ public sealed partial class ScreenViewModel
 
 		// Resolver runs before sending. The mode sent may be Mirror even though Expand was asked
 		// for, and the tablet may be marked for the adapter warning.
-		AlvoDoMonitor alvo = Resolver(tablet.DeviceId, ScreenMode.Expand);
+		AlvoDoMonitor alvo = Resolver(tablet.DeviceId, ScreenMode.Extend);
 		// Kept here so that Renomear can rename the tablet while the invite waits.
 		_convidado = tablet;
 		Convidando = true;
@@ -199,15 +199,15 @@ public sealed partial class ScreenViewModel
 			// The helper installs only when the driver is in none of these three states.
 			SaidaDoAjudante saida = antesDoDriver switch
 			{
-				EstadoDoMonitorVirtual.Instalado => SaidaDoAjudante.Ok,
-				EstadoDoMonitorVirtual.DoutraVersao => SaidaDoAjudante.DoutraVersao,
-				EstadoDoMonitorVirtual.ResidenteDeFora => SaidaDoAjudante.ResidenteDeFora,
+				EstadoDoMonitorVirtual.DoObvevo => SaidaDoAjudante.Pronto,
+				EstadoDoMonitorVirtual.DaPessoa => SaidaDoAjudante.VddDaPessoa,
+				EstadoDoMonitorVirtual.DaPessoaSemDriver => SaidaDoAjudante.VddDaPessoaSemDriver,
 				_ => await mv.InstalarAsync(_ajustes.TamanhoDoTablet, CancellationToken.None),
 			};
 			Diagnostico.Escrever($"screen: criar monitor virtual (estava {antesDoDriver}): {saida}");
 
-			// DoutraVersao continues, because that driver may only have its monitor switched off.
-			if (saida is not (SaidaDoAjudante.Ok or SaidaDoAjudante.DoutraVersao))
+			// VddDaPessoa continues, because that driver may only have its monitor switched off.
+			if (saida is not (SaidaDoAjudante.Pronto or SaidaDoAjudante.VddDaPessoa))
 			{
 				MensagemDoMonitorVirtual = ScreenTextos.T(TextoDaCriacao(saida));
 				return;
@@ -220,7 +220,7 @@ public sealed partial class ScreenViewModel
 			SaidaDeVideo? vdd = await EsperarMonitorNovoAsync(antes);
 			if (vdd is null)
 			{
-				MensagemDoMonitorVirtual = ScreenTextos.T(saida == SaidaDoAjudante.DoutraVersao
+				MensagemDoMonitorVirtual = ScreenTextos.T(saida == SaidaDoAjudante.VddDaPessoa
 					? "Este PC já tem o Virtual Display Driver, mas o monitor dele está desligado. Ligue-o no VDD Control ou no Gerenciador de Dispositivos."
 					: "O monitor virtual foi criado, mas o Windows não o ligou. Abra Organizar monitores… e escolha Estender estas telas.");
 				return;
@@ -388,7 +388,7 @@ public sealed partial class ScreenViewModel
 	/// <summary>
 	/// A driver that the app did not install is never touched.
 	/// </summary>
-	public bool DevolveAPrincipal => ModosDoMonitor is not null && _estadoDoMonitorVirtual is not EstadoDoMonitorVirtual.DoutraVersao and not EstadoDoMonitorVirtual.ResidenteDeFora;
+	public bool DevolveAPrincipal => ModosDoMonitor is not null && _estadoDoMonitorVirtual is not EstadoDoMonitorVirtual.DaPessoa and not EstadoDoMonitorVirtual.DaPessoaSemDriver;
 
 	/// <summary>Devolve a principal ao monitor de verdade quando o monitor virtual a tomou.</summary>
 	private async Task<bool> DevolverAPrincipalAsync(IModosDoMonitor modos, CancellationToken ct)
@@ -458,7 +458,7 @@ public sealed partial class ScreenViewModel
 		EstadoDoMonitorVirtual atual = mv.LerEstado();
 		// The state is read fresh, so the adjust also stops when the driver changed after the
 		// offer appeared.
-		if (atual is EstadoDoMonitorVirtual.DoutraVersao or EstadoDoMonitorVirtual.ResidenteDeFora)
+		if (atual is EstadoDoMonitorVirtual.DaPessoa or EstadoDoMonitorVirtual.DaPessoaSemDriver)
 		{
 			Diagnostico.Escrever($"screen: ajustar o monitor virtual a {modo}: o VDD deste PC não é do Obvevo ({atual})");
 			MensagemDoMonitorVirtual = ScreenTextos.T("O monitor virtual deste PC não foi instalado pelo Obvevo, e o Obvevo não mexe na configuração dele.");
@@ -473,7 +473,7 @@ public sealed partial class ScreenViewModel
 			// afterwards.
 			SaidaDoAjudante saida = await mv.ReconfigurarAsync(modo, CancellationToken.None);
 			Diagnostico.Escrever($"screen: ajustar o monitor virtual a {modo} (estava {atual}): {saida}");
-			if (saida == SaidaDoAjudante.Adiado)
+			if (saida == SaidaDoAjudante.ProntoReiniciar)
 			{
 				// O ajuste so termina no reinicio; guarda-se o modo em vigor no monitor virtual.
 				LembrarModoDoVddComoDoApp(ResolucaoDoMonitor.Outros(_saidas.Listar()).FirstOrDefault(s => s.DoVdd));
@@ -481,7 +481,7 @@ public sealed partial class ScreenViewModel
 				MensagemDoMonitorVirtual = ScreenTextos.T("Reinicie o PC para terminar de ajustar o monitor virtual.");
 				return;
 			}
-			if (saida is not SaidaDoAjudante.Ok)
+			if (saida is not SaidaDoAjudante.Pronto)
 			{
 				MensagemDoMonitorVirtual = ScreenTextos.T(TextoDoAjuste(saida));
 				return;
@@ -576,14 +576,14 @@ public sealed partial class ScreenViewModel
 	{
 		return saida switch
 		{
-			SaidaDoAjudante.Ok => ScreenTextos.T("Monitor virtual criado: o tablet já pode estender a tela."),
-			SaidaDoAjudante.Adiado => ScreenTextos.T("Reinicie o PC para terminar de criar o monitor virtual."),
-			SaidaDoAjudante.DoutraVersao => ScreenTextos.T("Este PC já tem o Virtual Display Driver, mas o monitor dele está desligado. Ligue-o no VDD Control ou no Gerenciador de Dispositivos."),
-			SaidaDoAjudante.ResidenteDeFora => ScreenTextos.T("Este PC tem uma instalação do Virtual Display Driver que não terminou (o dispositivo ficou sem driver), e o Obvevo não mexe no que não instalou. Peça a quem cuida do PC para removê-la no Gerenciador de Dispositivos — o diagnóstico diz qual é — e tente de novo, ou ligue um adaptador HDMI “fantasma” (dummy plug)."),
-			SaidaDoAjudante.WindowsRecusou => ScreenTextos.T("O Windows deste PC não aceitou o driver do monitor virtual. Para estender, ligue um adaptador HDMI “fantasma” (dummy plug): o Windows o vê como monitor de verdade."),
-			SaidaDoAjudante.RecusadoPeloUsuario => ScreenTextos.T("O monitor virtual não foi criado porque a permissão foi recusada. Tente de novo e responda Sim (e Instalar, se o Windows perguntar)."),
-			SaidaDoAjudante.PoliticaBloqueia => ScreenTextos.T("As regras deste PC não deixam instalar drivers. Peça a quem cuida do PC, ou ligue um adaptador HDMI “fantasma” (dummy plug)."),
-			SaidaDoAjudante.CatalagoAusente or SaidaDoAjudante.Incompativel => ScreenTextos.T("Os arquivos do monitor virtual estão faltando ou danificados. Reinstale o Obvevo e tente de novo."),
+			SaidaDoAjudante.Pronto => ScreenTextos.T("Monitor virtual criado: o tablet já pode estender a tela."),
+			SaidaDoAjudante.ProntoReiniciar => ScreenTextos.T("Reinicie o PC para terminar de criar o monitor virtual."),
+			SaidaDoAjudante.VddDaPessoa => ScreenTextos.T("Este PC já tem o Virtual Display Driver, mas o monitor dele está desligado. Ligue-o no VDD Control ou no Gerenciador de Dispositivos."),
+			SaidaDoAjudante.VddDaPessoaSemDriver => ScreenTextos.T("Este PC tem uma instalação do Virtual Display Driver que não terminou (o dispositivo ficou sem driver), e o Obvevo não mexe no que não instalou. Peça a quem cuida do PC para removê-la no Gerenciador de Dispositivos — o diagnóstico diz qual é — e tente de novo, ou ligue um adaptador HDMI “fantasma” (dummy plug)."),
+			SaidaDoAjudante.AssinaturaRecusada => ScreenTextos.T("O Windows deste PC não aceitou o driver do monitor virtual. Para estender, ligue um adaptador HDMI “fantasma” (dummy plug): o Windows o vê como monitor de verdade."),
+			SaidaDoAjudante.PermissaoRecusada => ScreenTextos.T("O monitor virtual não foi criado porque a permissão foi recusada. Tente de novo e responda Sim (e Instalar, se o Windows perguntar)."),
+			SaidaDoAjudante.InstalacaoBloqueada => ScreenTextos.T("As regras deste PC não deixam instalar drivers. Peça a quem cuida do PC, ou ligue um adaptador HDMI “fantasma” (dummy plug)."),
+			SaidaDoAjudante.PacoteAusente or SaidaDoAjudante.PacoteAlterado => ScreenTextos.T("Os arquivos do monitor virtual estão faltando ou danificados. Reinstale o Obvevo e tente de novo."),
 			_ => ScreenTextos.T("Não foi possível criar o monitor virtual; o diagnóstico tem os detalhes. Para estender sem ele, ligue um adaptador HDMI “fantasma” (dummy plug)."),
 		};
 	}
@@ -592,14 +592,14 @@ public sealed partial class ScreenViewModel
 	{
 		return saida switch
 		{
-			SaidaDoAjudante.Ok => ScreenTextos.T("Monitor virtual ajustado a este iPad."),
-			SaidaDoAjudante.Adiado => ScreenTextos.T("Reinicie o PC para terminar de ajustar o monitor virtual."),
-			SaidaDoAjudante.DoutraVersao => ScreenTextos.T("O monitor virtual deste PC não foi instalado pelo Obvevo, e o Obvevo não mexe na configuração dele."),
-			SaidaDoAjudante.RecusadoPeloUsuario => ScreenTextos.T("O monitor virtual ficou como estava: a permissão foi recusada."),
-			SaidaDoAjudante.WindowsRecusou => ScreenTextos.T("O Windows deste PC não aceitou o driver do monitor virtual. Para estender, ligue um adaptador HDMI “fantasma” (dummy plug): o Windows o vê como monitor de verdade."),
-			SaidaDoAjudante.PoliticaBloqueia => ScreenTextos.T("As regras deste PC não deixam instalar drivers. Peça a quem cuida do PC, ou ligue um adaptador HDMI “fantasma” (dummy plug)."),
-			SaidaDoAjudante.CatalagoAusente or SaidaDoAjudante.Incompativel => ScreenTextos.T("Os arquivos do monitor virtual estão faltando ou danificados. Reinstale o Obvevo e tente de novo."),
-			SaidaDoAjudante.ResidenteDeFora => ScreenTextos.T("Este PC tem uma instalação do Virtual Display Driver que não terminou (o dispositivo ficou sem driver), e o Obvevo não mexe no que não instalou. Peça a quem cuida do PC para removê-la no Gerenciador de Dispositivos — o diagnóstico diz qual é — e tente de novo, ou ligue um adaptador HDMI “fantasma” (dummy plug)."),
+			SaidaDoAjudante.Pronto => ScreenTextos.T("Monitor virtual ajustado a este iPad."),
+			SaidaDoAjudante.ProntoReiniciar => ScreenTextos.T("Reinicie o PC para terminar de ajustar o monitor virtual."),
+			SaidaDoAjudante.VddDaPessoa => ScreenTextos.T("O monitor virtual deste PC não foi instalado pelo Obvevo, e o Obvevo não mexe na configuração dele."),
+			SaidaDoAjudante.PermissaoRecusada => ScreenTextos.T("O monitor virtual ficou como estava: a permissão foi recusada."),
+			SaidaDoAjudante.AssinaturaRecusada => ScreenTextos.T("O Windows deste PC não aceitou o driver do monitor virtual. Para estender, ligue um adaptador HDMI “fantasma” (dummy plug): o Windows o vê como monitor de verdade."),
+			SaidaDoAjudante.InstalacaoBloqueada => ScreenTextos.T("As regras deste PC não deixam instalar drivers. Peça a quem cuida do PC, ou ligue um adaptador HDMI “fantasma” (dummy plug)."),
+			SaidaDoAjudante.PacoteAusente or SaidaDoAjudante.PacoteAlterado => ScreenTextos.T("Os arquivos do monitor virtual estão faltando ou danificados. Reinstale o Obvevo e tente de novo."),
+			SaidaDoAjudante.VddDaPessoaSemDriver => ScreenTextos.T("Este PC tem uma instalação do Virtual Display Driver que não terminou (o dispositivo ficou sem driver), e o Obvevo não mexe no que não instalou. Peça a quem cuida do PC para removê-la no Gerenciador de Dispositivos — o diagnóstico diz qual é — e tente de novo, ou ligue um adaptador HDMI “fantasma” (dummy plug)."),
 			_ => ScreenTextos.T("Não foi possível ajustar o monitor virtual; o diagnóstico tem os detalhes."),
 		};
 	}
@@ -608,9 +608,9 @@ public sealed partial class ScreenViewModel
 	{
 		return saida switch
 		{
-			SaidaDoAjudante.Ok or SaidaDoAjudante.JaEsta => ScreenTextos.T("Monitor virtual removido."),
-			SaidaDoAjudante.Adiado => ScreenTextos.T("Monitor virtual removido. Reinicie o PC para terminar."),
-			SaidaDoAjudante.RecusadoPeloUsuario => ScreenTextos.T("O monitor virtual continua: a permissão foi recusada."),
+			SaidaDoAjudante.Pronto or SaidaDoAjudante.NadaARemover => ScreenTextos.T("Monitor virtual removido."),
+			SaidaDoAjudante.ProntoReiniciar => ScreenTextos.T("Monitor virtual removido. Reinicie o PC para terminar."),
+			SaidaDoAjudante.PermissaoRecusada => ScreenTextos.T("O monitor virtual continua: a permissão foi recusada."),
 			_ => ScreenTextos.T("Não foi possível remover o monitor virtual; o diagnóstico tem os detalhes."),
 		};
 	}

@@ -73,7 +73,7 @@ public sealed partial class ScreenViewModel
 
 	public bool PodeCriarMonitorVirtual => OfereceMonitorVirtual && !TrabalhandoNoMonitorVirtual;
 
-	public bool MostrarRemoverMonitorVirtual => _estadoDoMonitorVirtual is EstadoDoMonitorVirtual.Instalado or EstadoDoMonitorVirtual.ProntoRemovivel;
+	public bool MostrarRemoverMonitorVirtual => _estadoDoMonitorVirtual is EstadoDoMonitorVirtual.DoObvevo or EstadoDoMonitorVirtual.SobraDoObvevo;
 
 	public bool PodeRemoverMonitorVirtual => MostrarRemoverMonitorVirtual && !TrabalhandoNoMonitorVirtual;
 
@@ -81,7 +81,7 @@ public sealed partial class ScreenViewModel
 	public IModosDoMonitor? ModosDoMonitor { get; set; }
 
 	public bool MostrarAjustarMonitorVirtual => ModoQueFaltaNoVdd is not null && MonitorVirtual is not null
-		&& _estadoDoMonitorVirtual is not (EstadoDoMonitorVirtual.DoutraVersao or EstadoDoMonitorVirtual.ResidenteDeFora);
+		&& _estadoDoMonitorVirtual is not (EstadoDoMonitorVirtual.DaPessoa or EstadoDoMonitorVirtual.DaPessoaSemDriver);
 
 	public bool PodeAjustarMonitorVirtual => MostrarAjustarMonitorVirtual && !TrabalhandoNoMonitorVirtual;
 

@@ -33,15 +33,15 @@ public sealed partial class ScreenViewModel
 	/// <summary>O que dizer do cabo agora.</summary>
 	public string EstadoDoCabo => _cabo.Estado switch
 	{
-		EstadoDoCaboDoIPad.Ligado => ScreenTextos.T("iPad ligado no cabo"),
+		EstadoDoCaboDoIPad.AparelhoLigado => ScreenTextos.T("iPad ligado no cabo"),
 		EstadoDoCaboDoIPad.Conectado => ScreenTextos.T("iPad conectado pelo cabo"),
 		_ => string.Empty,
 	};
 	public bool TemEstadoDoCabo => EstadoDoCabo.Length > 0;
 	/// <summary>
-	/// Shown when usbmux is up, the cable reports Desligado, and an iPad is paired.
+	/// Shown when usbmux is up, the cable reports SemServicoDaApple, and an iPad is paired.
 	/// </summary>
-	public bool MostrarSemServicoDaApple => _cabo.UsbmuxNoAr && _cabo.Estado == EstadoDoCaboDoIPad.Desligado && IPadPareado;
+	public bool MostrarSemServicoDaApple => _cabo.UsbmuxNoAr && _cabo.Estado == EstadoDoCaboDoIPad.SemServicoDaApple && IPadPareado;
 	public bool MostrarCaboSoNoX64 => !X64Nativo && IPadPareado;
 	public bool TemCabosLembrados => CabosLembrados.Count > 0;
 	public bool MostrarCabo => TemEstadoDoCabo || MostrarSemServicoDaApple || MostrarCaboSoNoX64 || TemCabosLembrados;

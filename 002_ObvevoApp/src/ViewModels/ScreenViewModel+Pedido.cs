@@ -25,7 +25,7 @@ public sealed partial class ScreenViewModel
 	/// <summary>Permitir e o aceite normal: streama como sempre, sem guardar decisao nenhuma.</summary>
 	[RelayCommand]
 	private void Permitir() =>
-		ResponderAtual(new(ConsentAnswer.Allowed, EscolhaDoCabo.ApenasAgora), "Permitir");
+		ResponderAtual(new(ConsentAnswer.Allow, EscolhaDoCabo.SoAgora), "Permitir");
 
 	[RelayCommand]
 	private void Recusar() => ResponderAtual(Recusa, "Recusar");
@@ -36,16 +36,16 @@ public sealed partial class ScreenViewModel
 	/// </summary>
 	[RelayCommand]
 	private void SempreNesteTablet() =>
-		ResponderAtual(new(ConsentAnswer.Allowed, EscolhaDoCabo.SempreDesteTablet), "Sempre neste tablet");
+		ResponderAtual(new(ConsentAnswer.Allow, EscolhaDoCabo.Sempre), "Sempre neste tablet");
 
 	/// <summary>Só no cabo: aceita o pedido só desta vez.</summary>
 	[RelayCommand]
 	private void SoAgora() =>
-		ResponderAtual(new(ConsentAnswer.Allowed, EscolhaDoCabo.ApenasAgora), "Só agora");
+		ResponderAtual(new(ConsentAnswer.Allow, EscolhaDoCabo.SoAgora), "Só agora");
 
 	[RelayCommand]
 	private void AgoraNao() =>
-		ResponderAtual(new(ConsentAnswer.Denied, EscolhaDoCabo.NaoPerguntar), "Agora não");
+		ResponderAtual(new(ConsentAnswer.Decline, EscolhaDoCabo.AgoraNao), "Agora não");
 
 	public void Dispose()
 	{

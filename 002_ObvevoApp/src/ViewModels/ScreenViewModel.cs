@@ -26,7 +26,7 @@ public sealed partial class ScreenViewModel : ObservableObject, IScreenUi, IScre
 	/// up, the window closing, the Recusar button and Dispose. Its cable choice is left at the
 	/// default.
 	/// </summary>
-	private static readonly RespostaDoCabo Recusa = new(ConsentAnswer.Denied, default);
+	private static readonly RespostaDoCabo Recusa = new(ConsentAnswer.Decline, default);
 
 	private readonly ScreenAjustes _ajustes;
 	private readonly ISaidasDeVideo _saidas;
@@ -237,7 +237,7 @@ public sealed partial class ScreenViewModel : ObservableObject, IScreenUi, IScre
 	/// </summary>
 	private EscolhaDeModo? ModoDaSessao => Sessao?.Mode switch
 	{
-		ScreenMode.Expand => EscolhaDeModo.OutroMonitor,
+		ScreenMode.Extend => EscolhaDeModo.OutroMonitor,
 		ScreenMode.Mirror => EscolhaDeModo.Espelhar,
 		_ => null,
 	};

@@ -84,7 +84,7 @@ public sealed partial class TransferItem : ObservableObject
 
     public string GlifoDaCortina => Failed ? "\uE783" : IsDone ? "\uE930" : IsOutgoing ? "\uE898" : "\uE896";
 
-    public string TituloDaCortina => Obvevo.App.Cortina.TituloDaTransferencia(Title, Arquivos);
+    public string TituloDaCortina => Cortina.TituloDaTransferencia(Title, Arquivos);
 
     public string TituloCurto => ArrastoTextos.Encurtado(TituloDaCortina, 44);
 

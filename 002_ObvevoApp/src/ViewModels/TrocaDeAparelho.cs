@@ -75,12 +75,12 @@ public sealed partial class TrocaDeAparelho : ViewModelBase
     /// <returns>Se a lista ficou na tela.</returns>
     public bool Mostrar(LicenseException erro, string serial)
     {
-        // DeviceLimit with no seats keeps Gerenciavel true, so the section stays visible with only
-        // the site link. DevicePolicyLimit with no seats hides the section entirely. Both return
+        // LimitReached with no seats keeps Gerenciavel true, so the section stays visible with only
+        // the site link. ReplaceTargetInvalid with no seats hides the section entirely. Both return
         // false because no list is shown.
         switch (erro.Motivo)
         {
-            case LicenseFailure.DeviceLimit:
+            case LicenseFailure.LimitReached:
                 if (erro.Aparelhos.Count == 0)
                 {
                     Limpar();
@@ -89,7 +89,7 @@ public sealed partial class TrocaDeAparelho : ViewModelBase
                 }
                 break;
 
-            case LicenseFailure.DevicePolicyLimit:
+            case LicenseFailure.ReplaceTargetInvalid:
                 if (erro.Aparelhos.Count == 0)
                 {
                     Limpar();
@@ -98,7 +98,7 @@ public sealed partial class TrocaDeAparelho : ViewModelBase
                 break;
 
             // A troca foi recusada: o motivo fica na vaga que estava sendo confirmada.
-            case LicenseFailure.ReplacementRejected:
+            case LicenseFailure.ReplacementLimit:
                 // PedirConfirmacao leaves at most one row Confirmando. If none is, the message has
                 // no row to go on, so the list is dropped.
                 var confirmando = Aparelhos.FirstOrDefault(a => a.Confirmando);

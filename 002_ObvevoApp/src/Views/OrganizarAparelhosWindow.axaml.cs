@@ -70,7 +70,7 @@ namespace Obvevo.App.Views
 
         private void CaberNaTela()
         {
-            Screen? tela = Screens.ScreenFromWindow(this) ?? Screens.Primary;
+            Avalonia.Platform.Screen? tela = Screens.ScreenFromWindow(this) ?? Screens.Primary;
             if (tela is null)
             {
                 // Sem tela, a janela fica onde o sistema a pôs.
@@ -128,7 +128,7 @@ namespace Obvevo.App.Views
             Position = new PixelPoint(x, y);
         }
 
-        private static double Util(Screen tela)
+        private static double Util(Avalonia.Platform.Screen tela)
         {
             double escala = tela.Scaling > 0 ? tela.Scaling : 1;
             // `WorkingArea` is in device pixels and is turned into DIP here. For example, 1040 px

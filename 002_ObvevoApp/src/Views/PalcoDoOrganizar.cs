@@ -330,7 +330,7 @@ public sealed class PalcoDoOrganizar : Canvas
         foreach (var (borda, traco) in _tracos)
         {
             var cor = m.CorDe(borda);
-            traco.IsVisible = cor is not CorDaBorda.Nenhuma;
+            traco.IsVisible = cor is not CorDaBorda.White;
             if (!traco.IsVisible) continue;
             var quadro = GeometriaDoOrganizar.QuadroDoTraco(borda, largura);
             traco.Width = quadro.Width;
@@ -438,7 +438,7 @@ public sealed class PalcoDoOrganizar : Canvas
             peca.Nome.Text = aparelho.Nome;
             // The name goes to its other side only for a piece resting on the left edge. While
             // held, LugarDoNome gets no border.
-            var face = borda is DragSide.Esquerda && !pego;
+            var face = borda is DragSide.Left && !pego;
             Point lugarDoNome;
             lugarDoNome = GeometriaDoOrganizar.LugarDoNome(peca.Tipo, face, pego ? null : borda);
             PorEm(peca.Nome, lugarDoNome);

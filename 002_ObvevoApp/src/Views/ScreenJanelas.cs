@@ -117,6 +117,9 @@ public sealed class ScreenJanelas
 
     // ---- Preparar -------------------------------------------------------------------------
 
+    /// <summary>A janela de preparar o monitor está aberta.</summary>
+    public bool PreparacaoAberta => _preparar is not null;
+
     private void AbrirPreparar()
     {
         if (_preparar is null)
@@ -321,8 +324,8 @@ public sealed class ScreenJanelas
 
         // A fixed sample tablet used by every showcase state; the peer reuses its id and name.
         var tablet = new ScreenSessionInfo("vitrine0000000000000000000000000000",
-            "Galaxy Tab S9 FE", ScreenTransportKind.Tailscale, ScreenMode.Mirror);
-        var peer = new PeerInfo(tablet.DeviceId, tablet.DisplayName, ScreenTransportKind.Tailscale);
+            "Galaxy Tab S9 FE", ScreenTransportKind.Wifi, ScreenMode.Mirror);
+        var peer = new PeerInfo(tablet.DeviceId, tablet.DisplayName, ScreenTransportKind.Wifi);
 
         DispatcherTimer.RunOnce(async () =>
         {
@@ -355,7 +358,7 @@ public sealed class ScreenJanelas
                     // the pause ends 60 s from now.
                     _modelo.Publish(new ScreenPhase.Streaming(tablet));
                     _modelo.Publish(new ScreenPhase.Paused(tablet,
-                        DateTimeOffset.UtcNow.AddSeconds(60), ScreenPauseReason.RanOutOfTime));
+                        DateTimeOffset.UtcNow.AddSeconds(60), ScreenPauseReason.Paused));
                     // Both pause states share this branch; only "pausado" also opens the curtain.
                     if (estado == "pausado")
                         _abrirCortina?.Invoke();

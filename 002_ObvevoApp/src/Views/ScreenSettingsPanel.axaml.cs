@@ -6,7 +6,7 @@ namespace Obvevo.App.Views;
 public partial class ScreenSettingsPanel : UserControl
 {
     /// <summary>
-    /// Loads the markup; compiled bindings expect a MainWindowViewModel data context.
+    /// Loads the markup; compiled bindings expect a ScreenViewModel data context.
     /// </summary>
     public ScreenSettingsPanel()
         => InitializeComponent();

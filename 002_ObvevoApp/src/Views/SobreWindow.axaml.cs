@@ -33,12 +33,12 @@ public partial class SobreWindow : Window
         InitializeComponent();
         DataContext = modelo;
 
-        LinkDoSite.Click += (_, _) => Abrir("https://site-do-produto.example");
+        LinkDoSite.Click += (_, _) => Abrir(SobreDaJanela.EnderecoDoSite);
         // Unlike the fixed links, this address is read from the model on every click, not once at
         // construction.
         BotaoComoInstalar.Click += (_, _) => Abrir(modelo.EnderecoDeComoInstalar);
-        BotaoTermos.Click += (_, _) => Abrir("https://site-do-produto.example/termos.html");
-        BotaoPrivacidade.Click += (_, _) => Abrir("https://site-do-produto.example/privacidade.html");
+        BotaoTermos.Click += (_, _) => Abrir(SobreDaJanela.EnderecoTermos);
+        BotaoPrivacidade.Click += (_, _) => Abrir(SobreDaJanela.EnderecoPrivacidade);
         // Sem relatório de terceiros o caminho é nulo e nada é aberto.
         BotaoTerceiros.Click += (_, _) =>
         {

@@ -74,7 +74,7 @@ public sealed class Sobreposicao : Window, IPalcoDeTela
 
         // O brilho da borda: a luz colorida no meio de um halo escuro um pouco maior (`FolgaDoHalo`).
         {
-            _luzDoBrilho = new Border { IsHitTestVisible = false, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Background = BrilhoNaCor(CorDaBorda.Roxo) };
+            _luzDoBrilho = new Border { IsHitTestVisible = false, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Background = BrilhoNaCor(CorDaBorda.Lilac) };
             _brilho = new Grid
             {
                 Opacity = 0,

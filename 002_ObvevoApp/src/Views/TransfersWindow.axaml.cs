@@ -30,7 +30,8 @@ public partial class TransfersWindow : Window
         if (!evento.DataTransfer.Contains(DataFormat.File)) return;
         // Mostra o "soltar para enviar" (ou avisa se não há celular conectado).
         bool pode = Modelo?.CanSend == true;
-        RealceTexto.Text = pode ? "Soltar para enviar" : "Nenhum aparelho conectado";
+        AppRotulos rotulos = Modelo?.R ?? new();
+        RealceTexto.Text = pode ? rotulos.SoltarParaEnviar : rotulos.NenhumAparelhoConectado;
         Realce.IsVisible = true;
     }
 

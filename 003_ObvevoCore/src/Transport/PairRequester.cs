@@ -8,7 +8,7 @@ using Obvevo.Core.Settings;
 namespace Obvevo.Core.Transport;
 
 /// <summary>Resultado de um pedido de pareamento do orador ao Android.</summary>
-public sealed record PairAttempt(PairOutcome Outcome, string? PeerName, string? Detail);
+public sealed record PairAttempt(PairOutcome Outcome, string? PeerName, string? Detail, PinningFailure? Pinning = null);
 
 /// <summary>
 /// Pede o pareamento ao software do Android pelo lado do orador: negocia mTLS
@@ -44,9 +44,9 @@ public sealed class PairRequester(
         catch (Exception e) when (e is PinningException or IOException
                                         or System.Net.Sockets.SocketException)
         {
-            // Pinning failures are reported as Unreachable too, so a caller cannot tell a wrong
-            // certificate from a dead host by the outcome alone.
-            return new PairAttempt(PairOutcome.Unreachable, null, e.Message);
+            // Pinning failures are reported as Unreachable too; Pinning tells a wrong certificate
+            // from a dead host.
+            return new PairAttempt(PairOutcome.Unreachable, null, e.Message, (e as PinningException)?.Reason);
         }
 
         try

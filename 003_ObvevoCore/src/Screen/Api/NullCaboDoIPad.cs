@@ -6,7 +6,7 @@ namespace Obvevo.Core.Screen.Api;
 /// </summary>
 public sealed class NullCaboDoIPad : ICaboDoIPad
 {
-    public static NullCaboDoIPad Instance { get; } = new();
+    public static ICaboDoIPad Instance { get; } = new NullCaboDoIPad();
 
     public bool UsbmuxNoAr => false;
 
