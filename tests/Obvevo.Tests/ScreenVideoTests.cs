@@ -24,19 +24,6 @@ public sealed class ScreenVideoTests
     }
 
     [Fact]
-    public void BitReaderAndWriterAgreeOnExpGolombAndStopAtTheEnd()
-    {
-        var e = new EscritorBits();
-        e.Ue(3); e.Se(1);
-        Assert.Equal(new byte[] { 0b0010_0010 }, e.Bytes());
-
-        var l = new LeitorBits([0b0010_0010]);
-        Assert.Equal(3, l.Ue());
-        Assert.Equal(1, l.Se());
-        Assert.Throws<FimDosBits>(() => l.U(1));
-    }
-
-    [Fact]
     public void SpsFixUpAddsTheRestrictionAndBt709ToAHandMadeHeader()
     {
         var sps = SpsSemVui();

@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
+using static Obvevo.Screen.Display.Win32Tela;
 
 namespace Obvevo.Screen.Display;
 
@@ -68,64 +69,4 @@ public sealed class SinalDeTelaWin32 : ISinalDeTela
         _thread?.Join(2000);
         _pronta.Dispose();
     }
-
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct WNDCLASSEXW
-    {
-        public uint cbSize;
-        public uint style;
-        public nint lpfnWndProc;
-        public int cbClsExtra;
-        public int cbWndExtra;
-        public nint hInstance;
-        public nint hIcon;
-        public nint hCursor;
-        public nint hbrBackground;
-        public string? lpszMenuName;
-        public string lpszClassName;
-        public nint hIconSm;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct MSG
-    {
-        public nint hwnd;
-        public uint message;
-        public nint wParam;
-        public nint lParam;
-        public uint time;
-        public int x;
-        public int y;
-        public uint lPrivate;
-    }
-
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-    private static extern nint GetModuleHandleW(string? modulo);
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern ushort RegisterClassExW(ref WNDCLASSEXW classe);
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool UnregisterClassW(string classe, nint instancia);
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern nint CreateWindowExW(uint estiloEx, string classe, string titulo, uint estilo,
-        int x, int y, int largura, int altura, nint pai, nint menu, nint instancia, nint parametro);
-
-    [DllImport("user32.dll")]
-    private static extern int GetMessageW(out MSG msg, nint janela, uint de, uint ate);
-
-    [DllImport("user32.dll")]
-    private static extern nint DispatchMessageW(ref MSG msg);
-
-    [DllImport("user32.dll")]
-    private static extern nint DefWindowProcW(nint janela, uint mensagem, nint w, nint l);
-
-    [DllImport("user32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool PostMessageW(nint janela, uint mensagem, nint w, nint l);
-
-    [DllImport("user32.dll")]
-    private static extern void PostQuitMessage(int codigo);
 }

@@ -153,4 +153,95 @@ internal static class Win32Tela
 
     /// <summary>Painel embutido: LVDS, DisplayPort e UDI internos, ou o "interno" do driver.</summary>
     public static bool Embutida(uint tecnologia) => tecnologia is 6 or 11 or 13 or 0x80000000;
+
+    // ---- Janelas escondidas e entrada de mouse (SinalDeTelaWin32, AmbienteWindows, DestinoSendInput) ----
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    public struct WNDCLASSEXW
+    {
+        public uint cbSize;
+        public uint style;
+        public nint lpfnWndProc;
+        public int cbClsExtra;
+        public int cbWndExtra;
+        public nint hInstance;
+        public nint hIcon;
+        public nint hCursor;
+        public nint hbrBackground;
+        public string? lpszMenuName;
+        public string lpszClassName;
+        public nint hIconSm;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public struct MSG
+    {
+        public nint hwnd;
+        public uint message;
+        public nint wParam;
+        public nint lParam;
+        public uint time;
+        public int x;
+        public int y;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public struct MOUSEINPUT
+    {
+        public int dx;
+        public int dy;
+        public int mouseData;
+        public uint dwFlags;
+        public uint time;
+        public nint dwExtraInfo;
+    }
+
+    /// <summary>O MOUSEINPUT é o maior membro da união, então o INPUT fica do tamanho certo.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct INPUT
+    {
+        public uint type;
+        public MOUSEINPUT mi;
+    }
+
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+    public static extern nint GetModuleHandleW(string? modulo);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    public static extern ushort RegisterClassExW(ref WNDCLASSEXW classe);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool UnregisterClassW(string classe, nint instancia);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    public static extern nint CreateWindowExW(uint estiloEx, string classe, string titulo, uint estilo,
+        int x, int y, int largura, int altura, nint pai, nint menu, nint instancia, nint parametro);
+
+    [DllImport("user32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool DestroyWindow(nint janela);
+
+    [DllImport("user32.dll")]
+    public static extern int GetMessageW(out MSG msg, nint janela, uint de, uint ate);
+
+    [DllImport("user32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool TranslateMessage(ref MSG msg);
+
+    [DllImport("user32.dll")]
+    public static extern nint DispatchMessageW(ref MSG msg);
+
+    [DllImport("user32.dll")]
+    public static extern nint DefWindowProcW(nint janela, uint mensagem, nint w, nint l);
+
+    [DllImport("user32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool PostMessageW(nint janela, uint mensagem, nint w, nint l);
+
+    [DllImport("user32.dll")]
+    public static extern void PostQuitMessage(int codigo);
+
+    [DllImport("user32.dll", SetLastError = true)]
+    public static extern uint SendInput(uint quantos, INPUT[] entradas, int tamanho);
 }

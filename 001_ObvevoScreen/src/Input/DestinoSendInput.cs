@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
+using static Obvevo.Screen.Display.Win32Tela;
 
 namespace Obvevo.Screen.Input;
 
@@ -49,28 +50,6 @@ public sealed class DestinoSendInput
     private static bool Enviar(MOUSEINPUT mouse)
     {
         var entrada = new INPUT { type = InputMouse, mi = mouse };
-        return SendInput(1, ref entrada, Marshal.SizeOf<INPUT>()) == 1;
+        return SendInput(1, [entrada], Marshal.SizeOf<INPUT>()) == 1;
     }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct MOUSEINPUT
-    {
-        public int dx;
-        public int dy;
-        public int mouseData;
-        public uint dwFlags;
-        public uint time;
-        public nint dwExtraInfo;
-    }
-
-    /// <summary>O MOUSEINPUT é o maior membro da união, então o INPUT fica do tamanho certo.</summary>
-    [StructLayout(LayoutKind.Sequential)]
-    private struct INPUT
-    {
-        public uint type;
-        public MOUSEINPUT mi;
-    }
-
-    [DllImport("user32.dll", SetLastError = true)]
-    private static extern uint SendInput(uint quantos, ref INPUT entrada, int tamanho);
 }

@@ -3,6 +3,7 @@ using System.Runtime.Versioning;
 using Obvevo.Core.Screen.Api;
 using Obvevo.Screen.Display;
 using Obvevo.Screen.Sessao;
+using static Obvevo.Screen.Display.Win32Tela;
 
 namespace Obvevo.Screen.Integracao;
 
@@ -211,34 +212,6 @@ public sealed class AmbienteWindows : IAmbienteDoPc, IDisposable
 
     private delegate nint WndProc(nint janela, uint mensagem, nint w, nint l);
 
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct WNDCLASSEXW
-    {
-        public uint cbSize;
-        public uint style;
-        public nint lpfnWndProc;
-        public int cbClsExtra;
-        public int cbWndExtra;
-        public nint hInstance;
-        public nint hIcon;
-        public nint hCursor;
-        public nint hbrBackground;
-        public string? lpszMenuName;
-        public string lpszClassName;
-        public nint hIconSm;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct MSG
-    {
-        public nint hwnd;
-        public uint message;
-        public nint wParam;
-        public nint lParam;
-        public uint time;
-        public POINT pt;
-    }
-
     [StructLayout(LayoutKind.Sequential)]
     private struct POINT
     {
@@ -265,41 +238,11 @@ public sealed class AmbienteWindows : IAmbienteDoPc, IDisposable
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string szDevice;
     }
 
-    [StructLayout(LayoutKind.Sequential)]
-    private struct MOUSEINPUT
-    {
-        public int dx;
-        public int dy;
-        public int mouseData;
-        public uint dwFlags;
-        public uint time;
-        public nint dwExtraInfo;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct INPUT
-    {
-        public uint type;
-        public MOUSEINPUT mi;
-    }
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern ushort RegisterClassExW(ref WNDCLASSEXW classe);
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern nint CreateWindowExW(uint estiloEx, string classe, string nome, uint estilo, int x, int y, int largura, int altura, nint pai, nint menu, nint instancia, nint parametro);
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern bool UnregisterClassW(string classe, nint instancia);
-    [DllImport("user32.dll")] private static extern bool DestroyWindow(nint janela);
-    [DllImport("user32.dll")] private static extern nint DefWindowProcW(nint janela, uint mensagem, nint w, nint l);
-    [DllImport("user32.dll")] private static extern int GetMessageW(out MSG msg, nint janela, uint de, uint ate);
-    [DllImport("user32.dll")] private static extern bool TranslateMessage(ref MSG msg);
-    [DllImport("user32.dll")] private static extern nint DispatchMessageW(ref MSG msg);
-    [DllImport("user32.dll")] private static extern bool PostMessageW(nint janela, uint mensagem, nint w, nint l);
-    [DllImport("user32.dll")] private static extern void PostQuitMessage(int codigo);
     [DllImport("user32.dll")] private static extern int GetSystemMetrics(int indice);
     [DllImport("user32.dll")] private static extern nint MonitorFromPoint(POINT ponto, uint flags);
     [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)] private static extern bool GetMonitorInfoW(nint monitor, ref MONITORINFOEXW info);
     [DllImport("user32.dll")] private static extern nint RegisterPowerSettingNotification(nint destino, ref Guid ajuste, uint flags);
     [DllImport("user32.dll")] private static extern bool UnregisterPowerSettingNotification(nint aviso);
-    [DllImport("user32.dll")] private static extern uint SendInput(uint quantos, INPUT[] entradas, int tamanho);
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] private static extern nint GetModuleHandleW(string? modulo);
     [DllImport("kernel32.dll")] private static extern uint SetThreadExecutionState(uint estado);
     [DllImport("kernel32.dll")] private static extern uint WTSGetActiveConsoleSessionId();
     [DllImport("kernel32.dll")] private static extern bool ProcessIdToSessionId(uint processo, out uint sessao);
