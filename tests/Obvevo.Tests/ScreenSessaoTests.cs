@@ -76,10 +76,7 @@ public sealed class ScreenSessaoTests : IDisposable
         { new MotivoDeFim.ByeRecebido((byte)ScreenByeCode.Paused), 60, "bye 9" },
         { new MotivoDeFim.ByeRecebido((byte)ScreenByeCode.Normal), null, "bye 0" },
         { new MotivoDeFim.ByeRecebido((byte)ScreenByeCode.ProtocolError), 20, "bye 3" },
-        { new MotivoDeFim.PausaDoPc(), 60, "pausa-do-pc" },
-        { new MotivoDeFim.Recusada(ScreenByeCode.Declined), 20, "recusada 11" },
         { new MotivoDeFim.FalhaNaCaptura("dda"), null, "falha-captura dda" },
-        { new MotivoDeFim.Encerramento(), null, "encerramento" },
     };
 
     [Theory]

@@ -15,7 +15,7 @@ public sealed class CanalDeStream : ICanalDeTela
     private readonly Action<string> _registro;
 
     private readonly Lock _trava = new();
-    private readonly LinkedList<(byte[] Quadro, Action<long>? Saiu)> _fila = new();
+    private readonly LinkedList<(byte Tipo, byte[] Quadro, Action<long>? Saiu)> _fila = new();
     // One release per queued message, plus one from Fechar to wake the writer for the end.
     private readonly SemaphoreSlim _temAlgo = new(0);
     private readonly CancellationTokenSource _parar = new();
@@ -56,8 +56,8 @@ public sealed class CanalDeStream : ICanalDeTela
         {
             // Once closing, nothing new is queued.
             if (_fechando) return;
-            if (guardaBackpressure) _fila.AddFirst((quadro, onSent));
-            else _fila.AddLast((quadro, onSent));
+            if (guardaBackpressure) _fila.AddFirst((tipo, quadro, onSent));
+            else _fila.AddLast((tipo, quadro, onSent));
             Interlocked.Add(ref _emTransito, quadro.Length);
         }
         _temAlgo.Release();
@@ -116,7 +116,7 @@ public sealed class CanalDeStream : ICanalDeTela
             while (true)
             {
                 await _temAlgo.WaitAsync(ct).ConfigureAwait(false);
-                (byte[] Quadro, Action<long>? Saiu) proximo;
+                (byte Tipo, byte[] Quadro, Action<long>? Saiu) proximo;
                 using (_trava.EnterScope())
                 {
                     if (_fila.First is not { } primeiro)
@@ -131,6 +131,8 @@ public sealed class CanalDeStream : ICanalDeTela
                 await _fluxo.FlushAsync(ct).ConfigureAwait(false);
                 Interlocked.Add(ref _emTransito, -proximo.Quadro.Length);
                 proximo.Saiu?.Invoke(_tempo.Ns());
+                // Nothing goes out after the BYE: the frames still queued behind it are dropped.
+                if (proximo.Tipo == ScreenFrameType.Bye) break;
             }
         }
         catch (OperationCanceledException) { }

@@ -9,7 +9,7 @@ namespace Obvevo.Core.Screen.Protocol;
 public static class ScreenWireNames
 {
     public static IReadOnlyDictionary<string, ScreenMode> Mode { get; } = Tabela(
-        (ScreenMode.Extend, "extend"), (ScreenMode.Mirror, "mirror"), (ScreenMode.Debug, "debug"));
+        (ScreenMode.Extend, "extend"), (ScreenMode.Mirror, "mirror"));
 
     public static IReadOnlyDictionary<string, ScreenTransportName> Transport { get; } = Tabela(
         (ScreenTransportName.Usb, "usb"), (ScreenTransportName.Wifi, "wifi"));
