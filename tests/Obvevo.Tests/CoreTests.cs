@@ -133,4 +133,18 @@ public sealed class CoreTests : IDisposable
         Assert.True(relido.Remove(par.FingerprintHex));
         Assert.Empty(new TrustStore(arquivo).All);
     }
+
+    [Fact]
+    public void WirePayloadsAreReadBackByTheirOwnReaders()
+    {
+        static System.Text.Json.Nodes.JsonNode? Ida(string tipo, object payload) =>
+            Envelope.Parse(Envelope.Create(tipo, payload).ToBytes()).Payload;
+
+        var push = new ClipboardPush("c1", "olá", Truncated: true, Manual: true, Sensitive: true);
+        Assert.Equal(push, ClipboardPush.Ler(Ida("clipboard.push", push.ParaFio())));
+        var ack = new ClipboardAck("c1", false, ClipboardAckReasons.TooLarge);
+        Assert.Equal(ack, ClipboardAck.Ler(Ida("clipboard.ack", ack.ParaFio())));
+        var inicio = new DragStart(Guid.NewGuid().ToString(), "quadro.png", 42, new DragScreen(423.33, 264.58));
+        Assert.Equal(inicio, DragMessage.Ler("drag.start", Ida(inicio.Type, inicio.ParaFio())));
+    }
 }

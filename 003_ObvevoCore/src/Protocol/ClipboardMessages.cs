@@ -22,7 +22,7 @@ public sealed record ClipboardPush(string ClipboardId, string Text, bool Truncat
     }
 
     /// <summary>Payload nominal deste registo</summary>
-    public object ParaFio() => new { ClipboardId, Text, Truncated, Manual, Sensitive };
+    public object ParaFio() => new { clipboardId = ClipboardId, text = Text, truncated = Truncated, manual = Manual, sensitive = Sensitive };
 
     /// <summary>
     /// Returns the value only when the node holds a string. A missing node, an object or a number
@@ -83,5 +83,5 @@ public sealed record ClipboardAck(string ClipboardId, bool Ok, string Reason)
     }
 
     /// <summary>Payload nominal deste registo</summary>
-    public object ParaFio() => new { ClipboardId, Ok, Reason };
+    public object ParaFio() => new { clipboardId = ClipboardId, ok = Ok, reason = Reason };
 }

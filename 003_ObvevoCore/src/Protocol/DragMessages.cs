@@ -143,8 +143,8 @@ public sealed record DragScreen(double WidthMm, double HeightMm)
         return new DragScreen(width, height);
     }
 
-    /// <summary>Valor de rede: dois números, sem nome de campo.</summary>
-    internal object ParaFio() => new { WidthMm, HeightMm };
+    /// <summary>Valor de rede: os dois números com os nomes que o <see cref="Ler"/> lê.</summary>
+    internal object ParaFio() => new { widthMm = WidthMm, heightMm = HeightMm };
 
     /// <summary>
     /// Both fields are always written, so a screen read by Ler and written back gives the same
