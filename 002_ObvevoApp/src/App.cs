@@ -303,7 +303,7 @@ public class App : Application
 
     private async Task<IReadOnlyList<string>> EscolherArquivosAsync()
     {
-        Window? janela = _decisao ?? (Window?)_ajustes ?? _cortina;
+        Window? janela = new Window?[] { _decisao, _ajustes, _cortina }.FirstOrDefault(j => j?.IsVisible == true);
         if (janela is null) return Array.Empty<string>();
         _seletoresAbertos++;
         try
