@@ -6,12 +6,15 @@ namespace Obvevo.Tests;
 public sealed class ProgramaTests
 {
     [Fact]
-    public async Task TheProgramPairsByLinkAndQuitsOnCommand()
+    public async Task TheProgramShowsWhatsNewPairsByLinkAndQuitsOnCommand()
     {
         var pasta = Directory.CreateTempSubdirectory("obvevo-programa-").FullName;
         var comandos = Path.Combine(pasta, "comandos");
         var dados = Path.Combine(pasta, "dados");
         Directory.CreateDirectory(comandos);
+        // An upgrade from an older version, with no network: the news come from the embedded copy.
+        Directory.CreateDirectory(Path.Combine(dados, "Obvevo"));
+        File.WriteAllText(Path.Combine(dados, "Obvevo", "settings.json"), """{ "novidades.ultimaVista": "0.9.0" }""");
         var inicio = new ProcessStartInfo("xvfb-run", ["-a", "dotnet", Path.Combine(AppContext.BaseDirectory, "Obvevo.dll")])
         {
             RedirectStandardOutput = true,
@@ -28,12 +31,14 @@ public sealed class ProgramaTests
             await Esperar(() => File.Exists(link) && File.Exists(Path.Combine(comandos, "estado.txt")));
             Assert.StartsWith("obvevo://pair?", File.ReadAllText(link));
 
+            var log = Path.Combine(dados, "Obvevo", "diagnostico.log");
+            await Esperar(() => File.ReadAllText(log).Contains("novidades: mostrando "));
+
             Comando(comandos, "cmd-02.txt", "sair");
             using var prazo = new CancellationTokenSource(TimeSpan.FromSeconds(60));
             await programa.WaitForExitAsync(prazo.Token);
             Assert.True(programa.ExitCode == 0, await saida);
-            var log = File.ReadAllText(Path.Combine(dados, "Obvevo", "diagnostico.log"));
-            Assert.Contains("app iniciado", log);
+            Assert.Contains("app iniciado", File.ReadAllText(log));
         }
         finally
         {
