@@ -51,6 +51,7 @@ public sealed class ViewModelTests : IDisposable
 
         modelo.CancelPairingCommand.Execute(null);
         Assert.Null(modelo.ConviteAtual);
+        return true;
     }, CancellationToken.None);
 
     [Theory]
@@ -94,6 +95,7 @@ public sealed class ViewModelTests : IDisposable
         await Esperar(() => modelo.Recent.Any() || !sozinho);
         Assert.Equal(sozinho, File.Exists(Path.Combine(_pasta, "baixados", "nota.txt")));
         Assert.Equal(sozinho ? ["nota.txt"] : [], modelo.Recent.Select(t => t.Title));
+        return true;
     }, CancellationToken.None);
 
     private sealed class AtualizadorDeTeste(DesfechoDaBusca busca, DesfechoDoDownload download) : IAtualizador

@@ -59,15 +59,16 @@ public sealed class OutgoingTransfer
     public string? BulkToken { get; set; }
 
     /// <summary>
-    /// The anonymous object's member names become the snake_case fields of transfer_offer.
+    /// The anonymous object's member names become the fields of transfer.offer, as the
+    /// receiving ControlServer reads them.
     /// </summary>
     public object OfferPayload() => new
     {
-        transfer_id = TransferId,
-        total_bytes = TotalBytes,
-        files = _arquivos.Select(a => new { name = a.Name, size = a.Size, content_type = TipoMime(a.Name) }).ToArray(),
+        transferId = TransferId,
+        totalBytes = TotalBytes,
+        files = _arquivos.Select(a => new { name = a.Name, size = a.Size, mimeType = TipoMime(a.Name) }).ToArray(),
         purpose = Purpose,
-        drag_id = DragId,
+        dragId = DragId,
     };
 
     // Extensão desconhecida fica sem tipo MIME.
