@@ -34,15 +34,8 @@ public sealed class MirrorTests : IDisposable
         _confianca.Add(new TrustedPeer(telefone.DeviceId, Convert.ToHexStringLower(telefone.Fingerprint),
             "Telefone", "android", DateTimeOffset.UtcNow));
         _pc.Start();
-        var par = await MutualTls.ConnectAsync(telefone, IPAddress.Loopback.ToString(), _pc.Port);
-        var canal = new ControlChannel(par.Stream);
-        var recebidas = Channel.CreateUnbounded<Envelope>();
-        canal.MessageReceived += e => recebidas.Writer.TryWrite(e);
-        _ = canal.RunAsync(default);
-        await canal.SendAsync(Envelope.Create("session.hello",
-            new { role = "control", deviceId = telefone.DeviceId, displayName = "Telefone", platform = "android" }), default);
-        while ((await recebidas.Reader.ReadAsync()).Type != "session.hello_ack") { }
-        return (telefone.DeviceId, canal, recebidas.Reader);
+        var (aberto, _) = await Telefone.AbrirAsync(telefone, _pc.Port);
+        return (aberto.Id, aberto.Canal, aberto.Recebidas);
     }
 
     /// <summary>The next mirror.* or control.* message the phone got.</summary>
