@@ -85,7 +85,7 @@ public sealed class PareadoTests : IDisposable
     [Fact]
     public async Task FilesSentToThePhoneArriveWithTheirBytesAndHashes()
     {
-        var caminhos = Nomes.Select((nome, i) => Path.Combine(_pasta, nome)).ToList();
+        var caminhos = Nomes.Select(nome => Path.Combine(_pasta, nome)).ToList();
         for (var i = 0; i < Nomes.Length; i++) File.WriteAllBytes(caminhos[i], Conteudos[i]);
         var (telefone, _) = await Telefone.AbrirAsync(_idTelefone, _pc.Port);
 

@@ -14,6 +14,7 @@ namespace Obvevo.Tests;
 public sealed class ViewModelTests : IDisposable
 {
     // MainViewModel posts to the Avalonia dispatcher and draws the QR: it runs on a headless UI thread.
+    // The bodies return a value, so Dispatch takes its Func<Task<T>> overload and the test awaits them.
     private static readonly HeadlessUnitTestSession Ui =
         HeadlessUnitTestSession.GetOrStartForAssembly(typeof(ViewModelTests).Assembly);
 
