@@ -162,6 +162,7 @@ public sealed class ConversorNv12 : IDisposable
                 CPUAccessFlags = CpuAccessFlags.Read
             });
             _linha = new byte[_fonteW * 4];
+            _plano = [];
         }
     }
 
@@ -301,9 +302,9 @@ public sealed class ConversorNv12 : IDisposable
         using (var tex = new ID3D11Texture2D(bgra.Texture))
             _ctx.CopyResource(_stagingBgra!, tex);
         var (w, h) = (Largura, Altura);
-        // The frame size never changes, so this runs once. Y is filled with 16 and UV with 128
-        // (limited black). ConverterCpu writes only inside Conteudo, so the bars keep these
-        // values.
+        // This runs again whenever the source size changes, since Conteudo may move. Y is filled
+        // with 16 and UV with 128 (limited black). ConverterCpu writes only inside Conteudo, so the
+        // bars keep these values.
         if (_plano.Length != w * h * 3 / 2)
         {
             _plano = new byte[w * h * 3 / 2];
