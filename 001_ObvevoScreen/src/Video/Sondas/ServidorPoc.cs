@@ -72,7 +72,7 @@ public static class ServidorPoc
                 registro($"poc conexao sessao={n} de={cliente.Client.RemoteEndPoint}");
                 atual = new Thread(() =>
                 {
-                    try { new Conexao(cliente, op, n, fim, registro).Rodar(); }
+                    try { using var reg = ct.Register(() => cliente.Close()); new Conexao(cliente, op, n, fim, registro).Rodar(); }
                     catch (Exception e) { registro($"poc erro sessao={n} {e.GetType().Name}: {e.Message}"); }
                     finally { cliente.Dispose(); }
                 }) { Name = $"poc-sessao-{n}", IsBackground = true };
