@@ -1881,7 +1881,14 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             return;
         }
 
-        Process.Start(new ProcessStartInfo(caminho) { UseShellExecute = true });
+        try
+        {
+            Process.Start(new ProcessStartInfo(caminho) { UseShellExecute = true });
+        }
+        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
+        {
+            Diagnostico.Escrever("transferências: o Windows não abriu o arquivo: " + ex.Message);
+        }
     }
 
     [RelayCommand]
