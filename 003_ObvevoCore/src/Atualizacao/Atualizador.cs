@@ -525,7 +525,7 @@ public sealed class Atualizador : IAtualizador, IDisposable
                 {
                     n = await fluxo.ReadAsync(buffer, prazo.Token).ConfigureAwait(false);
                 }
-                catch (HttpProtocolException ex)
+                catch (IOException ex)
                 {
                     // A leitura morreu no meio: desta vez fica sem o arquivo, e a próxima
                     // rodada tenta de novo.
