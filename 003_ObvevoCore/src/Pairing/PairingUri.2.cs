@@ -70,7 +70,7 @@ public static class PairingUri
             $"{ParamDeviceId}={convite.DeviceId}",
             $"{ParamFingerprint}={Base64Url.EncodeToString(convite.Fingerprint)}",
             $"{ParamToken}={Base64Url.EncodeToString(convite.Token)}",
-            $"{ParamDisplayName}={Uri.EscapeDataString(convite.DisplayName)}",
+            $"{ParamDisplayName}={Uri.EscapeDataString(convite.DisplayName ?? string.Empty)}",
         };
         if (!string.IsNullOrEmpty(convite.Address))
             partes.Add($"{ParamAddress}={Uri.EscapeDataString(convite.Address)}");
