@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Net;
+using System.Security.Cryptography;
 using System.Text;
 using Obvevo.Core.Atualizacao;
 using Obvevo.Core.Identity;
@@ -7,6 +8,7 @@ using Obvevo.Core.Licensing;
 using Obvevo.Core.Novidades;
 using Obvevo.Core.Protocol;
 using Obvevo.Core.Settings;
+using Obvevo.Core.Transfers;
 using Obvevo.Core.Transport;
 
 namespace Obvevo.Tests;
@@ -41,6 +43,20 @@ public sealed class CoreTests : IDisposable
         Assert.Equal(aceitar ? PairOutcome.Accepted : PairOutcome.Declined, tentativa.Outcome);
         Assert.Equal(aceitar, confiancaOutro.Find(idPc.Fingerprint) is not null);
         Assert.Equal(aceitar, confiancaPc.Find(idOutro.Fingerprint) is not null);
+    }
+
+    [Fact]
+    public void AChunkReceivedTwiceDoesNotCloseItsFileBeforeTheRestArrives()
+    {
+        byte[] conteudo = [1, 2, 3, 4, 5, 6, 7, 8];
+        var oferta = new TransferOffer("t", "Telefone", [new OfferedFile("a.bin", 8, "application/octet-stream", "")], 8);
+        using var entrada = new IncomingTransfer(oferta, _pasta);
+
+        entrada.Write(new BulkChunk(0, 0, conteudo[..4]));
+        entrada.Write(new BulkChunk(0, 0, conteudo[..4]));
+        Assert.Null(entrada.Complete(0, System.Buffers.Text.Base64Url.EncodeToString(SHA256.HashData(conteudo))));
+        Assert.Equal(FileOutcome.Ok, entrada.Write(new BulkChunk(0, 4, conteudo[4..]))?.Outcome);
+        Assert.Equal(conteudo, File.ReadAllBytes(Path.Combine(_pasta, "a.bin")));
     }
 
     [Fact]

@@ -40,6 +40,7 @@ public sealed class IncomingTransfer : IDisposable
         _abertos = new FileStream?[_arquivos.Length];
         _temporarios = new string[_arquivos.Length];
         _recebidos = new long[_arquivos.Length];
+        _faixas = _arquivos.Select(_ => new List<(long Ini, long Fim)>()).ToArray();
     }
 
     /// <summary>O que o outro lado ofereceu — sem aceite, pergunta, nem ator nenhum: isso é de quem chama.</summary>
@@ -150,9 +151,10 @@ public sealed class IncomingTransfer : IDisposable
             // appending.
             fluxo.Seek(chunk.Offset, SeekOrigin.Begin);
             fluxo.Write(chunk.Bytes);
-            // This counts bytes written, not distinct positions: a chunk sent twice for the same
-            // range is counted twice and can make the file look complete early.
-            _recebidos[chunk.FileIndex] += chunk.Bytes.Length;
+            // This counts distinct positions, not bytes written: a chunk sent twice for the same
+            // range is counted once and cannot make the file look complete early.
+            _recebidos[chunk.FileIndex] += NovosBytes(_faixas[chunk.FileIndex],
+                chunk.Offset, chunk.Offset + chunk.Bytes.Length);
 
             fim = TalvezFechar(chunk.FileIndex);
         }
@@ -160,6 +162,23 @@ public sealed class IncomingTransfer : IDisposable
         // The hash check and rename run outside the lock, so a file held by a scanner does not
         // block chunks for other files.
         return fim is null ? null : Finalizar(fim);
+    }
+
+    private static long NovosBytes(List<(long Ini, long Fim)> faixas, long ini, long fim)
+    {
+        long novos = fim - ini, a = ini, b = fim;
+        for (int i = faixas.Count - 1; i >= 0; i--)
+        {
+            var (fi, ff) = faixas[i];
+            if (ff < a || fi > b)
+                continue;
+            novos -= Math.Max(0, Math.Min(ff, fim) - Math.Max(fi, ini));
+            a = Math.Min(a, fi);
+            b = Math.Max(b, ff);
+            faixas.RemoveAt(i);
+        }
+        faixas.Add((a, b));
+        return novos;
     }
 
     private FileStream Abrir(int indice)
@@ -541,6 +560,7 @@ public sealed class IncomingTransfer : IDisposable
     private readonly FileStream?[] _abertos;
     private readonly string?[] _temporarios;   // preenchido assim que o arquivo abre
     private readonly long[] _recebidos;
+    private readonly List<(long Ini, long Fim)>[] _faixas;   // faixas já gravadas de cada arquivo
     private readonly Lock _trava = new();
     private bool _abortada;
 

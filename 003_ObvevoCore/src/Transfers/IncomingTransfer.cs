@@ -27,6 +27,7 @@ public sealed class IncomingTransfer(TransferOffer oferta, string destino) : IDi
     private readonly FileStream?[] _abertos = new FileStream?[oferta.Files.Count];
     private readonly string?[] _temporarios = new string?[oferta.Files.Count];
     private readonly long[] _recebidos = new long[oferta.Files.Count];
+    private readonly List<(long Ini, long Fim)>[] _faixas = [.. oferta.Files.Select(_ => new List<(long Ini, long Fim)>())];
     private readonly Lock _trava = new();
     private bool _abortada;
     private bool _entregue;
@@ -53,7 +54,7 @@ public sealed class IncomingTransfer(TransferOffer oferta, string destino) : IDi
 
     public long BytesReceived
     {
-        // Counts every byte written into the partial files, across all files of the transfer.
+        // Counts the distinct bytes written into the partial files, across all files of the transfer.
         get { using (_trava.EnterScope()) return _recebidos.Sum(); }
     }
 
@@ -136,13 +137,32 @@ public sealed class IncomingTransfer(TransferOffer oferta, string destino) : IDi
             var arquivo = _abertos[chunk.FileIndex] ??= Abrir(chunk.FileIndex);
             arquivo.Seek(chunk.Offset, SeekOrigin.Begin);
             arquivo.Write(chunk.Bytes);
-            _recebidos[chunk.FileIndex] += chunk.Bytes.Length;
+            // Distinct positions are counted, so a chunk sent twice cannot make the file look complete early.
+            _recebidos[chunk.FileIndex] += NovosBytes(_faixas[chunk.FileIndex],
+                chunk.Offset, chunk.Offset + chunk.Bytes.Length);
 
             // Se o bulk_end já chegou, este pode ter sido o último pedaço.
             fechar = TalvezFechar(chunk.FileIndex);
         }
 
         return fechar is null ? null : Finalizar(fechar);
+    }
+
+    private static long NovosBytes(List<(long Ini, long Fim)> faixas, long ini, long fim)
+    {
+        long novos = fim - ini, a = ini, b = fim;
+        for (int i = faixas.Count - 1; i >= 0; i--)
+        {
+            var (fi, ff) = faixas[i];
+            if (ff < a || fi > b)
+                continue;
+            novos -= Math.Max(0, Math.Min(ff, fim) - Math.Max(fi, ini));
+            a = Math.Min(a, fi);
+            b = Math.Max(b, ff);
+            faixas.RemoveAt(i);
+        }
+        faixas.Add((a, b));
+        return novos;
     }
 
     /// <summary>
