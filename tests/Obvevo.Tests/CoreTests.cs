@@ -46,6 +46,27 @@ public sealed class CoreTests : IDisposable
     }
 
     [Fact]
+    public async Task AnInviteWhosePeerWentAwayUnansweredDoesNotRefuseTheNextOne()
+    {
+        var (idPc, confiancaPc, ajustesPc) = Lado("pc");
+        using var servidor = new ControlServer(idPc, confiancaPc, ajustesPc);
+        using var desistiu = new CancellationTokenSource();
+        var saiu = new TaskCompletionSource();
+        var pedidos = 0;
+        servidor.PairRequested += pedido => { if (++pedidos == 1) desistiu.Cancel(); else pedido.Accept(); };
+        servidor.Log += linha => { if (linha.EndsWith("desconectou")) saiu.TrySetResult(); };
+        servidor.Start();
+
+        var (idOutro, confiancaOutro, ajustesOutro) = Lado("notebook");
+        var requerente = new PairRequester(idOutro, confiancaOutro, ajustesOutro);
+        await requerente.RequestAsync(IPAddress.Loopback.ToString(), servidor.Port, null, _ => { }, desistiu.Token);
+        await saiu.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+        var tentativa = await requerente.RequestAsync(IPAddress.Loopback.ToString(), servidor.Port, null, _ => { });
+        Assert.Equal(PairOutcome.Accepted, tentativa.Outcome);
+    }
+
+    [Fact]
     public void AChunkReceivedTwiceDoesNotCloseItsFileBeforeTheRestArrives()
     {
         byte[] conteudo = [1, 2, 3, 4, 5, 6, 7, 8];

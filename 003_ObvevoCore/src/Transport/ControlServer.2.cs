@@ -705,6 +705,7 @@ public sealed class ControlServer(DeviceIdentity identidade, TrustStore confianc
         private readonly HashSet<string> _minhas = [];
         private string _nome = "aparelho";
         private bool _bulkEncerrado;
+        private volatile bool _pedidoMeu;
 
         public Sessao(ControlServer dono, byte[] fingerprint, bool confiavel,
             Func<IncomingTransfer, Task>? baixar = null)
@@ -1085,8 +1086,8 @@ public sealed class ControlServer(DeviceIdentity identidade, TrustStore confianc
             }
 
             // Only one confirmation can be pending at a time. Another pair.invite meanwhile is
-            // refused as rejected_by_user. The flag clears only when the pending request is
-            // accepted or declined.
+            // refused as rejected_by_user. The flag clears when the pending request is
+            // accepted or declined, or when its session ends.
             if (_dono._pedidoAberto)
             {
                 await Recusar("rejected_by_user");
@@ -1095,12 +1096,19 @@ public sealed class ControlServer(DeviceIdentity identidade, TrustStore confianc
 
             // O número que os dois aparelhos mostram para a pessoa comparar.
             var code = PairingCode.Compute(_dono._identidade.Fingerprint, _fingerprint);
+            var assinante = _dono.PairRequested;
+            if (assinante == null)
+            {
+                await Recusar("rejected_by_user");
+                return;
+            }
             _dono._pedidoAberto = true;
-            _dono.PairRequested?.Invoke(new PendingPairRequest(
+            _pedidoMeu = true;
+            assinante(new PendingPairRequest(
                 Obvevo.Core.Protocol.DeviceId.FromFingerprint(_fingerprint), _nome, envelope.Field("platform") ?? "unknown",
                 Convert.ToHexStringLower(_fingerprint), code,
                 () => _ = ParearAsync(),
-                () => { _dono._pedidoAberto = false; _ = Recusar("rejected_by_user"); }));
+                () => { SoltarPedido(); _ = Recusar("rejected_by_user"); }));
 
             // Só libera a sessão quando a pessoa aceitar na tela: quem nunca chamar Accept
             // nunca fica pareado.
@@ -1113,7 +1121,7 @@ public sealed class ControlServer(DeviceIdentity identidade, TrustStore confianc
                 // Trust turns on only inside the Accept callback. Until then, every guarded
                 // message type on this session falls to the default branch.
                 _confiavel = true;
-                _dono._pedidoAberto = false;
+                SoltarPedido();
                 await canal.SendAsync(Envelope.Create("pair.result", new
                 {
                     accepted = true,
@@ -1436,8 +1444,16 @@ public sealed class ControlServer(DeviceIdentity identidade, TrustStore confianc
             transferencia.Dispose();
         }
 
+        private void SoltarPedido()
+        {
+            if (!_pedidoMeu) return;
+            _pedidoMeu = false;
+            _dono._pedidoAberto = false;
+        }
+
         public void Encerrar(Exception? semCanal = null)
         {
+            SoltarPedido();
             var transferencia = _bulk;
             _bulk = null;
             if (transferencia != null)

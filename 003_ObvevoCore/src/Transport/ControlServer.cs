@@ -109,7 +109,7 @@ public sealed class ControlServer : IDisposable
     private readonly Lock _travaLoopback = new();
     /// <summary>
     /// Only one pair.invite may wait for the user at a time. It is set when PairRequested fires and
-    /// cleared on accept or reject.
+    /// cleared on accept or reject, or when the asking session ends.
     /// </summary>
     private volatile bool _pedidoAberto;
 
@@ -1272,6 +1272,7 @@ public sealed class ControlServer : IDisposable
         private readonly HashSet<string> _minhas = new();
         private string _nome = "aparelho";
         private bool _bulkEncerrado;
+        private volatile bool _pedidoMeu;
 
         public IReadOnlySet<string> Capacidades { get; set; } = new HashSet<string>();
         public CorDaBorda? CorEnviada { get; set; }
@@ -1883,7 +1884,7 @@ public sealed class ControlServer : IDisposable
                     null);
                 dono._confianca.Add(peer);
                 confiavel = true;
-                dono._pedidoAberto = false;
+                SoltarPedido();
                 await canal.SendAsync(Envelope.Create("pair.result", new
                 {
                     ok = true,
@@ -1923,8 +1924,15 @@ public sealed class ControlServer : IDisposable
             // The code comes from both fingerprints, so the user can compare the same value on
             // both screens.
             var codigo = PairingCode.Compute(dono._identidade.Fingerprint, fingerprint);
+            var assinante = dono.PairRequested;
+            if (assinante == null)
+            {
+                await RecusarAsync("rejected_by_user");
+                return;
+            }
             dono._pedidoAberto = true;
-            dono.PairRequested?.Invoke(new PendingPairRequest(
+            _pedidoMeu = true;
+            assinante(new PendingPairRequest(
                 Obvevo.Core.Protocol.DeviceId.FromFingerprint(fingerprint),
                 _nome,
                 envelope.Field("platform") ?? "unknown",
@@ -1933,7 +1941,7 @@ public sealed class ControlServer : IDisposable
                 () => _ = AceitarConviteAsync(),
                 () =>
                 {
-                    dono._pedidoAberto = false;
+                    SoltarPedido();
                     _ = RecusarAsync("rejected_by_user");
                 }));
         }
@@ -2245,8 +2253,16 @@ public sealed class ControlServer : IDisposable
             transferencia.Dispose();
         }
 
+        private void SoltarPedido()
+        {
+            if (!_pedidoMeu) return;
+            _pedidoMeu = false;
+            dono._pedidoAberto = false;
+        }
+
         public void Encerrar(Exception? semCanal = null)
         {
+            SoltarPedido();
             // _bulk is cleared first, so frames that arrive during cleanup are dropped.
             var transferencia = _bulk;
             _bulk = null;
