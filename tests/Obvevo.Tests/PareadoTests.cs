@@ -109,6 +109,45 @@ public sealed class PareadoTests : IDisposable
     }
 
     [Fact]
+    public async Task ASendWhoseByteChannelThePhoneRefusesIsNotReportedAsDelivered()
+    {
+        var caminho = Path.Combine(_pasta, Nomes[0]);
+        File.WriteAllBytes(caminho, Conteudos[0]);
+        using var ligacoes = new PeerLink(_idPc, _confianca, _pc);
+        var conectado = new TaskCompletionSource();
+        ligacoes.Changed += e => { if (e.Connected) conectado.TrySetResult(); };
+        var escuta = new TcpListener(IPAddress.Loopback, 0);
+        escuta.Start();
+        ligacoes.Noticed(new DiscoveredDevice(new DiscoveryRecord(1, _idTelefone.DeviceId, _idTelefone.Fingerprint,
+            "Telefone", DevicePlatform.Android, ServiceRole.Host), "Telefone", [IPAddress.Loopback],
+            ((IPEndPoint)escuta.LocalEndpoint).Port));
+        // The phone answers each connection the PC dials with what that connection asks for.
+        async Task<ControlChannel> AtenderAsync(Func<Envelope, Envelope?> resposta)
+        {
+            var par = await MutualTls.AcceptAsync(_idTelefone, await escuta.AcceptTcpClientAsync(), _idPc.Fingerprint);
+            var canal = new ControlChannel(par.Stream);
+            canal.MessageReceived += e => { if (resposta(e) is { } r) _ = canal.SendAsync(r, default); };
+            _ = canal.RunAsync(default);
+            return canal;
+        }
+
+        using var controle = await AtenderAsync(e => e.Type switch
+        {
+            "session.hello" => Envelope.Create("session.hello_ack",
+                new { trusted = true, deviceId = _idTelefone.DeviceId, displayName = "Telefone" }, e.Id),
+            "transfer.offer" => Envelope.Create("transfer.response",
+                new { accept = true, transferId = e.Field("transferId"), bulkToken = "subida" }, e.Id),
+            _ => null,
+        });
+        await conectado.Task.WaitAsync(TimeSpan.FromSeconds(15));
+        var envio = _pc.SendFilesAsync(_idTelefone.DeviceId, [caminho]);
+        using var bulk = await AtenderAsync(e => Envelope.Error("unauthorized", "bulkToken desconhecido", false, e.Id));
+
+        Assert.NotNull(await envio.WaitAsync(TimeSpan.FromSeconds(15)));
+        escuta.Stop();
+    }
+
+    [Fact]
     public async Task ThePhonesNotificationsAreShownAndRemoved()
     {
         var mostradas = new List<(string, string, NotificationMirror)>();

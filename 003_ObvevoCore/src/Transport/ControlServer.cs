@@ -1118,8 +1118,10 @@ public sealed class ControlServer : IDisposable
                 appVersion = AppVersion,
                 capabilities = ClientCapabilities,
             }, null);
-            // Any reply linked to the hello counts. Its content is not inspected.
-            await EsperarRespostaAsync(canal, hello, TimeSpan.FromSeconds(10), ct);
+            // Any reply linked to the hello counts, except a session.error, which fails the dial.
+            var respostaHello = await EsperarRespostaAsync(canal, hello, TimeSpan.FromSeconds(10), ct);
+            if (respostaHello.Type == "session.error")
+                throw new TransferException($"o aparelho recusou o canal de bytes: {respostaHello.Field("code")} — {respostaHello.Field("message")}");
             Log?.Invoke("  canal de subida aberto para " + envio.TransferId);
             return (par, canal);
         }
