@@ -109,11 +109,16 @@ public sealed class PeerLink : IDisposable
         {
             // O par pode ter sido desfeito, e o endereço anunciado antes valer nada.
             if (!_emPe.ContainsKey(fingerprintHex)) return;
-            if (_confianca.Find(fingerprint) is null) return;
+            if (_confianca.Find(fingerprint) is null)
+            {
+                _emPe.TryRemove(fingerprintHex, out _);
+                return;
+            }
 
             if (!_onde.TryGetValue(fingerprintHex, out var alvo))
             {
                 // Ainda ninguém nos contou onde está; a próxima visita do mDNS volta aqui.
+                _emPe.TryRemove(fingerprintHex, out _);
                 return;
             }
 
