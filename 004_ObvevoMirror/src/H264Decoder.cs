@@ -287,8 +287,8 @@ public sealed class H264Decoder : IDisposable
 
         // Sem o stride explícito no tipo de saída, as linhas são contíguas
         // (stride = largura).
-        _stride = corrente.GetUInt64(DefaultStride, out ulong stride).Success
-            ? Math.Abs((int)(uint)stride)
+        _stride = corrente.GetUInt32(DefaultStride, out uint stride).Success
+            ? Math.Abs((int)stride)
             : Width;
 
         var saida = _mft.GetOutputStreamInfo(0);
