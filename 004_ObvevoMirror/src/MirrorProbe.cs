@@ -91,9 +91,13 @@ public sealed class MirrorProbe : IAsyncDisposable
                     break;
 
                 case "mirror.offer":
-                    // Fire-and-forget: a failure inside ResponderAsync only reaches _fim through
-                    // its own TrySetResult calls.
-                    _ = ResponderAsync(envelope.Field("sdp") ?? string.Empty);
+                    // Answers in the background; a failure inside ResponderAsync ends the
+                    // measurement as a failure, like one here.
+                    _ = ResponderAsync(envelope.Field("sdp") ?? string.Empty).ContinueWith(t =>
+                    {
+                        var falha = t.Exception!.GetBaseException();
+                        _fim.TrySetResult(Falhou(falha.GetType().Name + ": " + falha.Message));
+                    }, TaskContinuationOptions.OnlyOnFaulted);
                     break;
 
                 case "mirror.ice":

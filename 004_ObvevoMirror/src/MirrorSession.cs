@@ -130,7 +130,11 @@ public sealed class MirrorSession : IAsyncDisposable
                     break;
                 case "mirror.offer":
                     // Responde em segundo plano: travar aqui deixaria o servidor parado.
-                    _ = ResponderAsync(envelope.Field("sdp") ?? string.Empty);
+                    _ = ResponderAsync(envelope.Field("sdp") ?? string.Empty).ContinueWith(t =>
+                    {
+                        var ex = t.Exception!.GetBaseException();
+                        Terminar($"{ex.GetType().Name}: {ex.Message}");
+                    }, TaskContinuationOptions.OnlyOnFaulted);
                     break;
                 case "mirror.ice":
                     Candidato(envelope);
