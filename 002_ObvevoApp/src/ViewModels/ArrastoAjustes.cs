@@ -190,10 +190,10 @@ public sealed class ArrastoAjustes
     /// Um aparelho mandou o seu espelho do arranjo; se ele trouxe as cores, elas passam a valer aqui.
     public void ReceberEspelho(string deviceId, DragArrange espelho, string? eu, IReadOnlyList<ArranjoDasBordas.Alvo> alvos)
     {
-        // The colours are taken from the mirror only when cloroformizou is set. A change to them
+        // The colours are taken from the mirror only when aplicou is set. A change to them
         // alone is also enough to save.
-        var mudou = Arranjo.ReceberEspelho(deviceId, espelho, eu, alvos, out var espelhos, out var cloroformizou);
-        if (cloroformizou)
+        var mudou = Arranjo.ReceberEspelho(deviceId, espelho, eu, alvos, out var espelhos, out var aplicou);
+        if (aplicou)
         {
             lock (_trava)
             {

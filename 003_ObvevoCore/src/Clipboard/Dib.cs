@@ -70,12 +70,12 @@ public static class Dib
             else
             {
                 // Cabeçalho de 40 bytes: as máscaras vêm logo depois dele.
-                int dançam = modo == BiAlphaBitfields ? 4 : 3;
+                int quantasMascaras = modo == BiAlphaBitfields ? 4 : 3;
                 // The masks must be inside the buffer before they are read, and pixels start after
                 // them.
-                if (dib.Length < inicio + dançam * 4) return null;
-                m = new Mascaras(Le32(dib, inicio), Le32(dib, inicio + 4), Le32(dib, inicio + 8), dançam == 4 ? Le32(dib, inicio + 12) : 0);
-                inicio += dançam * 4;
+                if (dib.Length < inicio + quantasMascaras * 4) return null;
+                m = new Mascaras(Le32(dib, inicio), Le32(dib, inicio + 4), Le32(dib, inicio + 8), quantasMascaras == 4 ? Le32(dib, inicio + 12) : 0);
+                inicio += quantasMascaras * 4;
             }
         }
         else if (modo == BiRgb)

@@ -64,13 +64,13 @@ public static class DropFiles
     {
         // Each path ends in NUL, plus one final NUL. ["a","b"] gives "a\0b\0\0", which is 10 bytes
         // after the header, 30 in all; an empty list gives one NUL, 22 bytes in all.
-        var casa = string.Concat(caminhos.Select(c => c + "\0")) + "\0";
+        var listaDeCaminhos = string.Concat(caminhos.Select(c => c + "\0")) + "\0";
         // The new array is zero-filled, which leaves pt and fNC at 0.
-        var bytes = new byte[TamanhoDoCabecalho + Encoding.Unicode.GetByteCount(casa)];
+        var bytes = new byte[TamanhoDoCabecalho + Encoding.Unicode.GetByteCount(listaDeCaminhos)];
 
         BinaryPrimitives.WriteUInt32LittleEndian(bytes, TamanhoDoCabecalho);   // pFiles: a lista começa onde o cabeçalho acaba
         BinaryPrimitives.WriteUInt32LittleEndian(bytes.AsSpan(16), 1);          // fWide: os caminhos são UTF-16
-        Encoding.Unicode.GetBytes(casa.AsSpan(), bytes.AsSpan(TamanhoDoCabecalho));
+        Encoding.Unicode.GetBytes(listaDeCaminhos.AsSpan(), bytes.AsSpan(TamanhoDoCabecalho));
 
         return bytes;
     }

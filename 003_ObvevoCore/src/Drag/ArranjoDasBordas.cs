@@ -366,7 +366,7 @@ public sealed class ArranjoDasBordas
     /// Onde o aparelho está na borda, mas só se ela for dele; senão, o centro.
     /// </returns>
     /// <param name="id">O aparelho.</param>
-    /// <param name="borda">Onde eu quero saber.</param>
+    /// <param name="borda">Onde eu quero computador.</param>
     public double PosicaoNaBorda(string id, DragSide borda)
     {
         lock (_trava)
@@ -462,8 +462,8 @@ public sealed class ArranjoDasBordas
             var soltos = SoltosSemTrava(alvos).Count;
             // Example: three phones with one loose, plus one computer on no edge and not chosen,
             // give 1 + 1 = 2. With a single phone, loose phones do not count.
-            var atras = alvos.Count(a => a.Computador && !BordaSemTrava(a.Id).HasValue && !_escolhidos.Contains(a.Id));
-            return (celulares >= 2 ? soltos : 0) + atras;
+            var computadoresSemBorda = alvos.Count(a => a.Computador && !BordaSemTrava(a.Id).HasValue && !_escolhidos.Contains(a.Id));
+            return (celulares >= 2 ? soltos : 0) + computadoresSemBorda;
         }
     }
 
@@ -913,15 +913,15 @@ public sealed class ArranjoDasBordas
             }
 
             var antes = RetratoSemTrava();
-            var saber = _computadores.GetValueOrDefault(de) ?? new Computador(0, 0);
+            var computador = _computadores.GetValueOrDefault(de) ?? new Computador(0, 0);
             // The entry is created first so that a sender known only through alvos can have its
             // screen stored by TelaDoParSemTrava, which ignores ids missing from _computadores.
-            _computadores[de] = saber;
+            _computadores[de] = computador;
             // A higher rev wins. On equal revs the sender wins only if its id sorts after mine as
             // UTF-8 bytes, and equal ids never win. Example: with my rev at 4, an incoming 4 from
             // a greater id applies, and an incoming 3 never does.
-            var vence = mensagem.Rev > saber.Rev ||
-                (mensagem.Rev == saber.Rev && MaiorEmBytes(de, eu));
+            var vence = mensagem.Rev > computador.Rev ||
+                (mensagem.Rev == computador.Rev && MaiorEmBytes(de, eu));
             // The sender's screen is kept when its request wins. It is also kept when the request
             // loses but its side faces the edge the sender already holds here. A losing request
             // for another edge leaves the screen alone.
@@ -942,57 +942,57 @@ public sealed class ArranjoDasBordas
             // This re-reads the record because the screen update above may have replaced it with
             // one carrying the new TelaMm. Writing Rev and OffsetMm onto the older copy would drop
             // that screen.
-            saber = _computadores[de];
+            computador = _computadores[de];
             if (mensagem.Side is not { } ladoDele)
             {
                 // Ele foi pra borda nenhuma.
                 TirarDaBorda(de);
                 _posicoes.Remove(de);
                 _escolhidos.Add(de);
-                _computadores[de] = saber with { Rev = mensagem.Rev, OffsetMm = 0 };
+                _computadores[de] = computador with { Rev = mensagem.Rev, OffsetMm = 0 };
                 return !RetratoSemTrava().Equals(antes);
             }
 
             // The sender's side is seen from its own screen, so here it sits on the opposite edge.
             var lado = DragSides.Oposta(ladoDele);
             // Na escala física, a espelhada NEGA o offset do remetente.
-            _computadores[de] = saber with { Rev = mensagem.Rev, OffsetMm = Arredondar(-mensagem.OffsetMm) };
+            _computadores[de] = computador with { Rev = mensagem.Rev, OffsetMm = Arredondar(-mensagem.OffsetMm) };
             var lugarDele = BordaSemTrava(de);
             // Its old edge is remembered only when it differs from the one it now takes, because
             // the displaced holder moves there below.
-            DragSide? lugarDoMeu = lugarDele is { } ld && ld != lado ? ld : null;
-            if (lugarDoMeu is { } velho)
+            DragSide? bordaAntigaDele = lugarDele is { } ld && ld != lado ? ld : null;
+            if (bordaAntigaDele is { } velho)
             {
                 _lugares.Remove(velho);
             }
 
             // Quem estava na borda que ele toma vai pra borda antiga dele, se houver.
             var espelhosListados = new List<Espelho>();
-            if (_lugares.TryGetValue(lado, out var atras) && atras != de)
+            if (_lugares.TryGetValue(lado, out var deslocado) && deslocado != de)
             {
                 _lugares.Remove(lado);
-                _posicoes.Remove(atras);
-                if (lugarDoMeu is { } o)
+                _posicoes.Remove(deslocado);
+                if (bordaAntigaDele is { } o)
                 {
-                    _lugares[o] = atras;
+                    _lugares[o] = deslocado;
                 }
 
                 // A displaced computer restarts at offset 0 on the sender's old edge, or on no
                 // edge, with a bumped rev and its own mirror. A displaced phone loses its chosen
                 // flag, so Aprender can place it again.
-                if (EhComputadorSemTrava(atras, alvos))
+                if (EhComputadorSemTrava(deslocado, alvos))
                 {
-                    var pedido = _computadores.GetValueOrDefault(atras) ?? new Computador(0, 0);
-                    _computadores[atras] = pedido with { Rev = Subir(pedido.Rev), OffsetMm = 0 };
-                    _escolhidos.Add(atras);
-                    if (EspelhoDe(atras) is { } espelhoAtras)
+                    var pedido = _computadores.GetValueOrDefault(deslocado) ?? new Computador(0, 0);
+                    _computadores[deslocado] = pedido with { Rev = Subir(pedido.Rev), OffsetMm = 0 };
+                    _escolhidos.Add(deslocado);
+                    if (EspelhoDe(deslocado) is { } espelhoDoDeslocado)
                     {
-                        espelhosListados.Add(espelhoAtras);
+                        espelhosListados.Add(espelhoDoDeslocado);
                     }
                 }
                 else
                 {
-                    _escolhidos.Remove(atras);
+                    _escolhidos.Remove(deslocado);
                 }
             }
 
@@ -1420,21 +1420,21 @@ public sealed class ArranjoDasBordas
         var espelhos = new List<Espelho>();
         foreach (var id in _computadores.Keys.Order(StringComparer.Ordinal).ToList())
         {
-            var antes1 = antes.GetValueOrDefault(id);
+            var lugarAntes = antes.GetValueOrDefault(id);
             var agora = BordaSemTrava(id);
             var posicao = _posicoes.GetValueOrDefault(id);
             var escolhido = _escolhidos.Contains(id);
             // Example: a computer now at fraction 0.2 on an edge with a 150 mm wall gets OffsetMm
             // 30. On an edge without a wall the offset is 0 and EspelhoDe gives no message, though
             // the rev is still bumped.
-            if (antes1.Borda != agora || antes1.Posicao != posicao || antes1.Escolhido != escolhido)
+            if (lugarAntes.Borda != agora || lugarAntes.Posicao != posicao || lugarAntes.Escolhido != escolhido)
             {
                 // Na MOLDURA NENHUMA não existe célula: o offset vai a zero.
                 var novo = agora is { } b && _paredes.TryGetValue(b, out var tela)
                     ? Arredondar(_posicoes.GetValueOrDefault(id) * Comprimento(tela, b))
                     : 0;
-                var saber = _computadores[id];
-                _computadores[id] = saber with { Rev = Subir(saber.Rev), OffsetMm = novo };
+                var computador = _computadores[id];
+                _computadores[id] = computador with { Rev = Subir(computador.Rev), OffsetMm = novo };
                 if (EspelhoDe(id) is { } espelho)
                 {
                     espelhos.Add(espelho);
@@ -1447,10 +1447,10 @@ public sealed class ArranjoDasBordas
 
     private Espelho? EspelhoDe(string id)
     {
-        var saber = _computadores[id];
+        var computador = _computadores[id];
         if (BordaSemTrava(id) is not { } borda)
         {
-            return new Espelho(id, DragArrange.SemBorda(saber.Rev));
+            return new Espelho(id, DragArrange.SemBorda(computador.Rev));
         }
 
         // A composição se decide nos milímetros e se envia com a tela da borda.
@@ -1461,7 +1461,7 @@ public sealed class ArranjoDasBordas
         }
 
         // The screen sent is this edge's wall, not the computer's own screen.
-        return new Espelho(id, new DragArrange(borda, saber.OffsetMm, telaDele, saber.Rev));
+        return new Espelho(id, new DragArrange(borda, computador.OffsetMm, telaDele, computador.Rev));
     }
 
     /// <summary>

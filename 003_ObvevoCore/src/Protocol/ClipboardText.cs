@@ -37,7 +37,7 @@ public static class ClipboardText
     /// <summary>Forma que sai para o fio: os '\r' antes de um LF caem, os '\r' soltos ficam, e o
     /// resultado e truncado a <paramref name="maxBytes" /> bytes UTF-8
     /// </summary>
-    public static (string texto, bool violou) FormaDoFio(string texto, int maxBytes = MaxBytes)
+    public static (string texto, bool cortado) FormaDoFio(string texto, int maxBytes = MaxBytes)
     => Truncate(QuebrasDoFio(texto, maxBytes + 1), maxBytes);
 
     /// <summary>
@@ -49,25 +49,25 @@ public static class ClipboardText
     {
         if (texto.IndexOf('\r') < 0)
             return texto.Length > limite ? texto[..limite] : texto;
-        var telas = Math.Min(texto.Length, limite);
-        var saida = new char[telas];
+        var capacidade = Math.Min(texto.Length, limite);
+        var saida = new char[capacidade];
         int pos = 0;
-        int acumular = 0;
+        int crsRetidos = 0;
         foreach (var caractere in texto)
         {
             // CRs are held until the next char decides their fate.
-            if (caractere == '\r') { acumular++; continue; }
+            if (caractere == '\r') { crsRetidos++; continue; }
             // A char other than LF writes out the held CRs. Before an LF they are discarded by the
             // reset below.
             if (caractere != '\n')
-                for (; acumular > 0 && pos < telas; acumular--) saida[pos++] = '\r';
-            acumular = 0;
-            if (pos == telas) break;
+                for (; crsRetidos > 0 && pos < capacidade; crsRetidos--) saida[pos++] = '\r';
+            crsRetidos = 0;
+            if (pos == capacidade) break;
             saida[pos++] = caractere;
-            if (pos == telas) break;
+            if (pos == capacidade) break;
         }
         // CRs at the very end have no LF after them, so they are kept.
-        while (acumular > 0 && pos < telas) { saida[pos++] = '\r'; acumular--; }
+        while (crsRetidos > 0 && pos < capacidade) { saida[pos++] = '\r'; crsRetidos--; }
         return new string(saida, 0, pos);
     }
 }
