@@ -326,7 +326,7 @@ public sealed class MirrorSession : IAsyncDisposable
     {
         var texto = envelope.Field("candidate");
         if (texto == null) return;
-        var inicio = new RTCIceCandidateInit
+        var candidato = new RTCIceCandidateInit
         {
             candidate = texto,
             sdpMid = envelope.Field("sdpMid"),
@@ -337,23 +337,23 @@ public sealed class MirrorSession : IAsyncDisposable
             // Buffering is decided under the lock. The addIceCandidate call below runs outside it.
             if (!_temDescricaoRemota || _conexao == null)
             {
-                _cedo.Add(inicio);
+                _cedo.Add(candidato);
                 return;
             }
         }
-        _conexao.addIceCandidate(inicio);
+        _conexao.addIceCandidate(candidato);
     }
 
     private void DrenarCandidatos(RTCPeerConnection conexao)
     {
-        RTCIceCandidateInit[] feitos;
+        RTCIceCandidateInit[] pendentes;
         lock (_trava)
         {
             _temDescricaoRemota = true;
-            feitos = _cedo.ToArray();
+            pendentes = _cedo.ToArray();
             _cedo.Clear();
         }
-        foreach (var c in feitos) conexao.addIceCandidate(c);
+        foreach (var c in pendentes) conexao.addIceCandidate(c);
     }
 
     private void Mudar(MirrorPhase fase)

@@ -57,18 +57,18 @@ public static class Nv12
             {
                 var u = nv12[linhaUv + i] - 128;
                 var v = nv12[linhaUv + i + 1] - 128;
-                var azulR = Vr * v;
-                var verdeRb = Ug * u + Vg * v;
-                var vermelhoB = Ub * u;
+                var vermelhoV = Vr * v;
+                var verdeUv = Ug * u + Vg * v;
+                var azulU = Ub * u;
 
                 for (var k = 0; k < 2 && i + k < largura; k++)
                 {
                     var escalaY = Y * (nv12[linhaY + i + k] - 16) + Meio;
                     var p = destino + (i + k) * 4;
 
-                    bgra[p] = Corte[Folga + ((escalaY + vermelhoB) >> 16)];               // B
-                    bgra[p + 1] = Corte[Folga + ((escalaY + verdeRb) >> 16)];             // G
-                    bgra[p + 2] = Corte[Folga + ((escalaY + azulR) >> 16)];               // R
+                    bgra[p] = Corte[Folga + ((escalaY + azulU) >> 16)];               // B
+                    bgra[p + 1] = Corte[Folga + ((escalaY + verdeUv) >> 16)];             // G
+                    bgra[p + 2] = Corte[Folga + ((escalaY + vermelhoV) >> 16)];               // R
                     bgra[p + 3] = 255;
                 }
             }

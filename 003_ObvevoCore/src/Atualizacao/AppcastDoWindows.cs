@@ -78,8 +78,8 @@ public static class AppcastDoWindows
         {
             // A refused item is logged and skipped without failing the feed. If no item is
             // accepted, the result is an empty list, not null.
-            var ok = LerItem(item, feed, out var motivo);
-            if (ok != null) itens.Add(ok);
+            var aceito = LerItem(item, feed, out var motivo);
+            if (aceito != null) itens.Add(aceito);
             else Diagnostico.Escrever("atualização: item \"" + (string)item.Element("title")
                 + "\" recusado: " + motivo);
         }

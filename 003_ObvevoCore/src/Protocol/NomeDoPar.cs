@@ -25,8 +25,7 @@ public static class NomeDoPar
         // Length is counted in UTF-16 units after trimming: 64 passes, 65 fails, and
         // whitespace-only becomes empty and fails.
         var nome = bruto.Trim();
-        var elementos = nome.Length;
-        return elementos >= 1 && elementos <= Maximo ? nome : null;
+        return nome.Length >= 1 && nome.Length <= Maximo ? nome : null;
     }
 
     /// <summary>

@@ -270,10 +270,10 @@ public sealed class IncomingTransfer(TransferOffer oferta, string destino) : IDi
                 ApagarOuAgendar(fim.Temporario);
                 // A mismatched file gets a receipt with an empty path, which still counts toward
                 // TakeFinalReceipts.
-                var clobadoParcial = new FileReceipt(fim.Indice, fim.Final, string.Empty,
+                var reciboDoHashErrado = new FileReceipt(fim.Indice, fim.Final, string.Empty,
                     fim.Bytes, FileOutcome.ChecksumMismatch);
-                using (_trava.EnterScope()) _recibos.Add(clobadoParcial);
-                return clobadoParcial;
+                using (_trava.EnterScope()) _recibos.Add(reciboDoHashErrado);
+                return reciboDoHashErrado;
             }
 
             final = Insistir("dar o nome definitivo", fim, relogio,

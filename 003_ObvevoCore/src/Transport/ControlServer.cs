@@ -717,13 +717,13 @@ public sealed class ControlServer : IDisposable
     public async Task<bool> SendDragAsync(string deviceId, DragMessage mensagem, CancellationToken ct = default)
     {
         // Edge messages are sent often, so their refusals and failures are kept out of the log.
-        var bordaHorizontal = mensagem is DragEdge;
+        var borda = mensagem is DragEdge;
         if (!_sessoes.TryGetValue(deviceId, out var sessao) || sessao.Canal is not { } canal) return false;
         // The peer must announce drag or the computer-drag capability before any drag message goes
         // out.
         if (!sessao.Capacidades.Contains("drag") && !DragProtocol.ArrastaComComputador(sessao.Capacidades))
         {
-            if (!bordaHorizontal)
+            if (!borda)
                 Log?.Invoke($"{mensagem.Type} não sai para {sessao.Nome}: o aparelho não anuncia drag nem drag.computer");
             return false;
         }
@@ -731,7 +731,7 @@ public sealed class ControlServer : IDisposable
         if (DragSides.De(mensagem) is { } lado
             && !DragSides.DoPar(sessao.Capacidades).Contains(lado))
         {
-            if (!bordaHorizontal)
+            if (!borda)
                 Log?.Invoke($"{mensagem.Type} não sai para {sessao.Nome}: o aparelho não anuncia drag.edges");
             return false;
         }
@@ -744,7 +744,7 @@ public sealed class ControlServer : IDisposable
         }
         catch (Exception e)
         {
-            if (!bordaHorizontal)
+            if (!borda)
                 Log?.Invoke($"{mensagem.Type} para {sessao.Nome} não saiu: {e.GetType().Name}: {e.Message}");
             return false;
         }

@@ -28,12 +28,12 @@ public sealed class ScreenInviteTokens
         var exibido = Base64Url.EncodeToString(bruto);
         // Stores the ASCII bytes of the Base64Url text, not the raw 32 bytes, so Consume compares
         // against what the client sends. For example, 32 bytes encode to 43 characters.
-        var forense = Encoding.ASCII.GetBytes(exibido);
+        var bytesDoToken = Encoding.ASCII.GetBytes(exibido);
         var expira = _relogio.GetUtcNow() + _validade;
         lock (_trava)
         {
             Podar();
-            _entradas.Add(new Entrada(id, forense, deviceId, expira));
+            _entradas.Add(new Entrada(id, bytesDoToken, deviceId, expira));
         }
         // The lifetime is reported in milliseconds, e.g. 60 s becomes 60000.
         return new ScreenInvitePayload(id.ToString("D"), exibido, mode, (int)_validade.TotalMilliseconds);

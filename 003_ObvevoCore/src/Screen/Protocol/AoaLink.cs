@@ -49,12 +49,12 @@ public static class AoaLink
   /// </summary>
   private static byte[] Record(byte kind, ReadOnlySpan<byte> body)
   {
-    var global = new byte[RecordHeaderSize + body.Length];
-    global[0] = kind;
+    var registro = new byte[RecordHeaderSize + body.Length];
+    registro[0] = kind;
     // 3 reservados zero.
-    System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(global.AsSpan(4), (uint)body.Length);
-    body.CopyTo(global.AsSpan(RecordHeaderSize));
-    return global;
+    System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(registro.AsSpan(4), (uint)body.Length);
+    body.CopyTo(registro.AsSpan(RecordHeaderSize));
+    return registro;
   }
 
   public static byte[] EncodeOpen(ReadOnlySpan<byte> nonce)

@@ -46,7 +46,7 @@ public sealed record ScreenSessionPayload(
         // that came through Parse.
         o = StrictJson.RequireObject(o, "payload");
         var content = StrictJson.Objeto(o, "content");
-        var local = new ScreenSessionPayload(
+        var payload = new ScreenSessionPayload(
             StrictJson.Inteiro(o, "proto"),
             StrictJson.Inteiro(o, "session"),
             StrictJson.Enumerado<ScreenCodec>(o, "codec", ScreenWireNames.Codec),
@@ -62,13 +62,13 @@ public sealed record ScreenSessionPayload(
             ScreenInputState.FromJson(StrictJson.Objeto(o, "input"), "input"));
         // Proto, session, size, frame rate and bitrate must all be strictly positive, so a zero or
         // negative value in any of them rejects the whole session message.
-        StrictJson.Require(local.Proto > 0 && local.Session > 0 && local.Width > 0 && local.Height > 0 && local.Fps > 0
-                           && local.BitrateKbps > 0, "campo numérico da session fora da faixa");
+        StrictJson.Require(payload.Proto > 0 && payload.Session > 0 && payload.Width > 0 && payload.Height > 0 && payload.Fps > 0
+                           && payload.BitrateKbps > 0, "campo numérico da session fora da faixa");
         // The shown area may start at the origin but must have a positive width and height, so a
         // zero-sized area is rejected.
-        StrictJson.Require(local.Content.X >= 0 && local.Content.Y >= 0 && local.Content.W > 0 && local.Content.H > 0,
+        StrictJson.Require(payload.Content.X >= 0 && payload.Content.Y >= 0 && payload.Content.W > 0 && payload.Content.H > 0,
                            "content inválido");
-        return local;
+        return payload;
     }
 
     public byte[] ToJson() => Escrita.Json(w =>
@@ -106,14 +106,14 @@ public sealed record ScreenStatePayload(ScreenStateName State, ScreenInputState?
         // Input is optional in a state update, and an absent object leaves Input null instead of
         // producing a default state.
         var input = inputElement == null ? null : ScreenInputState.FromJson(inputElement.Value, "input");
-        var local = new ScreenStatePayload(
+        var payload = new ScreenStatePayload(
             StrictJson.Enumerado<ScreenStateName>(o, "state", ScreenWireNames.State),
             input,
             StrictJson.TextoOpc(o, "detail"));
         // Detail is optional, but when present it is limited to 512 UTF-16 characters; an empty
         // string passes.
-        if (local.Detail != null) StrictJson.Require(local.Detail.Length <= 512, "detail longo demais");
-        return local;
+        if (payload.Detail != null) StrictJson.Require(payload.Detail.Length <= 512, "detail longo demais");
+        return payload;
     }
 
     public byte[] ToJson() => Escrita.Json(w =>
