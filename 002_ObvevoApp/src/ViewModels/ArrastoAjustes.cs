@@ -138,13 +138,13 @@ public sealed class ArrastoAjustes
     /// Volta ao retrato e às cores dados; as bordas cuja cor mudou vão ao Desfazer.
     public void Restaurar(ArranjoDasBordas.Retrato retrato, CoresDasBordas cores)
     {
-        HashSet<DragSide> semClamp;
+        HashSet<DragSide> bordasPintadas;
         lock (_trava)
         {
             // Collects the edges whose colour differs between the current colours and the given
             // ones; only these go to Desfazer.
-            semClamp = new HashSet<DragSide>();
-            foreach (var borda in DragSides.Todas.Where(borda => _cores[borda] != cores[borda])) { semClamp.Add(borda); }
+            bordasPintadas = new HashSet<DragSide>();
+            foreach (var borda in DragSides.Todas.Where(borda => _cores[borda] != cores[borda])) { bordasPintadas.Add(borda); }
 
             // The colours are replaced before Desfazer and Mandar, so the mirrors sent afterwards
             // already carry the new colours.
@@ -153,7 +153,7 @@ public sealed class ArrastoAjustes
 
         // The non-short-circuit | makes Desfazer run even when colours changed, and a colour
         // change alone is enough to save and notify.
-        if (Arranjo.Desfazer(retrato, semClamp, out var espelhos) | semClamp.Count > 0)
+        if (Arranjo.Desfazer(retrato, bordasPintadas, out var espelhos) | bordasPintadas.Count > 0)
         {
             GravarEAvisar();
         }

@@ -208,12 +208,12 @@ public sealed partial class AtualizacaoDoApp : ObservableObject, IDisposable
         }
         // Outra versão baixando tira a já baixada, para a instalação não seguir o binário anterior.
         if (!_pedida) { _pronta = null; _esperaAVista = false; }
-        var compartilhado2 = new ProgressoCompartilhado();
-        compartilhado2.Assinar(progresso);
-        var tarefa2 = _atualizador.BaixarAsync(item, compartilhado2, ct);
-        _downloadEmCurso = (item.Versao, tarefa2, compartilhado2);
-        try { return await tarefa2; }
-        finally { if (_downloadEmCurso is { } atual && atual.Tarefa == tarefa2) _downloadEmCurso = null; }
+        var compartilhado = new ProgressoCompartilhado();
+        compartilhado.Assinar(progresso);
+        var tarefa = _atualizador.BaixarAsync(item, compartilhado, ct);
+        _downloadEmCurso = (item.Versao, tarefa, compartilhado);
+        try { return await tarefa; }
+        finally { if (_downloadEmCurso is { } atual && atual.Tarefa == tarefa) _downloadEmCurso = null; }
     }
 
     // O download em segundo plano: pronto, a versão espera o próximo momento livre ou o Sair. Falhou, fica o aviso.

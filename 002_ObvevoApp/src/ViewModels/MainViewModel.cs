@@ -1006,9 +1006,9 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             _ajustesDoScreen,
             LicencaDoScreen,
             par => _confianca.Find(Convert.FromHexString(par.FingerprintHex))?.DisplayName);
-        if (_motorDoScreen is { } motorDoCabo)
+        if (_motorDoScreen is { } motor)
         {
-            motorDoCabo.Host.Event += AoEventoDoCabo;
+            motor.Host.Event += AoEventoDoCabo;
         }
         // The server is built with the Screen host, and LigarServidor then hands the motor this
         // server. The two are wired both ways. The licence lambda reads _licenca, which is only
@@ -2141,9 +2141,9 @@ public partial class MainViewModel : ViewModelBase, IDisposable
                     }
 
                     // A imagem é gravada na pasta do avulso e enviada de lá.
-                    string pastaDaImagem = PastaDoAvulso.Gravar(imagem.Png, DateTime.Now);
+                    string caminhoDaImagem = PastaDoAvulso.Gravar(imagem.Png, DateTime.Now);
                     return FraseDoAviso.Do(
-                        await _servidor.SendClipboardImageAsync(deviceId, pastaDaImagem),
+                        await _servidor.SendClipboardImageAsync(deviceId, caminhoDaImagem),
                         nome, plataforma, true);
                 default:
                     return null;
@@ -2592,13 +2592,13 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         var porId = pares
             .DistinctBy(p => p.DeviceId, StringComparer.Ordinal)
             .ToDictionary(p => p.DeviceId, StringComparer.Ordinal);
-        var nomes = new List<ScreenTabletItem>();
-        nomes.AddRange(conectados
+        var tablets = new List<ScreenTabletItem>();
+        tablets.AddRange(conectados
             .Where(par => porId.TryGetValue(par.DeviceId, out TrustedPeer? p)
                           && (p.Platform.Equals("android", StringComparison.OrdinalIgnoreCase)
                               || (EIos(p.Platform) && capacidades(par.DeviceId).Contains("screen.client"))))
             .Select(par => new ScreenTabletItem(par.DeviceId, par.DisplayName)));
-        return nomes;
+        return tablets;
     }
 
     /// <summary>

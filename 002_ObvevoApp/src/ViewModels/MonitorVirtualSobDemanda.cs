@@ -476,17 +476,17 @@ internal sealed class MonitorVirtualSobDemanda : IDisposable
 
             _fonte.Atualizar();
 
-            var saidasG = Saidas();
-            var vddG = saidasG.FirstOrDefault(s => s.DoVdd);
+            var saidas = Saidas();
+            var vdd = saidas.FirstOrDefault(s => s.DoVdd);
 
-            if (vddG is null)
+            if (vdd is null)
             {
                 _log($"monitor virtual: já fora da área de trabalho ({rotulo})");
 
                 return;
             }
 
-            _ui.ViuOMonitorDoVdd(vddG);
+            _ui.ViuOMonitorDoVdd(vdd);
 
             if (_ui.TrabalhandoNoMonitorVirtual)
             {
@@ -497,7 +497,7 @@ internal sealed class MonitorVirtualSobDemanda : IDisposable
 
             // With every display virtual, taking it off would leave no screen. The message is
             // logged only once.
-            if (saidasG.All(s => s.DoVdd))
+            if (saidas.All(s => s.DoVdd))
             {
                 lock (_trava)
                 {
@@ -582,10 +582,10 @@ internal sealed class MonitorVirtualSobDemanda : IDisposable
 
                         _fonte.Atualizar();
 
-                        var fase = ResolucaoDoMonitor.Principal(Saidas());
+                        var principal = ResolucaoDoMonitor.Principal(Saidas());
 
                         // If the primary stays on the virtual monitor, taking it off is skipped.
-                        if (fase?.DoVdd == true)
+                        if (principal?.DoVdd == true)
                         {
                             fica = "é a principal do Windows, e a principal não voltou ao monitor de verdade";
 

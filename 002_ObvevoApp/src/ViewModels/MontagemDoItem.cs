@@ -132,14 +132,14 @@ public static class Cortina
     public static MontagemDoItem Espelho(IEnumerable<SendTargetItem> androids, int conectados)
     {
         // This uses the same order as Titulo and the clipboard list, so menus and header agree.
-        var lista_ordem = NaOrdem(androids);
+        var naOrdem = NaOrdem(androids);
         // With no Android, the hint depends on the total count. For example, conectados 2 with no
         // Android gives SoOAndroid, and conectados 0 gives NenhumAparelhoConectado.
-        return lista_ordem.Count switch
+        return naOrdem.Count switch
         {
             0 => MontagemDoItem.Apagado(CortinaTextos.T(conectados > 0 ? CortinaTextos.SoOAndroid : CortinaTextos.NenhumAparelhoConectado)),
-            1 => MontagemDoItem.Para(lista_ordem[0].DeviceId),
-            _ => MontagemDoItem.Em(lista_ordem.Select(a => new OpcaoDoItem(a.DeviceId, a.DisplayName)).ToList()),
+            1 => MontagemDoItem.Para(naOrdem[0].DeviceId),
+            _ => MontagemDoItem.Em(naOrdem.Select(a => new OpcaoDoItem(a.DeviceId, a.DisplayName)).ToList()),
         };
     }
 
@@ -148,22 +148,22 @@ public static class Cortina
     public static MontagemDoItem Monitor(IEnumerable<ScreenTabletItem> tablets, bool convidando)
     {
         // Same ordering rule as NaOrdem, written out because the items are ScreenTabletItem.
-        var lista_do_comprador = tablets
+        var tabletsNaOrdem = tablets
             .OrderBy(t => t.DisplayName, StringComparer.CurrentCultureIgnoreCase)
             .ThenBy(t => t.DeviceId, StringComparer.Ordinal)
             .ToList();
         // The empty check runs before convidando, so "no tablet" wins over inviting.
-        if (lista_do_comprador.Count == 0)
+        if (tabletsNaOrdem.Count == 0)
             return MontagemDoItem.Apagado(ScreenTextos.T("Nenhum tablet conectado"));
         // While inviting, the item is disabled with a null hint, even when tablets are present.
         if (convidando)
             return MontagemDoItem.Apagado(null);
         // A single tablet is acted on directly, with no submenu.
-        if (lista_do_comprador.Count == 1)
-            return MontagemDoItem.Para(lista_do_comprador[0].DeviceId);
+        if (tabletsNaOrdem.Count == 1)
+            return MontagemDoItem.Para(tabletsNaOrdem[0].DeviceId);
 
         var lista = new List<OpcaoDoItem>();
-        lista.AddRange(lista_do_comprador.Select(t => new OpcaoDoItem(t.DeviceId, t.DisplayName)));
+        lista.AddRange(tabletsNaOrdem.Select(t => new OpcaoDoItem(t.DeviceId, t.DisplayName)));
 
         return MontagemDoItem.Em(lista);
     }

@@ -36,7 +36,7 @@ internal sealed class PecasDoMotor
     public required RegistroDoScreen Registro { get; init; }
 
     /// <summary>Quais codificadores este Windows põe na mesa.</summary>
-    public required Func<(IReadOnlyList<string> Nomes, IReadOnlyList<string> Fora)> Codificadores { get; init; }
+    public required Func<(IReadOnlyList<string> Hardware, IReadOnlyList<string> Software)> Codificadores { get; init; }
 
     /// <summary>
     /// A pasta aonde o zip do "Gerar e mandar para os devs" vai parar: o Downloads do

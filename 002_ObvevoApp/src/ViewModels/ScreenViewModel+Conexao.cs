@@ -255,7 +255,7 @@ public sealed partial class ScreenViewModel
 
 		// The session is taken before Fase changes, so a change of device or mode can be detected
 		// below.
-		string? aoFimDaFase = Sessao?.DeviceId;
+		string? dispositivoAntes = Sessao?.DeviceId;
 		ScreenMode? modoAntes = Sessao?.Mode;
 
 		Fase = fase;
@@ -305,7 +305,7 @@ public sealed partial class ScreenViewModel
 			Diagnostico.Escrever("screen: falha interna: " + interna.Text);
 		}
 
-		if (aoFimDaFase != Sessao?.DeviceId || modoAntes != Sessao?.Mode)
+		if (dispositivoAntes != Sessao?.DeviceId || modoAntes != Sessao?.Mode)
 		{
 			NotificarModo();
 		}

@@ -271,14 +271,14 @@ public sealed partial class ScreenViewModel
 			}
 			// Outros leaves out the main display, so a virtual output that took the main display
 			// is not counted here.
-			IReadOnlyList<SaidaDeVideo> principal = ResolucaoDoMonitor.Outros(_saidas.Listar());
-			if (principal.FirstOrDefault(s => s.DoVdd) is { } aoVivo)
+			IReadOnlyList<SaidaDeVideo> outros = ResolucaoDoMonitor.Outros(_saidas.Listar());
+			if (outros.FirstOrDefault(s => s.DoVdd) is { } aoVivo)
 			{
 				return aoVivo;
 			}
 			if (tentativa >= TentativasDoMonitorNovo)
 			{
-				var novos = principal.Where(s => s.Modelo is null).ToList();
+				var novos = outros.Where(s => s.Modelo is null).ToList();
 				return novos.FirstOrDefault(s => !antes.Contains(s.GdiName)) ?? novos.FirstOrDefault();
 			}
 			await Task.Delay(IntervaloDoMonitorNovo, _tempo);
