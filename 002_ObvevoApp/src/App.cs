@@ -350,12 +350,12 @@ public class App : Application
     private void RefazerItemDoClipboard()
     {
         if (_itemDoClipboard is null || _modelo is null) return;
-        ItemDaBandeja motivo = BandejaDoClipboard.Montar(_modelo.ClipboardTargets);
-        _itemDoClipboard.IsEnabled = motivo.Habilitado;
-        _itemDoClipboard.ToolTip = motivo.Dica;
+        ItemDaBandeja itemMontado = BandejaDoClipboard.Montar(_modelo.ClipboardTargets);
+        _itemDoClipboard.IsEnabled = itemMontado.Habilitado;
+        _itemDoClipboard.ToolTip = itemMontado.Dica;
         // With no single target this is null and a click on the top item does nothing.
-        _alvoDoClipboard = motivo.DeviceId;
-        if (motivo.Submenu is not { } opcoes)
+        _alvoDoClipboard = itemMontado.DeviceId;
+        if (itemMontado.Submenu is not { } opcoes)
         {
             // No submenu: the item itself is the click target.
             _itemDoClipboard.Menu = null;
@@ -457,9 +457,9 @@ public class App : Application
     private void RefazerItemDoOrganizar()
     {
         if (_itemDoOrganizar is null || _modelo is null) return;
-        BandejaDoArrasto.Item motivo = _modelo.ItemDoOrganizar();
-        _itemDoOrganizar.IsVisible = motivo.Visivel;
-        _itemDoOrganizar.Header = motivo.Rotulo;
+        BandejaDoArrasto.Item item = _modelo.ItemDoOrganizar();
+        _itemDoOrganizar.IsVisible = item.Visivel;
+        _itemDoOrganizar.Header = item.Rotulo;
     }
 
     private async Task MostrarNovidadesAsync(bool usoAnterior)

@@ -408,31 +408,31 @@ internal static partial class ComandosDeTeste
         var palavras = new List<string>();
         var atual = new System.Text.StringBuilder();
         var citada = false;
-        var vazia = false; // aspas vazias também são palavra
+        var temPalavra = false; // aspas vazias também são palavra
         foreach (var caractere in texto)
         {
             if (caractere == '"')
             {
                 citada = !citada;
-                vazia = true;
+                temPalavra = true;
             }
             else if (char.IsWhiteSpace(caractere) && !citada)
             {
-                if (vazia)
+                if (temPalavra)
                 {
                     palavras.Add(atual.ToString());
                     atual.Clear();
-                    vazia = false;
+                    temPalavra = false;
                 }
             }
             else
             {
                 atual.Append(caractere);
-                vazia = true;
+                temPalavra = true;
             }
         }
 
-        if (vazia)
+        if (temPalavra)
         {
             palavras.Add(atual.ToString());
         }

@@ -68,9 +68,9 @@ public sealed class ConjuntoDeTelas
         var doVdd = Enumerable.Range(0, saidas.Count).Where(i => EhMonitorVirtual(saidas[i])).ToHashSet();
 
         // Se todas as saídas são virtuais, nenhuma é tratada como virtual.
-        var soReais = doVdd.Count == saidas.Count;
+        var todasVirtuais = doVdd.Count == saidas.Count;
         // This also keeps reais non-empty, so reais[0] below is always valid.
-        var virtuais = soReais ? new HashSet<int>() : doVdd;
+        var virtuais = todasVirtuais ? new HashSet<int>() : doVdd;
 
         var reais = Enumerable.Range(0, saidas.Count).Where(i => !virtuais.Contains(i)).ToList();
         var saidasReais = reais.Select(i => saidas[i]).ToList();

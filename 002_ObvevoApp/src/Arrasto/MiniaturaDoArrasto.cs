@@ -21,7 +21,7 @@ public static class MiniaturaDoArrasto
         // If none of the paths gives an inspected file, no DragStart is built at all.
         var arquivos = OutgoingTransfer.Inspecionar(caminhos);
         if (arquivos.Count == 0) return null;
-        var miniatura = arquivos[0];
+        var alvo = arquivos[0];
         // The count is of the paths passed in, not of the files inspected.
         var total = caminhos.Count;
         // Os versos da pilha: as miniaturas do segundo e do terceiro arquivo, menores que a do alvo.
@@ -31,11 +31,11 @@ public static class MiniaturaDoArrasto
         // The count is sent only for more than one file. A single file sends null.
         return new DragStart(
             dragId,
-            miniatura.Name,
-            miniatura.Size,
+            alvo.Name,
+            alvo.Size,
             tela,
-            OutgoingTransfer.TipoMime(miniatura.Name),
-            JpegBase64(miniatura.Path),
+            OutgoingTransfer.TipoMime(alvo.Name),
+            JpegBase64(alvo.Path),
             total is > 1 ? total : null,
             versos);
     }
@@ -46,16 +46,16 @@ public static class MiniaturaDoArrasto
     /// </summary>
     public static IReadOnlyList<string>? Pilha(IReadOnlyList<string?> miniaturas)
     {
-        var acampadas = new List<string>(2);
+        var validas = new List<string>(2);
         foreach (var miniatura in miniaturas.Take(2))
         {
             // This stops at the first missing thumbnail instead of skipping it, so the stack never
             // has a gap.
             if (miniatura is null) break;
-            acampadas.Add(miniatura);
+            validas.Add(miniatura);
         }
         // An empty stack is sent as null, never as an empty list.
-        return acampadas.Count > 0 ? acampadas : null;
+        return validas.Count > 0 ? validas : null;
     }
 
     /// <summary>O <c>Jpeg</c> em base64, ou null quando não há miniatura.</summary>

@@ -69,8 +69,8 @@ public sealed record ParedeDeFora(DragSide Lado, int Tela, int Coordenada, Trech
         {
             // A parede que segura o cursor é a que mais sobressai do bloco de monitores: a menor
             // coordenada à esquerda e em cima, a maior à direita e embaixo.
-            var duraPraCima = lado is DragSide.Left or DragSide.Top;
-            var maisDeFora = duraPraCima
+            var menorEhDeFora = lado is DragSide.Left or DragSide.Top;
+            var maisDeFora = menorEhDeFora
                 ? candidatas.Min(i => Borda(lado, telas[i]))
                 : candidatas.Max(i => Borda(lado, telas[i]));
             var centro = Centro(lado, telas[preferida]);

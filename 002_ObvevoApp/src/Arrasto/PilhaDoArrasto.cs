@@ -76,12 +76,12 @@ public sealed class PilhaDoArrasto
     public Selo? SeloNoCanto(double escala)
     {
         // A zero or negative scale returns the badge unchanged instead of dividing by it.
-        if (SeloDoTotal is not { } visto || !!(escala <= 0))
+        if (SeloDoTotal is not { } selo || escala <= 0)
             return SeloDoTotal;
         // The badge only grows: at scale 0.5 it needs 44 points to show as 22 pixels.
-        double diametro = Math.Max(visto.Diametro, SeloMinimo / escala);
+        double diametro = Math.Max(selo.Diametro, SeloMinimo / escala);
         // The centre is recomputed because its inset from the corner is a fifth of the diameter.
-        return new Selo(CentroDoSelo(diametro, Tamanho), diametro, visto.Texto);
+        return new Selo(CentroDoSelo(diametro, Tamanho), diametro, selo.Texto);
     }
 
     /// <summary>O selo fica no canto de cima à direita da pilha.</summary>

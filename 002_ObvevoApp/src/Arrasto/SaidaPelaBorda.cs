@@ -84,19 +84,19 @@ public sealed class SaidaPelaBorda
     /// <summary>O arquivo do Finder/Explorer encostou numa borda. Devolve <c>false</c> só se ele está fora da faixa.</summary>
     public bool Encostou(DragSide lado, IReadOnlyList<string> caminhos, double posDip, TelaDoArrasto tela)
     {
-        var padrao = DragSides.ParaFio(lado);
+        var nomeDoLado = DragSides.ParaFio(lado);
         var quantidade = caminhos.Count;
         // Returns false only for an empty list or one over the limit. Missing licence or receiver
         // still returns true with nothing sent.
         if (quantidade == 0)
         {
-            _log($"arrasto na borda {padrao} recusado: sem arquivo comum");
+            _log($"arrasto na borda {nomeDoLado} recusado: sem arquivo comum");
             return false;
         }
         // The 10 in this log line and in ItensDemais is written out separately from CabeNaFaixa.
         if (!ModeloDoArrasto.CabeNaFaixa(quantidade))
         {
-            _log($"arrasto na borda {padrao} recusado: {quantidade} itens, acima do limite de {10}");
+            _log($"arrasto na borda {nomeDoLado} recusado: {quantidade} itens, acima do limite de {10}");
             ItensDemais(lado, posDip, tela);
             return false;
         }
@@ -104,13 +104,13 @@ public sealed class SaidaPelaBorda
         // Sem licença o arquivo dá no Finder e nada sai: o mesmo veto do outro arrasto, na borda.
         if (!_licenciado())
         {
-            _log($"arquivo encostou na borda {padrao}: sem licença, nada sai");
+            _log($"arquivo encostou na borda {nomeDoLado}: sem licença, nada sai");
             return true;
         }
         var destino = Destino(lado);
         if (destino is null)
         {
-            _log($"arquivo encostou na borda {padrao}: nenhum aparelho recebe");
+            _log($"arquivo encostou na borda {nomeDoLado}: nenhum aparelho recebe");
             return true;
         }
 
@@ -130,7 +130,7 @@ public sealed class SaidaPelaBorda
         }
         _arrasto.UltimaSaida = new SaidaNaBorda(dragId, lado, posDip, tela);
         _arrasto.Vista?.BrilhoSaindo(tela, lado, posDip, CorDa(lado));
-        _log($"arquivo encostou na borda {padrao}{De(tela)} para {destino}: {quantidade} arquivo(s)");
+        _log($"arquivo encostou na borda {nomeDoLado}{De(tela)} para {destino}: {quantidade} arquivo(s)");
         // Fire and forget; MandarInicioAsync catches its own exceptions.
         _ = IniciarQuandoMontarAsync(dragId, destino, lado, montagem);
         return true;
@@ -298,7 +298,7 @@ public sealed class SaidaPelaBorda
     /// </summary>
     public async Task SoltouAsync(DragSide lado, IReadOnlyList<string> caminhos, double posDip, TelaDoArrasto tela)
     {
-        var padrao = DragSides.ParaFio(lado);
+        var nomeDoLado = DragSides.ParaFio(lado);
         ModeloDoArrasto.Saida? saida;
         Task<DragStart?>? montagem;
         Task<bool>? envioDoInicio;
@@ -315,14 +315,14 @@ public sealed class SaidaPelaBorda
         }
         if (saida?.Recusada == true)
         {
-            _log($"soltou na borda {padrao}: o aparelho já tinha recusado, nada sai");
+            _log($"soltou na borda {nomeDoLado}: o aparelho já tinha recusado, nada sai");
             return;
         }
         // No soltar, a oferta que ficou seca no tempo de o cursor cruzar a borda: ninguém recusou.
         var destino = saida?.DeviceId ?? Destino(lado);
         if (destino is null)
         {
-            _log($"soltou na borda {padrao}: sem aparelho, nada sai");
+            _log($"soltou na borda {nomeDoLado}: sem aparelho, nada sai");
             return;
         }
         // A drop with no recorded output gets a fresh id.
@@ -332,7 +332,7 @@ public sealed class SaidaPelaBorda
         // quantidade desde o fim do que saiu, os arquivos valem; só falta a descrição deles.
         if (!ModeloDoArrasto.CabeNaFaixa(caminhos.Count))
         {
-            _log($"soltou na borda {padrao}: {caminhos.Count} arquivos, acima do limite, nada sai");
+            _log($"soltou na borda {nomeDoLado}: {caminhos.Count} arquivos, acima do limite, nada sai");
             if (iniciado)
                 _ = _mandar(destino, new DragCancel(dragId));
             else if (envioDoInicio is not null)
@@ -346,7 +346,7 @@ public sealed class SaidaPelaBorda
         _arrasto.UltimaSaida = new SaidaNaBorda(dragId, lado, posDip, tela);
         Modelo.Usou(destino);
         _arrasto.Vista?.Clarao(tela, lado, posDip, CorDa(lado));
-        _log($"arrasto para {destino}: {caminhos.Count} arquivo(s) pela borda {padrao}");
+        _log($"arrasto para {destino}: {caminhos.Count} arquivo(s) pela borda {nomeDoLado}");
 
         var lancamento = new DragLaunch(dragId, YParaFora(lado, destino, posDip, tela), lado,
             VelocidadeDaBorda, LarguraDaBorda);

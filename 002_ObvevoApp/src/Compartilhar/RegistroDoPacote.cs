@@ -86,12 +86,12 @@ internal static class RegistroDoPacote
         {
             // Removals run one at a time in the decision's order, and the first failure stops
             // before anything is added.
-            var tiro = await Esperar(gerente.RemovePackageAsync(nomeCompleto)).ConfigureAwait(false);
-            Diagnostico.Escrever(tiro == null
+            var falhaAoRemover = await Esperar(gerente.RemovePackageAsync(nomeCompleto)).ConfigureAwait(false);
+            Diagnostico.Escrever(falhaAoRemover == null
                 ? "compartilhar: " + nomeCompleto + " removido"
-                : "compartilhar: " + nomeCompleto + " NÃO removido: " + tiro);
+                : "compartilhar: " + nomeCompleto + " NÃO removido: " + falhaAoRemover);
 
-            if (tiro != null)
+            if (falhaAoRemover != null)
             {
                 // Sem o antigo tirado, não dá pra instalar o novo no mesmo nome.
                 return;

@@ -68,18 +68,18 @@ public sealed class BordasDoArrasto
         var encaixadas = new List<string>();
         foreach (var borda in _bordas)
         {
-            var leitura = _saida.Destino(borda.Lado);
+            var destino = _saida.Destino(borda.Lado);
 
             // Só fica à mostra a faixa do lado que tem destino, parede e tela.
-            if (leitura is not null
+            if (destino is not null
                 && conjunto.NaParede(borda.Lado) is (var parede, var tela)
                 && parede is not null
                 && tela is not null
-                && FaixasDaBorda.Quadro(parede, tela) is { } maior)
+                && FaixasDaBorda.Quadro(parede, tela) is { } quadro)
             {
-                borda.Posicionar(maior, tela);
+                borda.Posicionar(quadro, tela);
                 if (!borda.IsVisible) borda.Show();
-                encaixadas.Add($"{DragSides.ParaFio(borda.Lado)} para {leitura}");
+                encaixadas.Add($"{DragSides.ParaFio(borda.Lado)} para {destino}");
                 continue;
             }
 

@@ -121,9 +121,9 @@ public partial class CurtainWindow : Window
         // WorkingArea is in physical pixels, so dividing by Scaling gives device-independent units
         // before the margins are taken off. For example, 1080 px at scale 1.5 gives 720 − 24 =
         // 696, under the 700 cap. At scale 1 with 1040 px, 1016 is capped to 700.
-        var do10 = tela is null ? Teto : tela.WorkingArea.Height / tela.Scaling - 2 * Margem;
+        var alturaUtil = tela is null ? Teto : tela.WorkingArea.Height / tela.Scaling - 2 * Margem;
         // Never below MinHeight, even on a very short working area.
-        var teto = Math.Max(MinHeight, Math.Min(Teto, do10));
+        var teto = Math.Max(MinHeight, Math.Min(Teto, alturaUtil));
         MaxHeight = teto;
         // O Miolo (o painel) desconta o que fica em volta dele.
         Miolo.MaxHeight = teto - EmVoltaDoMiolo;

@@ -86,11 +86,11 @@ namespace Obvevo.App.Views
                 FrameSize is { } incluiMoldura
                     ? Math.Max(0, incluiMoldura.Height - ClientSize.Height)
                     : MolduraEstimada;
-            double eMinimo = AlturaQueCabe(Height, MinHeight, Util(tela), moldura);
+            double cabe = AlturaQueCabe(Height, MinHeight, Util(tela), moldura);
             // The height is only ever reduced here, never grown.
-            if (eMinimo < Height)
+            if (cabe < Height)
             {
-                Height = eMinimo;
+                Height = cabe;
             }
 
             // Se a janela já cabe inteira na vertical da área de trabalho,

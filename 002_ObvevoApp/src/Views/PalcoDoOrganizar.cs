@@ -415,8 +415,7 @@ public sealed class PalcoDoOrganizar : Canvas
             // Counts as held only while a drag is active and this device is the one dragged.
             var pego = m.Arrastando && m.Arrastado == aparelho.DeviceId;
             var borda = m.BordaDe(aparelho.DeviceId);
-            Point quadro;
-            quadro = pego
+            var canto = pego
                 ? GeometriaDoOrganizar.NoCursor(peca.Tipo, m.Ponto)
                 : borda is { } na
                     ? GeometriaDoOrganizar.NaBorda(peca.Tipo, na, m.PosicaoDe(aparelho.DeviceId), largura)
@@ -424,7 +423,7 @@ public sealed class PalcoDoOrganizar : Canvas
 
             // A peça pega segue o cursor sem deslize, e a recém-criada vai direto ao lugar.
             peca.Caixa.Transitions = animar && !pego && peca.Posta ? peca.Deslize : null;
-            PorEm(peca.Caixa, quadro);
+            PorEm(peca.Caixa, canto);
             peca.Posta = true;
             // Added pieces come after the stage's fixed controls, which have the default ZIndex 0.
             // The dragged piece at 20 also draws above the other pieces at 2.
@@ -438,9 +437,9 @@ public sealed class PalcoDoOrganizar : Canvas
             peca.Nome.Text = aparelho.Nome;
             // The name goes to its other side only for a piece resting on the left edge. While
             // held, LugarDoNome gets no border.
-            var face = borda is DragSide.Left && !pego;
+            var nomeEmCima = borda is DragSide.Left && !pego;
             Point lugarDoNome;
-            lugarDoNome = GeometriaDoOrganizar.LugarDoNome(peca.Tipo, face, pego ? null : borda);
+            lugarDoNome = GeometriaDoOrganizar.LugarDoNome(peca.Tipo, nomeEmCima, pego ? null : borda);
             PorEm(peca.Nome, lugarDoNome);
             AutomationProperties.SetName(peca.Caixa, m.NomeAcessivel(aparelho));
         }
@@ -468,21 +467,20 @@ public sealed class PalcoDoOrganizar : Canvas
     private Peca NovaPeca(AparelhoDoOrganizar aparelho)
     {
         var tipo = aparelho.Tipo;
-        // Here m holds the type's measurements, not the model.
-        var m = GeometriaDoOrganizar.Medidas(tipo);
+        var medidas = GeometriaDoOrganizar.Medidas(tipo);
 
         var corpo = new Avalonia.Controls.Border
         {
-            Width = m.Largura,
-            Height = m.AlturaDaTela,
+            Width = medidas.Largura,
+            Height = medidas.AlturaDaTela,
             BorderThickness = new Thickness(1.5),
-            CornerRadius = new CornerRadius(m.Raio),
+            CornerRadius = new CornerRadius(medidas.Raio),
             Background = Nocturne.Surfaces.SurfaceBrush,
             Child = new LogoDoAparelho
             {
                 Sistema = aparelho.Sistema,
-                Width = m.Logo,
-                Height = m.Logo,
+                Width = medidas.Logo,
+                Height = medidas.Logo,
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center,
             },
@@ -522,7 +520,7 @@ public sealed class PalcoDoOrganizar : Canvas
 
         var caixa = new Canvas
         {
-            Width = m.Largura, Height = m.Altura,
+            Width = medidas.Largura, Height = medidas.Altura,
             Background = Brushes.Transparent,
             Cursor = new Cursor(StandardCursorType.Hand),
             Children = { desenho, nome },

@@ -53,10 +53,10 @@ public partial class ScreenNoticeWindow : Window
         botaoFechar.Content = ScreenTextos.T("Fechar");
         botaoFechar.Click += (_, _) => Close();
 
-        var botaoLevantar = this.FindControl<Button>("BotaoAcao")!;
-        botaoLevantar.IsVisible = botaoDeAcao != null && acao != null;
-        botaoLevantar.Content = botaoDeAcao;
-        botaoLevantar.Click += (_, _) =>
+        var botaoAcao = this.FindControl<Button>("BotaoAcao")!;
+        botaoAcao.IsVisible = botaoDeAcao != null && acao != null;
+        botaoAcao.Content = botaoDeAcao;
+        botaoAcao.Click += (_, _) =>
         {
             acao?.Invoke();
             Close();

@@ -671,21 +671,21 @@ public sealed class Sobreposicao : Window, IPalcoDeTela
 
     private void Encaixar()
     {
-        var senao = Geometria;
+        var geometria = Geometria;
         // Only while visible, and only when the real render scale differs from the geometry's by
         // more than 0.01. The geometry is then rebuilt with that scale and the glow resized to
         // match.
-        if (IsVisible && Math.Abs(RenderScaling - senao.Escala) > 0.01)
+        if (IsVisible && Math.Abs(RenderScaling - geometria.Escala) > 0.01)
         {
-            senao = new TelaDoArrasto(senao.Pixels, RenderScaling, senao.Milimetros, senao.AreaUtil) { Id = senao.Id, Nome = senao.Nome };
-            Geometria = senao;
+            geometria = new TelaDoArrasto(geometria.Pixels, RenderScaling, geometria.Milimetros, geometria.AreaUtil) { Id = geometria.Id, Nome = geometria.Nome };
+            Geometria = geometria;
             MedirBrilho(_bordaDoBrilho);
         }
         // The position is in device pixels, while the width and height are in DIPs from the
         // geometry.
-        Position = new PixelPoint(senao.Pixels.X, senao.Pixels.Y);
-        Width = senao.Tamanho.Width;
-        Height = senao.Tamanho.Height;
+        Position = new PixelPoint(geometria.Pixels.X, geometria.Pixels.Y);
+        Width = geometria.Tamanho.Width;
+        Height = geometria.Tamanho.Height;
     }
 
     public void Reposicionar(TelaDoArrasto nova)
