@@ -849,14 +849,14 @@ public sealed class ScreenHost : IScreenHosting, IAsyncDisposable
                     using (_trava.EnterScope())
                         posicao = _posicoes.GetValueOrDefault(s.DeviceId, ScreenPlacement.Right);
                     // Both limits are null unless the tablet sends both sizes. For 250 x 170 mm,
-                    // minimo is 250 and maximo is 170.
-                    int? minimo = h.WidthMm is { } lm && h.HeightMm is { } am
+                    // larguraMm is 250 and alturaMm is 170.
+                    int? larguraMm = h.WidthMm is { } lm && h.HeightMm is { } am
                         ? Math.Max(lm, am) : null;
-                    int? maximo = h.WidthMm is { } ln && h.HeightMm is { } an
+                    int? alturaMm = h.WidthMm is { } ln && h.HeightMm is { } an
                         ? Math.Min(ln, an) : null;
                     var especificacao = new MonitorSpec(
                         s.DeviceId, h.Model, largura, altura, [fps, 30],
-                        minimo, maximo, posicao);
+                        larguraMm, alturaMm, posicao);
                     await AntesDeEstenderAsync(s, especificacao).ConfigureAwait(false);
                     monitor = await _dep.OutrosMonitores.CreateAsync(especificacao, s.Encerrou)
                         .ConfigureAwait(false);
@@ -1172,9 +1172,9 @@ public sealed class ScreenHost : IScreenHosting, IAsyncDisposable
                     // of the courtesy deadline, or PrazoDeQueda when there is none.
                     if (m is not MotivoDeFim.Substituida)
                     {
-                        var precisa = m is MotivoDeFim.ByeRecebido { Codigo: (byte)ScreenByeCode.Normal }
+                        var semRetomada = m is MotivoDeFim.ByeRecebido { Codigo: (byte)ScreenByeCode.Normal }
                             or MotivoDeFim.Desconectada or MotivoDeFim.Encerramento;
-                        if (precisa)
+                        if (semRetomada)
                             _janelas.Remove(s.DeviceId);
                         else
                         {
@@ -1359,7 +1359,7 @@ public sealed class ScreenHost : IScreenHosting, IAsyncDisposable
         Sessao.Sessao? emSessao;
         // Holds the effective form of the new mode, so Extend without a Ready driver compares as
         // Mirror.
-        var modoAntes = ModoEfetivo(m);
+        var modoEfetivo = ModoEfetivo(m);
         using (_trava.EnterScope())
         {
             _modos[deviceId] = m;
@@ -1370,14 +1370,14 @@ public sealed class ScreenHost : IScreenHosting, IAsyncDisposable
                 _aprovados[deviceId] = ScreenMode.Mirror;
             // Only the device's live, authorized active session whose mode differs is reconnected.
             emSessao = _ativa is { DeviceId: var d } t && d == deviceId && !t.EstaEncerrando
-                       && t.Autorizada && t.Modo != modoAntes ? t : null;
+                       && t.Autorizada && t.Modo != modoEfetivo ? t : null;
         }
         if (emSessao is null)
             return;
-        Auditar($"modo de {deviceId} mudou para {ScreenWireNames.Of(modoAntes)} com a sessão no ar: BYE 13");
+        Auditar($"modo de {deviceId} mudou para {ScreenWireNames.Of(modoEfetivo)} com a sessão no ar: BYE 13");
         emSessao.Encerrar(new MotivoDeFim.Reconectar(), new ScreenBye(ScreenByeCode.Reconnect,
-            "modo mudou para " + ScreenWireNames.Of(modoAntes)));
-        if (modoAntes == ScreenMode.Mirror)
+            "modo mudou para " + ScreenWireNames.Of(modoEfetivo)));
+        if (modoEfetivo == ScreenMode.Mirror)
             RemoverAgora();
     }
 

@@ -11,27 +11,27 @@ namespace Obvevo.Screen.MonitorVirtual;
 /// </summary>
 public sealed class AjudanteDoMonitorVirtual {
     readonly ISistemaDoMonitorVirtual _s;
-    readonly Action<string> mq;
+    readonly Action<string> _registrar;
 
     public AjudanteDoMonitorVirtual(ISistemaDoMonitorVirtual sistema, Action<string> registrar) {
-        mq = registrar;
+        _registrar = registrar;
         _s = sistema;
     }
 
     public SaidaDoAjudante Instalar(PedidoDeInstalacao pedido) {
         var driver = ManifestoDoVdd.Para(_s.Arquitetura);
-        mq($"instalar: VDD 25.7.23 ({_s.Arquitetura}), pacote em {pedido.PastaDoPacote}, "
+        _registrar($"instalar: VDD 25.7.23 ({_s.Arquitetura}), pacote em {pedido.PastaDoPacote}, "
             + "tablet " + (pedido.Tablet?.ToString() ?? "desconhecido") + ", " + (pedido.Interativo
                 ? "o Windows pode perguntar"
                 : "sem perguntas"));
 
         if (!_s.Administrador) {
-            mq("o ajudante rodou sem administrador; o app o lança com o pedido de permissão do Windows");
+            _registrar("o ajudante rodou sem administrador; o app o lança com o pedido de permissão do Windows");
             return SaidaDoAjudante.SemAdministrador;
         }
 
         if (driver is null) {
-            mq("não há pacote do VDD para esta arquitetura");
+            _registrar("não há pacote do VDD para esta arquitetura");
             return SaidaDoAjudante.ArquiteturaNaoSuportada;
         }
 
@@ -41,20 +41,20 @@ public sealed class AjudanteDoMonitorVirtual {
         // Any state not listed here, such as no VDD at all, falls through to a fresh install.
         switch (OfertaDoMonitorVirtual.Estado(marca, vdds)) {
             case EstadoDoMonitorVirtual.DoObvevo:
-                mq("já instalado pelo Obvevo (" + marca.Dispositivo + "); nada a fazer");
+                _registrar("já instalado pelo Obvevo (" + marca.Dispositivo + "); nada a fazer");
                 return SaidaDoAjudante.Pronto;
             case EstadoDoMonitorVirtual.DaPessoa:
                 // O Obvevo usa o monitor que já existe e não instala outro.
-                mq("este PC já tem o VDD (" + Lista(vdds) + "), e não foi o Obvevo que instalou: o "
+                _registrar("este PC já tem o VDD (" + Lista(vdds) + "), e não foi o Obvevo que instalou: o "
                     + "Obvevo usa o monitor dele e não instala outro");
                 return SaidaDoAjudante.VddDaPessoa;
             case EstadoDoMonitorVirtual.DaPessoaSemDriver:
                 // Um VDD sem driver que não é do Obvevo: não é mexido, e nenhum outro é instalado ao lado.
-                mq("este PC tem um VDD sem driver que o Obvevo não criou (" + Lista(vdds) + "): uma "
+                _registrar("este PC tem um VDD sem driver que o Obvevo não criou (" + Lista(vdds) + "): uma "
                     + "instalação anterior que falhou; o Obvevo não mexe nele nem instala outro");
                 return SaidaDoAjudante.VddDaPessoaSemDriver;
             case EstadoDoMonitorVirtual.SobraDoObvevo:
-                mq("a marca do Obvevo aponta " + marca.Dispositivo + ", que não existe mais: instala "
+                _registrar("a marca do Obvevo aponta " + marca.Dispositivo + ", que não existe mais: instala "
                     + "de novo");
                 break;
         }
@@ -62,7 +62,7 @@ public sealed class AjudanteDoMonitorVirtual {
         // O pacote tem que bater com o que a versão publica.
         var conferencia = ManifestoDoVdd.Conferir(pedido.PastaDoPacote, driver);
         if (conferencia is not ConferenciaDoPacote.Ok) {
-            mq("o pacote não confere: " + Descrever(conferencia));
+            _registrar("o pacote não confere: " + Descrever(conferencia));
             // A missing file maps to PacoteAusente. Any other mismatch maps to PacoteAlterado.
             return conferencia is ConferenciaDoPacote.Falta
                 ? SaidaDoAjudante.PacoteAusente
@@ -85,14 +85,14 @@ public sealed class AjudanteDoMonitorVirtual {
             // folder that passed the check above.
             conferencia = ManifestoDoVdd.Conferir(copiaDoPacote, driver);
             if (conferencia is not ConferenciaDoPacote.Ok) {
-                mq("a cópia do pacote não confere: " + Descrever(conferencia));
+                _registrar("a cópia do pacote não confere: " + Descrever(conferencia));
                 Desfazer(desfazer);
                 return SaidaDoAjudante.PacoteAlterado;
             }
 
             _s.Gravar(Path.Combine(pasta, "vdd_settings.xml"), ConfiguracaoDoVdd.Gerar(
                 pedido.Tablet, Array.Empty<TamanhoDoTablet>()));
-            mq("configuração: 1 monitor, preferida " + ConfiguracaoDoVdd.Resolucoes(pedido.Tablet,
+            _registrar("configuração: 1 monitor, preferida " + ConfiguracaoDoVdd.Resolucoes(pedido.Tablet,
                 Array.Empty<TamanhoDoTablet>())[0] + " a " + 60 + " Hz, "
                 + ConfiguracaoDoVdd.Resolucoes(pedido.Tablet, Array.Empty<TamanhoDoTablet>()).Count + " resoluções");
 
@@ -106,14 +106,14 @@ public sealed class AjudanteDoMonitorVirtual {
                 desfazer.Push(("apagar a chave do VDD", () => { _s.ApagarChaveDoVdd(); return 0; }));
             }
             else {
-                mq("HKLM\\SOFTWARE\\MikeTheTech\\VirtualDisplayDriver já existe (VDDPATH=" + (_s.CaminhoDoVdd()
+                _registrar("HKLM\\SOFTWARE\\MikeTheTech\\VirtualDisplayDriver já existe (VDDPATH=" + (_s.CaminhoDoVdd()
                     ?? "-") + "): fica como está, e o driver usa a configuração de lá");
             }
 
             var inf = Path.Combine(copiaDoPacote, "MttVDD.inf");
             var codigo = _s.PublicarPacote(inf, pedido.Interativo, out var publicado, out var pacoteJaExistia);
             if (codigo != 0) {
-                mq("o Windows recusou o pacote: " + ErrosDoWindows.Descrever(codigo));
+                _registrar("o Windows recusou o pacote: " + ErrosDoWindows.Descrever(codigo));
                 Desfazer(desfazer);
                 return ErrosDoWindows.SaidaDaInstalacao(codigo);
             }
@@ -126,7 +126,7 @@ public sealed class AjudanteDoMonitorVirtual {
                 // Remover then still take it out.
                 pacoteJaExistia = false;
             }
-            mq("pacote no repositório de drivers: " + publicado + (pacoteJaExistia
+            _registrar("pacote no repositório de drivers: " + publicado + (pacoteJaExistia
                 ? " (já estava lá antes do Obvevo: não sai na remoção)"
                 : ""));
             // An undo step is pushed only for a package that was not in the store before.
@@ -136,12 +136,12 @@ public sealed class AjudanteDoMonitorVirtual {
 
             codigo = _s.CriarDispositivo("Root\\MttVDD", out var instancia);
             if (codigo != 0) {
-                mq("não criou o dispositivo Root\\MttVDD: "
+                _registrar("não criou o dispositivo Root\\MttVDD: "
                     + ErrosDoWindows.Descrever(codigo));
                 Desfazer(desfazer);
                 return ErrosDoWindows.SaidaDaInstalacao(codigo);
             }
-            mq("dispositivo " + instancia + " criado");
+            _registrar("dispositivo " + instancia + " criado");
             // This is pushed after the package removal, so it pops first: the device is removed
             // while its package is still in the store.
             desfazer.Push(("remover " + instancia, () => _s.RemoverDispositivo(instancia, out _)));
@@ -149,7 +149,7 @@ public sealed class AjudanteDoMonitorVirtual {
             codigo = _s.InstalarDriver("Root\\MttVDD", inf, pedido.Interativo,
                 out var precisaReiniciar);
             if (codigo != 0) {
-                mq("o driver não instalou em " + instancia + ": " + ErrosDoWindows.Descrever(codigo));
+                _registrar("o driver não instalou em " + instancia + ": " + ErrosDoWindows.Descrever(codigo));
                 Desfazer(desfazer);
                 return ErrosDoWindows.SaidaDaInstalacao(codigo);
             }
@@ -158,13 +158,13 @@ public sealed class AjudanteDoMonitorVirtual {
             // writing it throws, the catch below undoes every pushed step.
             _s.GravarMarca(new MarcaDoObvevo(instancia, publicado, pacoteJaExistia, chaveDoVddNossa,
                 pasta, "25.7.23", pedido.PastaDoApp));
-            mq("monitor virtual instalado" + (precisaReiniciar
+            _registrar("monitor virtual instalado" + (precisaReiniciar
                 ? "; o Windows pede reinício para terminar"
                 : ""));
             return precisaReiniciar ? SaidaDoAjudante.ProntoReiniciar : SaidaDoAjudante.Pronto;
         }
         catch (Exception erro) {
-            mq("falhou no meio: " + erro.GetType().Name + ": " + erro.Message);
+            _registrar("falhou no meio: " + erro.GetType().Name + ": " + erro.Message);
             Desfazer(desfazer);
             return SaidaDoAjudante.FalhaNaInstalacao;
         }
@@ -175,25 +175,25 @@ public sealed class AjudanteDoMonitorVirtual {
     /// reinstala o driver no dispositivo que já existe. As resoluções dos tablets de antes ficam na lista.
     /// </summary>
     public SaidaDoAjudante Reconfigurar(PedidoDeInstalacao pedido) {
-        mq("reconfigurar: VDD 25.7.23 (" + _s.Arquitetura + "), "
+        _registrar("reconfigurar: VDD 25.7.23 (" + _s.Arquitetura + "), "
             + "tablet " + (pedido.Tablet?.ToString() ?? "desconhecido") + ", " + (pedido.Interativo
                 ? "o Windows pode perguntar"
                 : "sem perguntas"));
         if (!_s.Administrador) {
-            mq("o ajudante rodou sem administrador; o app o lança com o pedido de permissão do Windows");
+            _registrar("o ajudante rodou sem administrador; o app o lança com o pedido de permissão do Windows");
             return SaidaDoAjudante.SemAdministrador;
         }
 
         // Unlike Instalar, reconfiguring needs a plausible tablet size. A null or implausible size
         // stops here before anything is touched.
         if (pedido.Tablet is not { Plausivel: true } tablet) {
-            mq("reconfigurar sem o tamanho do tablet: nada a pôr no lugar");
+            _registrar("reconfigurar sem o tamanho do tablet: nada a pôr no lugar");
             return SaidaDoAjudante.ArgumentosInvalidos;
         }
 
         var driver = ManifestoDoVdd.Para(_s.Arquitetura);
         if (driver is null) {
-            mq("não há pacote do VDD para esta arquitetura");
+            _registrar("não há pacote do VDD para esta arquitetura");
             return SaidaDoAjudante.ArquiteturaNaoSuportada;
         }
 
@@ -209,7 +209,7 @@ public sealed class AjudanteDoMonitorVirtual {
             // Without a mark, or when the mark's device is not up, this becomes a full install
             // with all of Instalar's checks and undo.
             if (marca is null || OfertaDoMonitorVirtual.Estado(marca, vdds) != EstadoDoMonitorVirtual.DoObvevo) {
-                mq("o VDD do Obvevo não está de pé: é uma instalação, já com o tablet");
+                _registrar("o VDD do Obvevo não está de pé: é uma instalação, já com o tablet");
                 return Instalar(pedido);
             }
 
@@ -217,7 +217,7 @@ public sealed class AjudanteDoMonitorVirtual {
             var pasta = _s.PastaDaConfiguracao;
             var caminho = _s.CaminhoDoVdd();
             if (!MesmoCaminho(marca.Pasta, pasta) || !MesmoCaminho(caminho, pasta)) {
-                mq("o driver lê a configuração de " + (caminho ?? "-") + ", e não de " + pasta + ": ela não "
+                _registrar("o driver lê a configuração de " + (caminho ?? "-") + ", e não de " + pasta + ": ela não "
                     + "é do Obvevo, e fica como está");
                 return SaidaDoAjudante.VddDaPessoa;
             }
@@ -232,7 +232,7 @@ public sealed class AjudanteDoMonitorVirtual {
             // content restored.
             configuracaoTocada = true;
             _s.Gravar(configuracaoAntiga, ConfiguracaoDoVdd.Gerar(pedido.Tablet, manter));
-            mq("configuração regravada: preferida " + tablet + " a " + 60 + " Hz, "
+            _registrar("configuração regravada: preferida " + tablet + " a " + 60 + " Hz, "
                 + agora.Count + " resoluções" + (lembrados.Count > 0
                 ? "; ficam as dos tablets de antes (" + string.Join(", ", lembrados) + ")"
                 : ""));
@@ -242,7 +242,7 @@ public sealed class AjudanteDoMonitorVirtual {
             // This returns with the new configuration kept and nothing restored. The other VDD's
             // device is never reinstalled.
             if (outros.Count > 0) {
-                mq("este PC tem outro VDD (" + Lista(outros) + "): reinstalar o driver o reiniciaria também, e "
+                _registrar("este PC tem outro VDD (" + Lista(outros) + "): reinstalar o driver o reiniciaria também, e "
                     + "o Obvevo não mexe nele; a configuração nova vale no próximo reinício do PC");
                 return SaidaDoAjudante.ProntoReiniciar;
             }
@@ -251,7 +251,7 @@ public sealed class AjudanteDoMonitorVirtual {
             var copia = Path.Combine(pasta, "pacote");
             var conferencia = ManifestoDoVdd.Conferir(copia, driver);
             if (conferencia is not ConferenciaDoPacote.Ok) {
-                mq("a cópia do pacote em " + copia + " não confere (" + Descrever(conferencia) + "): o driver "
+                _registrar("a cópia do pacote em " + copia + " não confere (" + Descrever(conferencia) + "): o driver "
                     + "não é reinstalado, e a configuração nova vale no próximo reinício do PC");
                 return SaidaDoAjudante.ProntoReiniciar;
             }
@@ -259,19 +259,19 @@ public sealed class AjudanteDoMonitorVirtual {
             var codigo = _s.InstalarDriver("Root\\MttVDD",
                 Path.Combine(copia, "MttVDD.inf"), pedido.Interativo, out var precisaReiniciar);
             if (codigo != 0) {
-                mq("o driver não reinstalou em " + marca.Dispositivo + ": " + ErrosDoWindows.Descrever(codigo));
+                _registrar("o driver não reinstalou em " + marca.Dispositivo + ": " + ErrosDoWindows.Descrever(codigo));
                 // Only the configuration file is rolled back. The device and package stay as they
                 // were.
                 Restaurar(configuracaoAntiga, antes);
                 return ErrosDoWindows.SaidaDaInstalacao(codigo);
             }
 
-            mq("monitor virtual " + marca.Dispositivo + " reiniciado com a configuração nova"
+            _registrar("monitor virtual " + marca.Dispositivo + " reiniciado com a configuração nova"
                 + (precisaReiniciar ? "; o Windows pede reinício para terminar" : ""));
             return precisaReiniciar ? SaidaDoAjudante.ProntoReiniciar : SaidaDoAjudante.Pronto;
         }
         catch (Exception erro) {
-            mq("a reconfiguração falhou: " + erro.GetType().Name + ": " + erro.Message);
+            _registrar("a reconfiguração falhou: " + erro.GetType().Name + ": " + erro.Message);
             if (configuracaoTocada) Restaurar(configuracaoAntiga, antes);
             return SaidaDoAjudante.FalhaNaInstalacao;
         }
@@ -282,23 +282,23 @@ public sealed class AjudanteDoMonitorVirtual {
         // A null previous content means there was no file to go back to. The new configuration is
         // kept.
         if (antes is null) {
-            mq("não havia configuração antes: a nova fica");
+            _registrar("não havia configuração antes: a nova fica");
             return;
         }
 
         try {
             _s.Gravar(arquivo, antes);
-            mq("desfeito: a configuração de antes voltou");
+            _registrar("desfeito: a configuração de antes voltou");
         }
         catch (Exception erro) {
-            mq("desfazer a configuração falhou: " + erro.GetType().Name + ": " + erro.Message);
+            _registrar("desfazer a configuração falhou: " + erro.GetType().Name + ": " + erro.Message);
         }
     }
 
     public SaidaDoAjudante Remover() {
-        mq("remover");
+        _registrar("remover");
         if (!_s.Administrador) {
-            mq("o ajudante rodou sem administrador");
+            _registrar("o ajudante rodou sem administrador");
             return SaidaDoAjudante.SemAdministrador;
         }
 
@@ -307,11 +307,11 @@ public sealed class AjudanteDoMonitorVirtual {
             var vdds = _s.DispositivosDoVdd();
             if (marca is null) {
                 if (vdds.Count > 0) {
-                    mq("o VDD deste PC (" + Lista(vdds) + ") não foi instalado pelo Obvevo: fica");
+                    _registrar("o VDD deste PC (" + Lista(vdds) + ") não foi instalado pelo Obvevo: fica");
                     return SaidaDoAjudante.NaoFoiOObvevo;
                 }
 
-                mq("nada do Obvevo instalado");
+                _registrar("nada do Obvevo instalado");
                 return SaidaDoAjudante.NadaARemover;
             }
 
@@ -320,18 +320,18 @@ public sealed class AjudanteDoMonitorVirtual {
             // touched, so a retry still has the mark.
             foreach (var achado in vdds) {
                 if (!OfertaDoMonitorVirtual.MesmaInstancia(achado.Instancia, marca.Dispositivo)) {
-                    mq(achado.Instancia + " é outro VDD, de quem o instalou: fica");
+                    _registrar(achado.Instancia + " é outro VDD, de quem o instalou: fica");
                     continue;
                 }
 
                 var codigo = _s.RemoverDispositivo(achado.Instancia, out var reiniciar);
                 if (codigo != 0) {
-                    mq("não removeu " + achado.Instancia + ": " + ErrosDoWindows.Descrever(codigo));
+                    _registrar("não removeu " + achado.Instancia + ": " + ErrosDoWindows.Descrever(codigo));
                     return SaidaDoAjudante.FalhaNaRemocao;
                 }
 
                 precisaReiniciar |= reiniciar;
-                mq("dispositivo " + achado.Instancia + " removido"
+                _registrar("dispositivo " + achado.Instancia + " removido"
                     + (reiniciar ? " (o Windows pede reinício)" : ""));
             }
 
@@ -341,16 +341,16 @@ public sealed class AjudanteDoMonitorVirtual {
             if (!marca.PacoteJaExistia && marca.PacotePublicado.Length > 0) {
                 // oemNN.inf é reaproveitado: só sai se ainda for o pacote do VDD.
                 if (!_s.PacotePublicadoEDoVdd(marca.PacotePublicado)) {
-                    mq(marca.PacotePublicado + " não é mais o pacote do VDD: fica");
+                    _registrar(marca.PacotePublicado + " não é mais o pacote do VDD: fica");
                 }
                 else {
                     var codigo = _s.RemoverPacote(marca.PacotePublicado);
                     if (codigo == 0)
-                        mq("pacote " + marca.PacotePublicado + " tirado do repositório de drivers");
+                        _registrar("pacote " + marca.PacotePublicado + " tirado do repositório de drivers");
                     else if (ErrosDoWindows.Normalizar(codigo) == 0xE000023D)
-                        mq(marca.PacotePublicado + " está em uso por outro dispositivo: fica");
+                        _registrar(marca.PacotePublicado + " está em uso por outro dispositivo: fica");
                     else {
-                        mq("não tirou " + marca.PacotePublicado + ": " + ErrosDoWindows.Descrever(codigo));
+                        _registrar("não tirou " + marca.PacotePublicado + ": " + ErrosDoWindows.Descrever(codigo));
                         pacoteLimpo = false;
                     }
                 }
@@ -359,7 +359,7 @@ public sealed class AjudanteDoMonitorVirtual {
             // A chave do driver só sai se o Obvevo a criou e ela ainda aponta para a pasta dele.
             if (marca.ChaveDoVddNossa && MesmoCaminho(_s.CaminhoDoVdd(), marca.Pasta)) {
                 _s.ApagarChaveDoVdd();
-                mq("chave do VDD apagada");
+                _registrar("chave do VDD apagada");
             }
 
             // Só a pasta do Obvevo é apagada, mesmo que a marca aponte outra.
@@ -367,21 +367,21 @@ public sealed class AjudanteDoMonitorVirtual {
                 _s.ApagarPasta(marca.Pasta);
             }
             else {
-                mq("a marca aponta a pasta " + marca.Pasta + ", que não é a do Obvevo: fica");
+                _registrar("a marca aponta a pasta " + marca.Pasta + ", que não é a do Obvevo: fica");
             }
 
             // A marca só sai com o pacote removido, para uma nova tentativa ainda saber o que tirar.
             if (pacoteLimpo)
                 _s.ApagarMarca();
 
-            mq(pacoteLimpo ? "monitor virtual removido" : "monitor virtual removido, com sobras (ver acima)");
+            _registrar(pacoteLimpo ? "monitor virtual removido" : "monitor virtual removido, com sobras (ver acima)");
             // Leftovers take precedence over the restart request when choosing the outcome.
             return !pacoteLimpo ? SaidaDoAjudante.RemovidoComSobras
                 : precisaReiniciar ? SaidaDoAjudante.ProntoReiniciar
                 : SaidaDoAjudante.Pronto;
         }
         catch (Exception erro) {
-            mq("a remoção falhou: " + erro.GetType().Name + ": " + erro.Message);
+            _registrar("a remoção falhou: " + erro.GetType().Name + ": " + erro.Message);
             return SaidaDoAjudante.FalhaNaRemocao;
         }
     }
@@ -394,12 +394,12 @@ public sealed class AjudanteDoMonitorVirtual {
         while (passos.TryPop(out var passo)) {
             try {
                 var codigo = passo.Voltar();
-                mq(codigo == 0
+                _registrar(codigo == 0
                     ? "desfeito: " + passo.Passo
                     : "desfazer " + passo.Passo + " falhou: " + ErrosDoWindows.Descrever(codigo));
             }
             catch (Exception erro) {
-                mq("desfazer " + passo.Passo + " falhou: " + erro.GetType().Name + ": " + erro.Message);
+                _registrar("desfazer " + passo.Passo + " falhou: " + erro.GetType().Name + ": " + erro.Message);
             }
         }
     }

@@ -12,12 +12,12 @@ public static class ErrosDoWindows
     /// O HRESULT de um erro do SetupAPI: <c>0x800F_xxxx</c> vira o código
     /// <c>0xE000_xxxx</c> do próprio SetupAPI.
     /// </summary>
-    private const uint SpapiGrav = 0x800F_0000;
+    private const uint HresultDoSetupApi = 0x800F_0000;
 
     /// <summary>
     /// O HRESULT de um erro Win32: <c>0x8007_xxxx</c> vira o erro Win32 puro.
     /// </summary>
-    private const uint SpapiNt = 0x8007_0000;
+    private const uint HresultDoWin32 = 0x8007_0000;
 
     /// <summary>O código puro, sem a embalagem de HRESULT.</summary>
     public static uint Normalizar(int codigo)
@@ -25,9 +25,9 @@ public static class ErrosDoWindows
         // The cast keeps the bits, so negative HRESULTs become their 0x8xxx_xxxx form.
         var puro = (uint)codigo;
         // For example, 0x800F_0248 becomes 0xE000_0248 (ERROR_DEVICE_INSTALL_BLOCKED).
-        if ((puro & 0xFFFF_0000) == SpapiGrav) return 0xE000_0000 | (puro & 0xFFFF);
+        if ((puro & 0xFFFF_0000) == HresultDoSetupApi) return 0xE000_0000 | (puro & 0xFFFF);
         // For example, 0x8007_04C7 becomes 1223 (ERROR_CANCELLED). Only the low 16 bits survive.
-        if ((puro & 0xFFFF_0000) == SpapiNt) return puro & 0xFFFF;
+        if ((puro & 0xFFFF_0000) == HresultDoWin32) return puro & 0xFFFF;
         // Other codes, such as 0x800B_0100, pass through unchanged, so the table holds them in
         // full.
         return puro;

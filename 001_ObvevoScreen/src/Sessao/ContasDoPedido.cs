@@ -39,8 +39,7 @@ public static class ContasDoPedido
     {
         // Scales linearly from 35000 kbps at 1920x1080 and 96 fps; at 60 fps the same size gives
         // 35000 × 60 / 96 = 21875 kbps.
-        double bpp = Math.Min(50_000, Math.Max(8000, Math.Round(35_000.0 * largura * altura * fps / (1920.0 * 1080 * 96))));
-        return (int)bpp;
+        return (int)Math.Min(50_000, Math.Max(8000, Math.Round(35_000.0 * largura * altura * fps / (1920.0 * 1080 * 96))));
     }
 
     /// <summary>

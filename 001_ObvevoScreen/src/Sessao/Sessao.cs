@@ -180,17 +180,17 @@ public sealed class Sessao
                 new ScreenBye(ScreenByeCode.Timeout, $"sem screen.hello em {_prazos.SemHello.TotalSeconds:0} s"));
         }, null, _prazos.SemHello, Timeout.InfiniteTimeSpan);
 
-        bool emDuplicidade;
+        bool jaEncerrando;
         using (_trava.EnterScope())
         {
-            emDuplicidade = _estado == EstadoDaSessao.Encerrando;
-            if (!emDuplicidade)
+            jaEncerrando = _estado == EstadoDaSessao.Encerrando;
+            if (!jaEncerrando)
             {
                 _timerPing = pingTimer;
                 _timerHello = helloTimer;
             }
         }
-        if (emDuplicidade) { pingTimer.Dispose(); helloTimer.Dispose(); }
+        if (jaEncerrando) { pingTimer.Dispose(); helloTimer.Dispose(); }
     }
 
     private void Batida()
@@ -699,10 +699,10 @@ public sealed class Sessao
             if (estado != EstadoDaSessao.Transmitindo && !(estado == EstadoDaSessao.Preparando && idrPendente)) return;
             // This is a frame interval in nanoseconds. At 60 fps it is 1000000000/60 = 16666666
             // ns, and with 0 fps it is one second.
-            long intervaloSegundos = 1_000_000_000L / Math.Max(1, _tela.Pedido.Fps);
+            long intervaloNs = 1_000_000_000L / Math.Max(1, _tela.Pedido.Fps);
             bool esperando = estado == EstadoDaSessao.Transmitindo && EsperandoOExibido(agora, out desistiu);
             bool descarte = _tel is not null && DeveDescartar(_tel, _tela.Pedido);
-            if (!descarte && idrPendente && agora - _tUltimaEntrega >= intervaloSegundos)
+            if (!descarte && idrPendente && agora - _tUltimaEntrega >= intervaloNs)
             {
                 refrescar = true;
             }
@@ -763,8 +763,8 @@ public sealed class Sessao
             repeticoes = _repeticoes;
         }
         // An _tInicioTransmissao of zero means no frame has gone out yet, so "-" is logged.
-        string midoMs = inicio != 0 ? Tempo.F1(Tempo.MsDeNs(_tempo.Ns() - inicio)) : "-";
-        _registro.Registrar($"sessao {Id} primeiro quadro exibido em {midoMs} ms (repeticoes={repeticoes})");
+        string medidoMs = inicio != 0 ? Tempo.F1(Tempo.MsDeNs(_tempo.Ns() - inicio)) : "-";
+        _registro.Registrar($"sessao {Id} primeiro quadro exibido em {medidoMs} ms (repeticoes={repeticoes})");
     }
 
     // -------------------------------------------------------------- o codificador

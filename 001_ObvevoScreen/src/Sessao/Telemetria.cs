@@ -119,7 +119,7 @@ public sealed class Telemetria : IDisposable
     {
         static string Ms(double? v) => v is { } x ? Tempo.F2(x) : "";
 
-        var noivado = Relogio.Atual;
+        var sincronia = Relogio.Atual;
         string? linha = null;
         bool ren;
         lock (_trava)
@@ -136,10 +136,10 @@ public sealed class Telemetria : IDisposable
             double? codRec = null, recDec = null, decRen = null, total = null;
             // Zero stamps from the phone mean "not reached", and that stage stays null. Example:
             // TRec 5 000 000 000, Offset 1 000 000 000, TCod 3 990 000 000 gives 10 ms.
-            if (s.TRec != 0 && noivado is { } n) codRec = Tempo.MsDeNs(s.TRec - n.Offset - r.TCod);
+            if (s.TRec != 0 && sincronia is { } n) codRec = Tempo.MsDeNs(s.TRec - n.Offset - r.TCod);
             if (s.TDec != 0 && s.TRec != 0) recDec = Tempo.MsDeNs(s.TDec - s.TRec);
             if (s.TRen != 0 && s.TDec != 0) decRen = Tempo.MsDeNs(s.TRen - s.TDec);
-            if (s.TRen != 0 && noivado is { } n2) total = Tempo.MsDeNs(s.TRen - n2.Offset - r.TCap);
+            if (s.TRen != 0 && sincronia is { } n2) total = Tempo.MsDeNs(s.TRen - n2.Offset - r.TCap);
 
             if (ren)
             {
@@ -161,8 +161,8 @@ public sealed class Telemetria : IDisposable
             if (_csv is not null)
                 linha = string.Join(',',
                     s.FrameId, r.Flags, r.Bytes, s.Status, r.TCap, r.TCod, r.TEnv, s.TRec, s.TFila, s.TDec, s.TRen,
-                    noivado?.Offset.ToString(CultureInfo.InvariantCulture) ?? "",
-                    noivado?.RttNs.ToString(CultureInfo.InvariantCulture) ?? "", Ms(capCod), Ms(codRec), Ms(recDec),
+                    sincronia?.Offset.ToString(CultureInfo.InvariantCulture) ?? "",
+                    sincronia?.RttNs.ToString(CultureInfo.InvariantCulture) ?? "", Ms(capCod), Ms(codRec), Ms(recDec),
                     Ms(decRen), Ms(total));
         }
 
@@ -192,7 +192,7 @@ public sealed class Telemetria : IDisposable
     public string FecharSegundo()
     {
         var agora = _tempo.Ns();
-        var noivado = Relogio.Atual;
+        var sincronia = Relogio.Atual;
         // Counted before taking the lock, so it may differ slightly from the counters below.
         var semRetorno = SemRetorno();
         lock (_trava)
@@ -215,7 +215,7 @@ public sealed class Telemetria : IDisposable
                    $"fps_env={Tempo.F1(seg.Env / dt)} fps_ren={Tempo.F1(fpsRen)} mbps={Tempo.F1(seg.Bytes * 8.0 / 1e6 / dt)} " +
                    $"idr={seg.Idr} desc_cod={seg.DescCod} desc_rede={seg.DescRede} desc_cli={seg.DescCli} desc_fonte={seg.DescFonte} " +
                    $"sem_retorno={semRetorno} " +
-                   $"rtt_ms={(noivado is { } nv ? Tempo.F2(Tempo.MsDeNs(nv.RttNs)) : "-")} cap_cod={Pp(est.CapCod)} " +
+                   $"rtt_ms={(sincronia is { } nv ? Tempo.F2(Tempo.MsDeNs(nv.RttNs)) : "-")} cap_cod={Pp(est.CapCod)} " +
                    $"cod_rec={Pp(est.CodRec)} total={Pp(est.Total)}";
         }
     }
@@ -235,7 +235,7 @@ public sealed class Telemetria : IDisposable
     public ScreenSessionSummary Resumo(ScreenSessionInfo info, int largura, int altura, double duracaoS,
         string? encoder, bool hardware, string motivo)
     {
-        var noivado = Relogio.Atual;
+        var sincronia = Relogio.Atual;
         lock (_trava)
         {
             var r = _res; var e = _resEstagios;
@@ -248,7 +248,7 @@ public sealed class Telemetria : IDisposable
                 Estagio(e.CapCod), Estagio(e.CodRec), Estagio(e.RecDec), Estagio(e.DecRen), Estagio(e.Total),
                 _toque.Count > 0 ? Estagio(_toque) : null, dropPct,
                 Tempo.Percentil(_fpsRenPorSegundo.OrderBy(x => x).ToList(), .05) ?? 0,
-                noivado is { } nv ? Tempo.MsDeNs(nv.RttNs) : 0, encoder, hardware, motivo);
+                sincronia is { } nv ? Tempo.MsDeNs(nv.RttNs) : 0, encoder, hardware, motivo);
         }
     }
 

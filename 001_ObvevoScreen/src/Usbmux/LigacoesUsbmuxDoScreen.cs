@@ -59,8 +59,8 @@ public sealed class LigacoesUsbmuxDoScreen : IUsbScreenLinks
             agora = _relogio.GetTimestamp();
             _fechadas[porta] = (udid, agora);
             // aproveita para não deixar lembrança que já caducou
-            foreach (var porte in _fechadas.Where(f => _relogio.GetElapsedTime(f.Value.Feita, agora) > Lembranca).Select(f => f.Key).ToList())
-                _fechadas.Remove(porte);
+            foreach (var portaVencida in _fechadas.Where(f => _relogio.GetElapsedTime(f.Value.Feita, agora) > Lembranca).Select(f => f.Key).ToList())
+                _fechadas.Remove(portaVencida);
         }
     }
 

@@ -182,7 +182,7 @@ public static class PlistXml
                 return;
             // ulong is written unchanged, so values above long.MaxValue read back as negative
             // longs.
-            case ulong oPidMaximo: x.WriteElementString("integer", oPidMaximo.ToString(CultureInfo.InvariantCulture)); return;
+            case ulong semSinal: x.WriteElementString("integer", semSinal.ToString(CultureInfo.InvariantCulture)); return;
             case double ponto: x.WriteElementString("real", ponto.ToString("R", CultureInfo.InvariantCulture)); return;
             case byte[] dados: x.WriteElementString("data", Convert.ToBase64String(dados)); return;
             case IReadOnlyDictionary<string, object?> dicionario:

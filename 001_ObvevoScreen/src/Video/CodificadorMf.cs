@@ -506,7 +506,7 @@ public sealed class CodificadorMf : IVideoEncoder, IAsyncDisposable
             }
             buffer.CurrentLength = tamanho;
             amostra.AddBuffer(buffer);
-            long tap = Marcar(amostra, tCapNs, refresh);
+            long tempoDaAmostra = Marcar(amostra, tCapNs, refresh);
             long dentro = Stopwatch.GetTimestamp();
             // TMap starts at t0. On the texture path it covers the GPU copy and Map; on the memory
             // path it covers the fill.
@@ -517,13 +517,13 @@ public sealed class CodificadorMf : IVideoEncoder, IAsyncDisposable
             }
             catch (SharpGenException e) when (e.ResultCode.Code == MF_E_NOTACCEPTING)
             {
-                _porTempo.Remove(tap);
+                _porTempo.Remove(tempoDaAmostra);
                 Drenar();
                 return false;
             }
             catch (SharpGenException e)
             {
-                _porTempo.Remove(tap);
+                _porTempo.Remove(tempoDaAmostra);
                 Falhar($"ProcessInput hr=0x{e.ResultCode.Code:X8}");
                 return false;
             }
@@ -536,19 +536,19 @@ public sealed class CodificadorMf : IVideoEncoder, IAsyncDisposable
     private long Marcar(IMFSample amostra, long tCapNs, bool refresh)
     {
         // o tempo da amostra é em unidades de 100 ns e o da captura em ns
-        long tap = tCapNs / 100;
-        amostra.SampleTime = tap;
+        long tempoDaAmostra = tCapNs / 100;
+        amostra.SampleTime = tempoDaAmostra;
         // At 30 fps the duration is 10_000_000 / 30 = 333_333 units. Math.Max keeps an Fps of 0
         // from dividing by zero.
         amostra.SampleDuration = 10_000_000 / Math.Max(1, Settings.Fps);
-        _porTempo[tap] = (tCapNs, refresh, Stopwatch.GetTimestamp());
+        _porTempo[tempoDaAmostra] = (tCapNs, refresh, Stopwatch.GetTimestamp());
         // Entries leave the map only on publish or on rejected input, so outputs that never come
         // back would pile up. Past 64 entries the oldest keys are dropped down to 32; for example,
         // 65 entries lose their 33 smallest times.
         if (_porTempo.Count > 64)
             foreach (long velha in _porTempo.Keys.Order().Take(_porTempo.Count - 32).ToList())
                 _porTempo.Remove(velha);
-        return tap;
+        return tempoDaAmostra;
     }
 
     private bool EntrarHardware(in GpuFrame nv12, bool refresh)
@@ -573,14 +573,14 @@ public sealed class CodificadorMf : IVideoEncoder, IAsyncDisposable
             using (var amostra = MFCreateSample())
             {
                 amostra.AddBuffer(buffer);
-                long tap = Marcar(amostra, nv12.TCapNs, refresh);
+                long tempoDaAmostra = Marcar(amostra, nv12.TCapNs, refresh);
                 try
                 {
                     _mft.ProcessInput(0, amostra, 0);
                 }
                 catch (SharpGenException e)
                 {
-                    _porTempo.Remove(tap);
+                    _porTempo.Remove(tempoDaAmostra);
                     if (e.ResultCode.Code == MF_E_NOTACCEPTING)
                         return false;
                     Falhar($"ProcessInput hr=0x{e.ResultCode.Code:X8}");
@@ -714,8 +714,8 @@ public sealed class CodificadorMf : IVideoEncoder, IAsyncDisposable
     {
         // o instante em que o codificador emitiu a unidade
         long tSaida = Relogio.AgoraNs();
-        long tap = s.SampleTime;
-        (long TCap, bool Refresh, long TDentro) reg = _porTempo.Remove(tap, out var achou) ? achou : (0, false, 0);
+        long tempoDaAmostra = s.SampleTime;
+        (long TCap, bool Refresh, long TDentro) reg = _porTempo.Remove(tempoDaAmostra, out var achou) ? achou : (0, false, 0);
         // On software, TCod is measured around ProcessInput and the drain. On hardware, output
         // arrives on the event thread, so it is measured here from entry.
         if (IsHardware && reg.TDentro != 0)

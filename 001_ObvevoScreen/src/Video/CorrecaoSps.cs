@@ -118,16 +118,16 @@ public static class CorrecaoSps
             escritor.Ue(leitor.Ue());
             escritor.Ue(leitor.Ue());
 
-            var quadrosZerados = leitor.U(1);
-            escritor.U(quadrosZerados, 1);
-            if (quadrosZerados == 0)
+            var soQuadros = leitor.U(1);
+            escritor.U(soQuadros, 1);
+            if (soQuadros == 0)
                 escritor.U(leitor.U(1), 1);
 
             escritor.U(leitor.U(1), 1);
 
-            var corrigirPosicao = leitor.U(1);
-            escritor.U(corrigirPosicao, 1);
-            if (corrigirPosicao == 1)
+            var temRecorte = leitor.U(1);
+            escritor.U(temRecorte, 1);
+            if (temRecorte == 1)
             {
                 for (var i = 0; i < 4; i++)
                     escritor.Ue(leitor.Ue());
@@ -135,13 +135,13 @@ public static class CorrecaoSps
 
             // This bit is vui_parameters_present_flag. The output always sets it, so a VUI exists
             // to carry the bitstream restriction.
-            var restricaoBitstream = leitor.U(1);
+            var temVui = leitor.U(1);
             escritor.U(1, 1);
 
             // With no VUI in the input, aspect ratio, overscan, chroma location, timing, both HRD
             // flags and pic_struct are all written as absent. The restriction block is appended
             // after the try block.
-            if (restricaoBitstream == 0)
+            if (temVui == 0)
             {
                 escritor.U(0, 1);
                 escritor.U(0, 1);

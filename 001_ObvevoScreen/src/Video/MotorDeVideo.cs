@@ -145,7 +145,7 @@ public sealed class MotorDeVideo : IAsyncDisposable {
             d = _politica.AoQuadroNovo(agora);
         }
         if (d.Codificar) Entregar(f, d, agora);
-        Talvez(agora);
+        EmitirEstatisticaSeVenceu(agora);
     }
 
     private void AoPasso(long agora) {
@@ -154,7 +154,7 @@ public sealed class MotorDeVideo : IAsyncDisposable {
         lock (_trava) d = _politica.AoPasso(agora);
         // Steps reuse the last captured frame; before any frame exists there is nothing to resend.
         if (d.Codificar && _cap.UltimoQuadro is { } u) Entregar(u, d, agora);
-        Talvez(agora);
+        EmitirEstatisticaSeVenceu(agora);
     }
 
     private readonly object _trava = new();
@@ -221,7 +221,7 @@ public sealed class MotorDeVideo : IAsyncDisposable {
         Encoded?.Invoke(au);
     }
 
-    private void Talvez(long agora) {
+    private void EmitirEstatisticaSeVenceu(long agora) {
         // With no subscriber nothing is reset, so the first line after subscribing covers
         // everything since the previous line.
         if (agora < _proximaEstatistica || Estatistica is null) return;

@@ -222,13 +222,13 @@ public static class ServidorPoc
         void Stats(byte[] p)
         {
             uint fid = BinaryPrimitives.ReadUInt32BigEndian(p);
-            byte desenho = p[4];
+            byte status = p[4];
             long tApres = BinaryPrimitives.ReadInt64BigEndian(p.AsSpan(8));
             long tDec = BinaryPrimitives.ReadInt64BigEndian(p.AsSpan(24));
             long tSaida = BinaryPrimitives.ReadInt64BigEndian(p.AsSpan(32));
             (long tCap, long tCod, long tEnvio) reg;
             lock (_trava) { if (!_enviados.Remove(fid, out reg)) return; }
-            switch (desenho)
+            switch (status)
             {
                 case 0:
                     _ren++; Interlocked.Increment(ref _renSeg);
