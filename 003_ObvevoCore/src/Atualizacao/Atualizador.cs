@@ -277,7 +277,7 @@ public sealed class Atualizador : IAtualizador, IDisposable
 
         // The limit is 256 MiB, or 268,435,456 bytes. Zero and negative sizes are refused too,
         // which also guards the progress division.
-        if (item.Tamanho <= 0 || item.Tamanho > 256L * 1024 * 1024)
+        if (item.Tamanho <= 0 || item.Tamanho > AppcastDoWindows.TetoDoArquivo)
         {
             return $"tamanho fora do teto ({item.Tamanho})";
         }

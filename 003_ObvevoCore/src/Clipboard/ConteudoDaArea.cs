@@ -23,11 +23,11 @@ public static class ConteudoDaArea
             return new Escolha(LeituraDaArea.Vazia);
 
         // Arquivos primeiro; sem um DROPFILES legível, pergunta ao sistema.
-        if (fonte.Tem(15u))                                                        // CF_HDROP
+        if (fonte.Tem(FormatosDaArea.Hdrop))                                                        // CF_HDROP
         {
             // Only a null result from DropFiles.Ler asks the system. A readable but empty list is
             // kept and falls through to text.
-            var bruto = fonte.Bloco(15u);
+            var bruto = fonte.Bloco(FormatosDaArea.Hdrop);
             var caminhos = bruto is null ? null : DropFiles.Ler(bruto);
             if (caminhos is null)
             {
@@ -43,7 +43,7 @@ public static class ConteudoDaArea
 
         // This is remembered so that a text format holding only an empty string ends as Vazia, not
         // NaoSuportada, when no image follows.
-        var temUmaString = fonte.Tem(13u);                                         // CF_UNICODETEXT
+        var temUmaString = fonte.Tem(FormatosDaArea.UnicodeText);                                         // CF_UNICODETEXT
         if (temUmaString)
         {
             var texto = fonte.Texto();
@@ -68,7 +68,7 @@ public static class ConteudoDaArea
         }
 
         // Sem PNG, o DIB ainda serve: sai cru e vira PNG na conclusão.
-        foreach (var formato in new uint[] { 17u, 8u })                           // CF_DIBV5, CF_DIB
+        foreach (var formato in new uint[] { FormatosDaArea.DibV5, FormatosDaArea.Dib })                           // CF_DIBV5, CF_DIB
         {
             // CF_DIBV5 is tried before CF_DIB. The first block present wins unconverted, with
             // Pronta null, so Concluir does the conversion.

@@ -89,7 +89,7 @@ public static class EnvioAvulso
 
                 // The limit is 32 MiB (33,554,432 bytes), and an image of exactly that size still
                 // goes. The 32 shown in the GrandeDemais sentence must match it.
-                return png.Length > 32 * 1024 * 1024
+                return png.Length > ClipboardImage.MaxBytes
                     ? new PlanoDoAvulso.Recusa(MotivoDaRecusa.ImagemGrandeDemais, png.Length)
                     : new PlanoDoAvulso.Imagem(png);
             case EstadoDaLeitura.Arquivos when leitura.Arquivos is { } todos:
@@ -104,7 +104,7 @@ public static class EnvioAvulso
 
                 // 1,001 accepted files are refused. The 1000 in the ArquivosDemais sentence must
                 // match this limit.
-                return aceitos.Count > 1000
+                return aceitos.Count > Transfer.MaxFilesPerTransfer
                     ? new PlanoDoAvulso.Recusa(MotivoDaRecusa.ArquivosDemais)
                     : new PlanoDoAvulso.Arquivos(aceitos);
             }

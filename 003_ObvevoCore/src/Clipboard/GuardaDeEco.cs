@@ -201,7 +201,7 @@ public sealed class GuardaDeEco
         var tamanho = Encoding.UTF8.GetByteCount(texto);
         // Between 262,141 and 262,144 UTF-8 bytes, within 3 bytes of 256 KiB. A cut that stops
         // before a character of up to 4 bytes can leave that much unused.
-        return tamanho is <= 262144 and > 262140;
+        return tamanho is <= ClipboardText.MaxBytes and > ClipboardText.MaxBytes - 4;
     }
 
     // Tira o último elemento de texto inteiro, sem partir um emoji ao meio.
@@ -222,7 +222,7 @@ public sealed class GuardaDeEco
     /// cortada em 256 KB, em NFC.
     /// </summary>
     private static string FormaComparavel(string texto) =>
-        Nfc(ClipboardText.FormaDoFio(texto, 262144).Item1);
+        Nfc(ClipboardText.FormaDoFio(texto, ClipboardText.MaxBytes).Item1);
 
     /// <summary>
     /// Line breaks are converted with no size limit; any cut is done by the caller.

@@ -34,7 +34,7 @@ public static class AceiteDoArrasto
     {
         if (purpose != "drag" || dragId is null) return false;
         // Only 1 to 10 files are accepted; 0 or 11 always asks.
-        if (arquivos is < 1 or > 10) return false;
+        if (arquivos is < 1 or > DragProtocol.MaxCount) return false;
         if (!licenciado || !ligado) return false;
         if (recusados.Contains(dragId)) return false;
         if (!lancamentos.TryGetValue(dragId, out Lancamento? l)) return false;

@@ -85,7 +85,7 @@ public static class PairingUri
         }
 
         // Only the length of 26 is checked. The content goes into the URI as is, without escaping.
-        if (convite.DeviceId.Length != 26)
+        if (convite.DeviceId.Length != Protocol.DeviceId.Length)
         {
             throw new PairingUriException("deviceId inválido: " + convite.DeviceId, PairingUri.ParamDeviceId);
         }

@@ -100,10 +100,10 @@ public static class DragProtocol
     }
 
     /// <summary>O intervalo mínimo entre dois <c>drag.edge</c>.</summary>
-    public static TimeSpan EdgeMinInterval { get; } = TimeSpan.FromMilliseconds(16);
+    public static TimeSpan EdgeMinInterval { get; } = TimeSpan.FromMilliseconds(EdgeMinIntervalMs);
 
     /// <summary>Por quanto tempo um <c>drag.pre</c> espera o dono pelo INÍCIO.</summary>
-    public static TimeSpan OfferWindow { get; } = TimeSpan.FromMilliseconds(15000);
+    public static TimeSpan OfferWindow { get; } = TimeSpan.FromMilliseconds(OfferWindowMs);
 
     /// <summary>Onde o cursor sai na tela do destino, no que o lado dele pede.
     /// <paramref name="ajusteMm"/> é onde o cursor estava entre as bordas.</summary>

@@ -116,12 +116,12 @@ public sealed record DragStart : DragMessage
         var dragId = DragProtocol.DragIdDe(p);
         var name = ClipboardPush.Texto(p["name"]);
         // Name must be text of 1 to 1024 characters; missing, empty or longer rejects the message.
-        if (dragId is null || name is not { Length: >= 1 and <= 1024 }) return null;
+        if (dragId is null || name is not { Length: >= 1 and <= DragProtocol.MaxNameLength }) return null;
         var size = DragProtocol.InteiroNaoNegativo(p["size"]);
         if (size is null) return null;
-        if (!Opcional(p["mimeType"], 255, out var mime)) return null;
+        if (!Opcional(p["mimeType"], DragProtocol.MaxMimeTypeLength, out var mime)) return null;
         // O texto base64 da miniatura tem o tamanho limitado aqui.
-        if (!Opcional(p["thumbnail"], 65536, out var miniatura)) return null;
+        if (!Opcional(p["thumbnail"], DragProtocol.MaxThumbnailBase64, out var miniatura)) return null;
         var screen = DragScreen.Ler(p["screen"]);
         if (screen is null) return null;
         // An invalid count or stack does not reject the message; the field just becomes null. A
@@ -159,19 +159,19 @@ public sealed record DragStart : DragMessage
 
     /// <summary>A contagem fora de 1..10 é descaracterizada (ignorada) e o campo vale ausente (= 1).</summary>
     private static int? Contagem(long? bruto) =>
-        bruto is >= 1 and <= 10 ? (int)bruto.Value : null;
+        bruto is >= 1 and <= DragProtocol.MaxCount ? (int)bruto.Value : null;
 
     /// <summary>A pilha só conta com no máximo duas miniaturas, cada uma dentro do limite.</summary>
     private static IReadOnlyList<string>? PilhaValida(IReadOnlyList<string>? bruta) =>
-        bruta is { Count: <= 2 }
-            && bruta.All(t => t is not null && t.Length <= 21848) ? [.. bruta] : null;
+        bruta is { Count: <= DragProtocol.StackMaxExtra }
+            && bruta.All(t => t is not null && t.Length <= DragProtocol.MaxStackThumbnailBase64) ? [.. bruta] : null;
 
     /// <summary>O array que veio de fio: cada item tem de ser texto e o limite confere; um item fora disso descaracteriza o campo inteiro.</summary>
     private static IReadOnlyList<string>? LerPilha(JsonNode? no)
     {
         // Rejects a non-array or an array with more than two items before reading any element. Any
         // non-text item in the loop below drops the whole field.
-        if (no is not JsonArray array || array.Count > 2) return null;
+        if (no is not JsonArray array || array.Count > DragProtocol.StackMaxExtra) return null;
         var itens = new List<string>(array.Count);
         foreach (var item in array)
         {
@@ -235,9 +235,9 @@ public sealed record DragLaunch(string DragId, double Y, DragSide Side, double S
         if (DragProtocol.Fracao(p["y"]) is not { } y) return null;
         if (DragSides.Ler(p["side"]) is not { } side) return null;
         // A speed of 0 is accepted, up to 10000 mm/s inclusive.
-        if (DragProtocol.Numero(p["speedMmPerS"]) is not { } speed || speed < 0 || speed > 10000) return null;
+        if (DragProtocol.Numero(p["speedMmPerS"]) is not { } speed || speed < 0 || speed > DragProtocol.MaxSpeedMmPerS) return null;
         // Width must be strictly positive, so 0 is rejected, up to 1000 mm inclusive.
-        if (DragProtocol.Numero(p["widthMm"]) is not { } width || width <= 0 || width > 1000) return null;
+        if (DragProtocol.Numero(p["widthMm"]) is not { } width || width <= 0 || width > DragProtocol.MaxWidthMm) return null;
         return new DragLaunch(dragId, y, side, speed, width);
     }
 }

@@ -24,7 +24,7 @@ public sealed class OutgoingTransfer
         // A transfer carries between 1 and 1000 files.
         if (arquivos.Count == 0)
             throw new TransferException("nada a enviar");
-        if (arquivos.Count > 1000)
+        if (arquivos.Count > Transfer.MaxFilesPerTransfer)
             throw new TransferException(
                 "no máximo 1000 arquivos"
             );
@@ -115,7 +115,7 @@ public sealed class OutgoingTransfer
             useAsync: true
         );
 
-        var buffer = new byte[256 * 1024];
+        var buffer = new byte[Transfer.ChunkSize];
         long offset = 0;
         long ultimoAviso = 0;
 
@@ -128,14 +128,14 @@ public sealed class OutgoingTransfer
             var trecho = buffer.AsMemory(0, lidos);
             hash.AppendData(trecho.Span);
             await escrever(
-                Transfer.EncodeBulkChunk(new BulkChunk(indice, offset, [.. trecho.ToArray()])),
+                Transfer.EncodeBulkChunk(new BulkChunk(indice, offset, trecho.ToArray())),
                 ct
             );
             offset += lidos;
             BytesSent += lidos;
 
             // Progress is reported roughly once per MiB, and once more after the loop.
-            if (BytesSent - ultimoAviso >= 1024 * 1024)
+            if (BytesSent - ultimoAviso >= Transfer.ProgressIntervalBytes)
             {
                 ultimoAviso = BytesSent;
                 aoAndar?.Invoke(BytesSent);

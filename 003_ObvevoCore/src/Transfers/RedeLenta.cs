@@ -1,7 +1,7 @@
 namespace Obvevo.Core.Transfers;
 
 /// <summary>
-/// O que quero ler para decidir se a rede esta lenta, e com que motivo avisar (M3.1,ADR-016).
+/// O que quero ler para decidir se a rede esta lenta, e com que motivo avisar (ADR-016).
 /// </summary>
 public readonly record struct EntradaRedeLenta(
     long TotalBytes,

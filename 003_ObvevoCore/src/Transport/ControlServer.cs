@@ -938,7 +938,7 @@ public sealed class ControlServer : IDisposable
     private static ResultadoDoAvulso DoAck(ClipboardAck? ack) => ack switch
     {
         null => new ResultadoDoAvulso(DesfechoDoAvulso.SemConfirmacao, "timeout"),
-        { Ok: true } => new ResultadoDoAvulso(DesfechoDoAvulso.Entregue, (string?)null),
+        { Ok: true } => new ResultadoDoAvulso(DesfechoDoAvulso.Entregue),
         _ => new ResultadoDoAvulso(DesfechoDoAvulso.Recusado, ack.Reason ?? "failed"),
     };
 
@@ -962,7 +962,7 @@ public sealed class ControlServer : IDisposable
     {
         // The text is shaped with a limit of 256 × 1024 = 262,144. truncado says whether
         // FormaDoFio had to cut it.
-        var (fio, truncado) = ClipboardText.FormaDoFio(texto, 256 * 1024);
+        var (fio, truncado) = ClipboardText.FormaDoFio(texto, ClipboardText.MaxBytes);
         var push = new ClipboardPush(id, fio, truncado, manual, sensitive);
         try
         {
@@ -1765,7 +1765,7 @@ public sealed class ControlServer : IDisposable
                 string? cortado = null;
                 var truncado = false;
                 if (texto is not null)
-                    (cortado, truncado) = ClipboardText.FormaDoFio(texto, 256 * 1024);
+                    (cortado, truncado) = ClipboardText.FormaDoFio(texto, ClipboardText.MaxBytes);
                 var payload = new JsonObject
                 {
                     ["clipboardId"] = id,
@@ -1963,7 +1963,7 @@ public sealed class ControlServer : IDisposable
                 await ResponderAsync(canal, envelope, id, false, "unsupported", null, ct);
                 return;
             }
-            if (arquivos.Count > 1000)
+            if (arquivos.Count > Transfer.MaxFilesPerTransfer)
             {
                 await ResponderAsync(canal, envelope, id, false, "too_many_files", null, ct);
                 return;

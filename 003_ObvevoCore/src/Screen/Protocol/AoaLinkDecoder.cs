@@ -56,12 +56,12 @@ public sealed class AoaLinkDecoder
 
             // Every header is 8 bytes: kind, stream, a big-endian ushort that must be zero, and a
             // big-endian uint payload length.
-            if (_count - offset < 8)
+            if (_count - offset < AoaLink.RecordHeaderSize)
             {
                 break;
             }
 
-            var header = _buffer.AsSpan(offset, 8);
+            var header = _buffer.AsSpan(offset, AoaLink.RecordHeaderSize);
             byte kind = header[0];
             byte stream = header[1];
             ushort reserved = System.Buffers.Binary.BinaryPrimitives.ReadUInt16BigEndian(header[2..]);
@@ -75,22 +75,22 @@ public sealed class AoaLinkDecoder
 
             // The length is capped by HeaderIsValid at 262144, so the int cast cannot overflow;
             // e.g. a kind 2 record of length 100 needs 108 bytes.
-            int total = 8 + (int)length;
+            int total = AoaLink.RecordHeaderSize + (int)length;
             if (_count - offset < total)
             {
                 break; // payload spans the next read
             }
 
-            var payload = _buffer.AsSpan(offset + 8, (int)length);
+            var payload = _buffer.AsSpan(offset + AoaLink.RecordHeaderSize, (int)length);
             switch (kind)
             {
-                case 1:
+                case AoaLink.KindOpen:
                 {
                     // Open payloads are 28 bytes: an 8-byte magic, version, another ushort, then
                     // 16 bytes at offset 12.
                     ushort requestedVersion = System.Buffers.Binary.BinaryPrimitives.ReadUInt16BigEndian(payload[8..]);
                     if (!payload[..8].SequenceEqual(AoaLink.Magic) ||
-                        requestedVersion != 1)
+                        requestedVersion != AoaLink.Version)
                     {
                         StartResync(ref offset);
                         continue;
@@ -98,13 +98,13 @@ public sealed class AoaLinkDecoder
                     records.Add(new AoaRecord.Open(
                         requestedVersion,
                         System.Buffers.Binary.BinaryPrimitives.ReadUInt16BigEndian(payload[10..]),
-                        payload.Slice(12, 16).ToArray()));
+                        payload.Slice(12, AoaLink.NonceSize).ToArray()));
                     break;
                 }
-                case 2:
+                case AoaLink.KindData:
                     records.Add(new AoaRecord.Data(payload.ToArray()));
                     break;
-                case 3:
+                case AoaLink.KindClose:
                     records.Add(new AoaRecord.Close(payload[0]));
                     break;
                 // Only kind 4 reaches here, because HeaderIsValid rejects every other unknown
@@ -150,9 +150,9 @@ public sealed class AoaLinkDecoder
     private static bool HeaderIsValid(byte kind, byte stream, ushort reserved, uint length) =>
         stream == 0 && reserved == 0 && kind switch
         {
-            1 => length == 28,
-            2 => length >= 1 && length <= 262144,
-            3 or 4 => length == 1,
+            AoaLink.KindOpen => length == AoaLink.OpenLength,
+            AoaLink.KindData => length >= 1 && length <= AoaLink.MaxData,
+            AoaLink.KindClose or AoaLink.KindStatus => length == 1,
             _ => false,
         };
 

@@ -31,7 +31,7 @@ public readonly record struct ScreenBye
     {
         // Truncation happens on the bytes, not on characters, so the body is at most 1025 bytes:
         // one code byte plus up to 1024 text bytes.
-        var text = TruncateUtf8(Text, 1024);
+        var text = TruncateUtf8(Text, ScreenWire.ByeMaxText);
         var b = new byte[1 + text.Length];
         b[0] = Code;
         text.CopyTo(b, 1);

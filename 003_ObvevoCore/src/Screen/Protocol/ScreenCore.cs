@@ -62,15 +62,15 @@ public static class ScreenWire
     /// <summary>Minimo e maximo do payload por tipo.</summary>
     public static ScreenFrameLimits Limits(byte type) => type switch
     {
-        0x01 => new ScreenFrameLimits(2, 64 * 1024),                  // HELLO
-        0x12 => new ScreenFrameLimits(5, MaxPayload),                 // CAPABILITIES
-        0x13 => new ScreenFrameLimits(ScreenWire.FrameHeaderSize, MaxPayload), // FRAME
-        0x14 => new ScreenFrameLimits(ScreenWire.FrameStatsSize, 256), // FRAME_STATS
-        0x15 => new ScreenFrameLimits(1, 256),                        // PING
-        0x16 => new ScreenFrameLimits(8, 256),                        // PONG
-        0x17 => new ScreenFrameLimits(24, 256),                       // INPUT
-        0x1F => new ScreenFrameLimits(1, 1025),                       // BYE
-        0x40 => new ScreenFrameLimits(24, 256),                       // CURSOR
+        ScreenFrameType.Json => new ScreenFrameLimits(2, 64 * 1024),
+        ScreenFrameType.CodecConfig => new ScreenFrameLimits(5, MaxPayload),
+        ScreenFrameType.Frame => new ScreenFrameLimits(ScreenWire.FrameHeaderSize, MaxPayload),
+        ScreenFrameType.FrameStats => new ScreenFrameLimits(ScreenWire.FrameStatsSize, 256),
+        ScreenFrameType.RequestIdr => new ScreenFrameLimits(1, 256),
+        ScreenFrameType.Ping => new ScreenFrameLimits(ScreenWire.PingSize, 256),
+        ScreenFrameType.Pong => new ScreenFrameLimits(ScreenWire.PongSize, 256),
+        ScreenFrameType.Bye => new ScreenFrameLimits(1, 1 + ScreenWire.ByeMaxText),
+        ScreenFrameType.Input => new ScreenFrameLimits(ScreenWire.InputSize, 256),
         _ => new ScreenFrameLimits(0, MaxPayload),
     };
 

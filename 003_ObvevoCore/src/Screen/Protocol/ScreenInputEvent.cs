@@ -55,7 +55,7 @@ public readonly record struct ScreenInputEvent
     {
         // Layout: Version, Action, Button, Flags at 0–3; X, Y at 4/6; Dx, Dy at 8/10; Pressure at
         // 12; Seq at 14; TEvt at 16. All multi-byte fields are big-endian.
-        var b = new byte[24];
+        var b = new byte[ScreenWire.InputSize];
         var s = b.AsSpan();
         s[0] = Version;
         s[1] = Action;
@@ -77,7 +77,7 @@ public readonly record struct ScreenInputEvent
     {
         // Version is not checked against CurrentVersion here; the raw byte reaches the caller like
         // the other byte fields.
-        Need.Bytes(p, 24, "INPUT");
+        Need.Bytes(p, ScreenWire.InputSize, "INPUT");
         return new ScreenInputEvent(
             p[0], p[1], p[2], p[3],
             BinaryPrimitives.ReadUInt16BigEndian(p[4..]),

@@ -25,7 +25,7 @@ public readonly record struct ScreenPong
     {
         // Fixed 24-byte layout: T1 at offset 0, T2 at 8, T3 at 16, each a big-endian Int64, so
         // both sides read the same bytes regardless of host endianness.
-        var b = new byte[24];
+        var b = new byte[ScreenWire.PongSize];
         BinaryPrimitives.WriteInt64BigEndian(b, T1);
         BinaryPrimitives.WriteInt64BigEndian(b.AsSpan(8), T2);
         BinaryPrimitives.WriteInt64BigEndian(b.AsSpan(16), T3);
@@ -36,7 +36,7 @@ public readonly record struct ScreenPong
     {
         // Shorter bodies are rejected here before any read; the slices below assume at least 24
         // bytes.
-        Need.Bytes(p, 24, "PONG");
+        Need.Bytes(p, ScreenWire.PongSize, "PONG");
         return new ScreenPong(
             BinaryPrimitives.ReadInt64BigEndian(p),
             BinaryPrimitives.ReadInt64BigEndian(p[8..]),
