@@ -225,7 +225,7 @@ public sealed class ScreenHost : IScreenHosting, IAsyncDisposable
             // No-op handlers let the channel run just long enough to write the BYE before closing
             // with 200 ms.
             canal.Iniciar(static (_, _) => { }, static _ => { });
-            canal.Enviar(31, new ScreenBye(ScreenByeCode.Normal,
+            canal.Enviar(ScreenFrameType.Bye, new ScreenBye(ScreenByeCode.Normal,
                 "o Obvevo no PC está saindo").Encode(), true, null);
             canal.Fechar(TimeSpan.FromMilliseconds(200));
             return null;
@@ -277,7 +277,7 @@ public sealed class ScreenHost : IScreenHosting, IAsyncDisposable
         var deviceId = s.DeviceId;
         var nome = s.Nome;
         // Only protocol 1 is accepted. Any other version gets ProtoMismatch.
-        if (h.Proto != 1)
+        if (h.Proto != ScreenWire.ProtocolVersion)
         {
             s.Recusar(ScreenByeCode.VersionMismatch,
                 $"proto {h.Proto} incompatível; o PC fala 1");

@@ -1,3 +1,4 @@
+using Obvevo.Core.Screen.Protocol;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using static Obvevo.Screen.Display.Win32Tela;
@@ -32,8 +33,8 @@ public sealed class DestinoSendInput
     {
         dwFlags = botao switch
         {
-            2 => apertado ? RightDown : RightUp,
-            3 => apertado ? MiddleDown : MiddleUp,
+            ScreenInputButton.Right => apertado ? RightDown : RightUp,
+            ScreenInputButton.Middle => apertado ? MiddleDown : MiddleUp,
             _ => apertado ? LeftDown : LeftUp,
         },
     });

@@ -93,7 +93,7 @@ public sealed class AjudanteDoMonitorVirtual {
             _s.Gravar(Path.Combine(pasta, "vdd_settings.xml"), ConfiguracaoDoVdd.Gerar(
                 pedido.Tablet, Array.Empty<TamanhoDoTablet>()));
             _registrar("configuração: 1 monitor, preferida " + ConfiguracaoDoVdd.Resolucoes(pedido.Tablet,
-                Array.Empty<TamanhoDoTablet>())[0] + " a " + 60 + " Hz, "
+                Array.Empty<TamanhoDoTablet>())[0] + " a " + ConfiguracaoDoVdd.Hz + " Hz, "
                 + ConfiguracaoDoVdd.Resolucoes(pedido.Tablet, Array.Empty<TamanhoDoTablet>()).Count + " resoluções");
 
             // A chave do driver aponta para a pasta do Obvevo quando não existe ou já é a nossa.
@@ -232,7 +232,7 @@ public sealed class AjudanteDoMonitorVirtual {
             // content restored.
             configuracaoTocada = true;
             _s.Gravar(configuracaoAntiga, ConfiguracaoDoVdd.Gerar(pedido.Tablet, manter));
-            _registrar("configuração regravada: preferida " + tablet + " a " + 60 + " Hz, "
+            _registrar("configuração regravada: preferida " + tablet + " a " + ConfiguracaoDoVdd.Hz + " Hz, "
                 + agora.Count + " resoluções" + (lembrados.Count > 0
                 ? "; ficam as dos tablets de antes (" + string.Join(", ", lembrados) + ")"
                 : ""));

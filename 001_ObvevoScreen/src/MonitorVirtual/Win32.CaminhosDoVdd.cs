@@ -32,8 +32,8 @@ internal static class CaminhosDoVdd
         {
             // The no-mode marker stays as it is, and an out-of-range index also becomes the marker
             // rather than a dangling reference.
-            if (indice == uint.MaxValue || indice >= (uint)modos.Length)
-                return uint.MaxValue;
+            if (indice == PrincipalDoWindows.IndiceInvalido || indice >= (uint)modos.Length)
+                return PrincipalDoWindows.IndiceInvalido;
             if (!mapa.TryGetValue(indice, out var novo))
             {
                 novo = (uint)novosModos.Count;
@@ -93,8 +93,8 @@ internal static class CaminhosDoVdd
             caminho.flags = Ativo;
             // The added path refers to no mode, so novosModos holds only the other displays'
             // modes.
-            caminho.sourceInfo.modeInfoIdx = uint.MaxValue;
-            caminho.targetInfo.modeInfoIdx = uint.MaxValue;
+            caminho.sourceInfo.modeInfoIdx = PrincipalDoWindows.IndiceInvalido;
+            caminho.targetInfo.modeInfoIdx = PrincipalDoWindows.IndiceInvalido;
             // O caminho do VDD entra no fim da lista.
             return ([.. caminhos, caminho], novosModos);
         }

@@ -62,8 +62,8 @@ public abstract record MotivoDeFim
     /// </summary>
     public TimeSpan? PrazoDaCortesia => this switch
     {
-        ByeRecebido { Codigo: 9 } or PausaDoPc => PrazoDePausa,
-        ByeRecebido { Codigo: 0 } or Desconectada or Encerramento => null,
+        ByeRecebido { Codigo: (byte)ScreenByeCode.Paused } or PausaDoPc => PrazoDePausa,
+        ByeRecebido { Codigo: (byte)ScreenByeCode.Normal } or Desconectada or Encerramento => null,
         FalhaNoPreparo or FalhaNaCaptura => null,
         _ => PrazoDeQueda,
     };

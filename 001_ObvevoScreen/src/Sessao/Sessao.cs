@@ -453,7 +453,7 @@ public sealed class Sessao
         // Uma aba já usada antes é reaproveitada: o primeiro quadro sai como refresco.
         if (aCortesia) _registro.Registrar(
             $"sessao {Id} reatou a tela em cortesia (IDR no primeiro quadro)");
-        EnviarJson("screen.session", new ScreenSessionPayload(1, numero, ScreenCodec.H264, ScreenMime.Avc,
+        EnviarJson("screen.session", new ScreenSessionPayload(ScreenWire.ProtocolVersion, numero, ScreenCodec.H264, ScreenMime.Avc,
             p.Width, p.Height, p.Fps, p.BitrateKbps, modo, ScreenRefresh.Idr, p.Content, EstadoDoToqueNoFio()).ToJson());
         _registro.Registrar($"sessao {Id} n={numero} modo={ScreenWireNames.Of(modo)} alvo={p.Alvo.GdiName} tamanho={p.Width}x{p.Height} " +
                           $"fps={p.Fps} bitrate_kbps={p.BitrateKbps} content={p.Content.W}x{p.Content.H}+{p.Content.X}+{p.Content.Y} " +
@@ -775,8 +775,8 @@ public sealed class Sessao
         if (EstaEncerrando) return;
         // Bit 0 marks a key unit and bit 1 a refresh, so a key refresh carries 3.
         ushort flags = 0;
-        if (au.Key) flags |= 1;
-        if (au.Refresh) flags |= 2;
+        if (au.Key) flags |= ScreenFrameFlag.Key;
+        if (au.Refresh) flags |= ScreenFrameFlag.Refresh;
 
         TelaAberta? tela;
         Telemetria? tel;

@@ -76,7 +76,7 @@ public sealed class Telemetria : IDisposable
             // Registro is a struct, so the copy read from the dictionary must be written back for
             // TEnv to stick.
             _registros[frameId] = r;
-            var idr = (r.Flags & 1) != 0;
+            var idr = (r.Flags & ScreenFrameFlag.Key) != 0;
             // Each sent frame counts 32 bytes beyond its encoded size.
             _seg.Env++; _seg.Bytes += 32 + r.Bytes; if (idr) _seg.Idr++;
             _totais = _totais with { QuadrosEnviados = _totais.QuadrosEnviados + 1 }; if (idr) _totais = _totais with { Idr = _totais.Idr + 1 };

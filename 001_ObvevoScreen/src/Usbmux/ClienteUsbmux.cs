@@ -33,7 +33,7 @@ public sealed class ClienteUsbmux
         Prazo = prazo ?? TimeSpan.FromSeconds(5);
     }
 
-    public static IPEndPoint ServicoPadrao => new(IPAddress.Loopback, 27015);
+    public static IPEndPoint ServicoPadrao => new(IPAddress.Loopback, ProtocoloUsbmux.PortaDoServico);
 
     public IPEndPoint Servico { get; }
 
@@ -73,7 +73,7 @@ public sealed class ClienteUsbmux
         try
         {
             var msg = await DispararAsync(s, ProtocoloUsbmux.Listen(ProximaTag()), ct).ConfigureAwait(false);
-            if (msg is not MensagemUsbmux.Resultado resultado || resultado.Numero != 0)
+            if (msg is not MensagemUsbmux.Resultado resultado || resultado.Numero != ProtocoloUsbmux.ResultadoOk)
                 throw new IOException($"Listen recusado: {Descrever(msg)}");
             return new EscutaUsbmux(s);
         }
@@ -98,7 +98,7 @@ public sealed class ClienteUsbmux
             var msg = await DispararAsync(s, ProtocoloUsbmux.Connect(ProximaTag(), deviceId, porta), ct).ConfigureAwait(false);
             if (msg is not MensagemUsbmux.Resultado resposta)
                 throw new FormatException($"resposta do Connect sem Result: {Descrever(msg)}");
-            if (resposta.Numero != 0) { s.Dispose(); return new ConexaoUsbmux(resposta.Numero, null); }
+            if (resposta.Numero != ProtocoloUsbmux.ResultadoOk) { s.Dispose(); return new ConexaoUsbmux(resposta.Numero, null); }
             return new ConexaoUsbmux(resposta.Numero, s);
         }
         catch
@@ -161,14 +161,14 @@ public sealed class ClienteUsbmux
 
     internal static async Task<(CabecalhoUsbmux Cabecalho, MensagemUsbmux Mensagem)> LerMensagemAsync(Socket s, CancellationToken ct)
     {
-        var cab = new byte[16];
+        var cab = new byte[CabecalhoUsbmux.Bytes];
         await LerExatoAsync(s, cab, ct).ConfigureAwait(false);
         var cabecalho = CabecalhoUsbmux.Ler(cab);
         // Tamanho includes the 16-byte header, so 16 means an empty body. Anything above 1 MiB is
         // rejected before allocating.
-        if (cabecalho.Tamanho < 16 || cabecalho.Tamanho > 1024 * 1024)
+        if (cabecalho.Tamanho < CabecalhoUsbmux.Bytes || cabecalho.Tamanho > ProtocoloUsbmux.TamanhoMaximo)
             throw new FormatException($"cabeçalho do usbmux com tamanho {cabecalho.Tamanho}");
-        var corpo = new byte[cabecalho.Tamanho - 16];
+        var corpo = new byte[cabecalho.Tamanho - CabecalhoUsbmux.Bytes];
         await LerExatoAsync(s, corpo, ct).ConfigureAwait(false);
         // By now the body has been read in full, so an unreadable one becomes Ilegivel. The stream
         // stays aligned on the next header.

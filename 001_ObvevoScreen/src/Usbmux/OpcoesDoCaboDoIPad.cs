@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using Obvevo.Core.Screen.Protocol;
 
 namespace Obvevo.Screen.Usbmux;
 
@@ -14,7 +15,7 @@ public sealed record OpcoesDoCaboDoIPad
     public bool? UsbmuxNoAr { get; init; }
 
     /// <summary>Número da porta do serviço no iPad.</summary>
-    public ushort PortaDoIPad { get; init; } = 47315;
+    public ushort PortaDoIPad { get; init; } = ScreenCabo.UsbmuxPort;
 
     public TimeSpan EsperaParaConectado { get; init; } = TimeSpan.FromSeconds(1);
 }

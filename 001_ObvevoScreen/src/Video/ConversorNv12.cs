@@ -313,7 +313,7 @@ public sealed class ConversorNv12 : IDisposable
         }
         // RowPitch can exceed the row width in bytes, so rows are addressed by pitch.
         var mapped = _ctx.Map(_stagingBgra!, 0, MapMode.Read);
-        try { ConverterCpu((nint)mapped.DataPointer, (int)mapped.RowPitch); }
+        try { ConverterCpu(mapped.DataPointer, (int)mapped.RowPitch); }
         finally { _ctx.Unmap(_stagingBgra!, 0); }
         // Y and UV are copied as one run of h*3/2 rows of w bytes. For 1920x1080 that is 1620
         // rows, each placed at a stride of passo.
