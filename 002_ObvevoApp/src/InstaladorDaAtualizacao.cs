@@ -14,7 +14,7 @@ namespace Obvevo.App;
 /// <remarks>
 /// Espelho do <c>InstalarAtualizacao</c> de <c>frontend/tauri/src-tauri/main.js</c>:
 /// os mesmos argumentos, de propósito — o endpoint de atualização não muda de
-/// lado por causa da troca de casca (ver <c>roadmap/desktop-nativo.md</c>, D7).
+/// lado por causa da troca de casca (ver <c>roadmap/desktop-nativo.md</c>).
 /// </remarks>
 public static class InstaladorDaAtualizacao
 {

@@ -216,7 +216,7 @@ public static class Nocturne
     /// Alturas visuais cujo valor já bate ao pixel na especificação sem
     /// depender de arredondamento. Base 100%, ganho de DPI integral.
     /// Alturas que exigem arredondamento decidem no site de uso
-    /// (roadmap/app-desktop-nativo.md, A9), nunca neste arquivo.
+    /// (roadmap/app-desktop-nativo.md), nunca neste arquivo.
     /// </summary>
     public static class VisualHeight
     {

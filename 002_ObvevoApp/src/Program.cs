@@ -12,8 +12,8 @@ sealed class Program
     public static int Main(string[] args)
     {
         // Ajudante do monitor virtual: o app relança a si mesmo como NTSERVICE\TermService,
-        // o único SYSTEM cuja cota de sessões RDP remotas é livre (roadmap/espelhamento.md,
-        // etapa 7). Tem prioridade sobre o resto: nada do app sobe para ele rodar.
+        // o único SYSTEM cuja cota de sessões RDP remotas é livre (roadmap/espelhamento.md).
+        // Tem prioridade sobre o resto: nada do app sobe para ele rodar.
         if (ArgumentosDoAjudante.EAjudante(args))
         {
             // The helper returns before language, restart wait and single-instance handling, so it
@@ -21,7 +21,7 @@ sealed class Program
             return AjudanteDoMonitorVirtualNoApp.Rodar(args);
         }
 
-        // Antes de qualquer tela: a língua vale no desenho inicial (skills/i18n.md, Etapa 3).
+        // Antes de qualquer tela: a língua vale no desenho inicial (skills/i18n.md).
         IdiomaDoApp.AplicarGuardado();
         // Num reinício, espera o processo anterior sair antes de pintar e abrir a
         // conexão. O resultado da espera fica guardado para o diagnóstico.

@@ -35,7 +35,7 @@ public static class GeometriaDoOrganizar
     /// These are half the PC frame, 140 by 88. All edge and zone math measures from the stage
     /// centre by these halves.
     /// </summary>
-    private const double MeiaLargura = LarguraDoPc / 2, MeiaAltura = 88;
+    private const double MeiaLargura = LarguraDoPc / 2, MeiaAltura = AlturaDoPc / 2;
 
     // A espessura do traço que marca a borda escolhida no PC.
     public const double EspessuraDoTraco = 2;

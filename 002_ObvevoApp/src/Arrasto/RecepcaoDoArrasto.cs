@@ -304,7 +304,7 @@ public sealed class RecepcaoDoArrasto
             }
             catch (Exception erro)
             {
-                _log($"arrasto: o A5 de {deviceId} falhou: {erro.GetType().Name}: {erro.Message}");
+                _log($"arrasto: o registro da saída de {deviceId} falhou: {erro.GetType().Name}: {erro.Message}");
                 // The task must complete even when recording the exit throws; otherwise the caller
                 // waiting on it would hang.
                 feito.TrySetResult();

@@ -108,7 +108,7 @@ internal static class AjudanteDoMonitorVirtualNoApp
         {
             registro.Escrever($"argumentos inválidos: {erro}");
             // Exit code 40 tells the panel the arguments were rejected before any work was done.
-            return 40;
+            return (int)SaidaDoAjudante.ArgumentosInvalidos;
         }
         SaidaDoAjudante saida;
         // On other platforms the helper still logs a summary and returns the failure code instead

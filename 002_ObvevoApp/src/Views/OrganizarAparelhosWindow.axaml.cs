@@ -27,10 +27,9 @@ namespace Obvevo.App.Views
 
             // A janela nasce maior do que muitas áreas de trabalho: já no
             // construtor a altura é limitada ao que cabe na tela principal.
-            Window janela = this;
             if (Screens.Primary is { } tela)
             {
-                janela.Height = AlturaQueCabe(janela.Height, janela.MinHeight, Util(tela), MolduraEstimada);
+                Height = AlturaQueCabe(Height, MinHeight, Util(tela), MolduraEstimada);
             }
 
             BotaoPronto.Click += (_, _) => Close();

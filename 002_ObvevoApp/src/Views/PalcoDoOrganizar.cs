@@ -106,8 +106,8 @@ public sealed class PalcoDoOrganizar : Canvas
     {
         // A transparent background makes the whole canvas hit-testable, not only its children.
         Background = Brushes.Transparent;
-        Height = 660;
-        MinWidth = 620;
+        Height = GeometriaDoOrganizar.Altura;
+        MinWidth = GeometriaDoOrganizar.LarguraMinima;
         // A piece dragged beyond the edge is cut off instead of drawn over the rest of the window.
         ClipToBounds = true;
 
@@ -183,11 +183,11 @@ public sealed class PalcoDoOrganizar : Canvas
         // O monitor do pc, com o logo do sistema, o rótulo e o nome da máquina.
         _pc = new Avalonia.Controls.Border
         {
-            Width = 280,
-            Height = 176,
+            Width = GeometriaDoOrganizar.LarguraDoPc,
+            Height = GeometriaDoOrganizar.AlturaDoPc,
             BorderThickness = new Thickness(1.5),
             BorderBrush = Nocturne.Neutral.S300Brush,
-            CornerRadius = new CornerRadius(12),
+            CornerRadius = new CornerRadius(GeometriaDoOrganizar.RaioDoPc),
             Background = Nocturne.Surfaces.SurfaceBrush,
             IsHitTestVisible = false,
             Child = new StackPanel
@@ -294,7 +294,7 @@ public sealed class PalcoDoOrganizar : Canvas
     {
         if (_modelo is not { } m) return;
         // Sem largura medida (ainda não entrou no visual) o cálculo seria sobre 0.
-        var largura = Bounds.Width > 0 ? Bounds.Width : 620;
+        var largura = Bounds.Width > 0 ? Bounds.Width : GeometriaDoOrganizar.LarguraMinima;
 
         PorEm(_pc, GeometriaDoOrganizar.QuadroDoPc(largura).TopLeft);
         PorEm(_pescoco, GeometriaDoOrganizar.PescocoDoPc(largura).TopLeft);
@@ -308,7 +308,7 @@ public sealed class PalcoDoOrganizar : Canvas
 
         // Leaves an 18 px margin on each side: a width of 620 gives a line of 584.
         _linhaDaBandeja.Width = Math.Max(0, largura - 2 * 18);
-        PorEm(_linhaDaBandeja, new Point(18, 508));
+        PorEm(_linhaDaBandeja, new Point(18, GeometriaDoOrganizar.TopoDaBandeja));
 
         _fraseDaBandeja.Text = m.FraseDaBandeja ?? "";
         // A null phrase hides the text block. The empty string only keeps Text from being null.
@@ -438,8 +438,7 @@ public sealed class PalcoDoOrganizar : Canvas
             // The name goes to its other side only for a piece resting on the left edge. While
             // held, LugarDoNome gets no border.
             var nomeEmCima = borda is DragSide.Left && !pego;
-            Point lugarDoNome;
-            lugarDoNome = GeometriaDoOrganizar.LugarDoNome(peca.Tipo, nomeEmCima, pego ? null : borda);
+            var lugarDoNome = GeometriaDoOrganizar.LugarDoNome(peca.Tipo, nomeEmCima, pego ? null : borda);
             PorEm(peca.Nome, lugarDoNome);
             AutomationProperties.SetName(peca.Caixa, m.NomeAcessivel(aparelho));
         }
@@ -510,7 +509,7 @@ public sealed class PalcoDoOrganizar : Canvas
 
         var nome = new TextBlock
         {
-            Width = 35 * 4,
+            Width = GeometriaDoOrganizar.LarguraDoNome,
             FontSize = 11.5,
             Foreground = Nocturne.Text.SecondaryBrush,
             TextAlignment = TextAlignment.Center,

@@ -285,14 +285,14 @@ public sealed class Sobreposicao : Window, IPalcoDeTela
         if (!_fotos.Remove(dragId, out var foto))
         {
             // A entrada nunca foi mostrada: a foto aparece já no canto, que é onde ela vai ficar.
-            foto = PecaDoArrasto(dragId, 64);
+            foto = PecaDoArrasto(dragId, PilhaDoArrasto.LarguraNoCanto);
             foto.Centro = destino;
             foto.Controle.Opacity = 0;
             foto.Aplicar();
             Inserir(foto.Controle);
         }
         // A carta encolhe até 64 de largura no canto.
-        var escalaFinal = 64 / Math.Max(1, foto.Tamanho.Width);
+        var escalaFinal = PilhaDoArrasto.LarguraNoCanto / Math.Max(1, foto.Tamanho.Width);
         // Se a entrada ainda corre, para, e a foto voa de onde está.
         Parar(foto, "entra");
         var partida = foto.Centro;
