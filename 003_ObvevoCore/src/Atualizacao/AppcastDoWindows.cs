@@ -105,10 +105,10 @@ public static class AppcastDoWindows
         if (instalavel != null) return (DesfechoDaBusca.VersaoNova, instalavel);
 
         // Nothing newer is installable here, so the newest of all is returned with SistemaAntigo.
-        var ha = maisNovos.MaxBy(i => i.Versao);
-        return ha == null
+        var maisNovo = maisNovos.MaxBy(i => i.Versao);
+        return maisNovo == null
             ? (DesfechoDaBusca.EstaAtualizado, null)
-            : (DesfechoDaBusca.SistemaAntigo, ha);
+            : (DesfechoDaBusca.SistemaAntigo, maisNovo);
     }
 
     /// <summary>

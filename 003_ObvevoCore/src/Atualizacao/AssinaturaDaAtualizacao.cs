@@ -61,10 +61,10 @@ public static class AssinaturaDaAtualizacao
     private static byte[] Decodificar(string base64, int tamanho)
     {
         if (string.IsNullOrWhiteSpace(base64)) return null;
-        var saco = new byte[tamanho + 3]; // uma sobra, para que um texto mais longo seja lido e recusado
+        var destino = new byte[tamanho + 3]; // uma sobra, para que um texto mais longo seja lido e recusado
         // lidos != tamanho also refuses shorter input, so a 63-byte signature fails.
-        if (!Convert.TryFromBase64String(base64.Trim(), saco, out var lidos) || lidos != tamanho)
+        if (!Convert.TryFromBase64String(base64.Trim(), destino, out var lidos) || lidos != tamanho)
             return null;
-        return saco[..tamanho];
+        return destino[..tamanho];
     }
 }

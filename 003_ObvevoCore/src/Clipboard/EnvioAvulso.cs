@@ -95,10 +95,10 @@ public static class EnvioAvulso
             case EstadoDaLeitura.Arquivos when leitura.Arquivos is { } todos:
             {
                 // Pasta não atravessa: sai o que é arquivo, o resto fica.
-                var pasta = ehPasta ?? Directory.Exists;
+                var ehUmaPasta = ehPasta ?? Directory.Exists;
                 // Folders are dropped before counting. A mix of files and folders sends only the
                 // files, and 1,000 files plus any number of folders still passes.
-                var aceitos = todos.Where(c => !pasta(c)).ToList();
+                var aceitos = todos.Where(c => !ehUmaPasta(c)).ToList();
                 if (aceitos.Count == 0)
                     return new PlanoDoAvulso.Recusa(MotivoDaRecusa.SoPastas);
 
@@ -162,8 +162,8 @@ public static class EnvioAvulso
                 t.F(EntregueCortado, TetoDoTexto, nome),
             { Desfecho: DesfechoDoAvulso.Entregue } =>
                 t.F(Entregue, nome),
-            { Desfecho: DesfechoDoAvulso.SemConfirmacao, Motivo: "old_peer" } when VersaoDoAvulso(plataforma) is { } corte =>
-                t.F(SemConfirmacaoAntigo, Saiu(t, resultado, nome), corte),
+            { Desfecho: DesfechoDoAvulso.SemConfirmacao, Motivo: "old_peer" } when VersaoDoAvulso(plataforma) is { } versaoMinima =>
+                t.F(SemConfirmacaoAntigo, Saiu(t, resultado, nome), versaoMinima),
             { Desfecho: DesfechoDoAvulso.SemConfirmacao, Motivo: "old_peer" } =>
                 t.F(SemConfirmacaoSemVersao, Saiu(t, resultado, nome)),
             { Desfecho: DesfechoDoAvulso.SemConfirmacao } =>
