@@ -44,6 +44,30 @@ public sealed class PareadoTests : IDisposable
         Directory.Delete(_pasta, recursive: true);
     }
 
+    /// <summary>The phone listens as the Android app does after a reboot, and the PC's link hears of it.</summary>
+    private TcpListener Escutar(PeerLink ligacoes)
+    {
+        var escuta = new TcpListener(IPAddress.Loopback, 0);
+        escuta.Start();
+        ligacoes.Noticed(new DiscoveredDevice(new DiscoveryRecord(1, _idTelefone.DeviceId, _idTelefone.Fingerprint,
+            "Telefone", DevicePlatform.Android, ServiceRole.Host), "Telefone", [IPAddress.Loopback],
+            ((IPEndPoint)escuta.LocalEndpoint).Port));
+        return escuta;
+    }
+
+    /// <summary>The phone accepts the PC's next dial and answers each message with what resposta gives.</summary>
+    private async Task<ControlChannel> AtenderAsync(TcpListener escuta, Func<Envelope, Envelope?> resposta)
+    {
+        var par = await MutualTls.AcceptAsync(_idTelefone, await escuta.AcceptTcpClientAsync(), _idPc.Fingerprint);
+        var canal = new ControlChannel(par.Stream);
+        canal.MessageReceived += e => { if (resposta(e) is { } r) _ = canal.SendAsync(r, default); };
+        _ = canal.RunAsync(default);
+        return canal;
+    }
+
+    private Envelope HelloAck(Envelope hello) => Envelope.Create("session.hello_ack",
+        new { trusted = true, deviceId = _idTelefone.DeviceId, displayName = "Telefone" }, hello.Id);
+
     private static string Sha256(byte[] bytes) => Base64Url.EncodeToString(SHA256.HashData(bytes));
 
     private static async Task<Envelope> OferecerAsync(Telefone telefone, string transferId)
@@ -116,32 +140,19 @@ public sealed class PareadoTests : IDisposable
         using var ligacoes = new PeerLink(_idPc, _confianca, _pc);
         var conectado = new TaskCompletionSource();
         ligacoes.Changed += e => { if (e.Connected) conectado.TrySetResult(); };
-        var escuta = new TcpListener(IPAddress.Loopback, 0);
-        escuta.Start();
-        ligacoes.Noticed(new DiscoveredDevice(new DiscoveryRecord(1, _idTelefone.DeviceId, _idTelefone.Fingerprint,
-            "Telefone", DevicePlatform.Android, ServiceRole.Host), "Telefone", [IPAddress.Loopback],
-            ((IPEndPoint)escuta.LocalEndpoint).Port));
-        // The phone answers each connection the PC dials with what that connection asks for.
-        async Task<ControlChannel> AtenderAsync(Func<Envelope, Envelope?> resposta)
-        {
-            var par = await MutualTls.AcceptAsync(_idTelefone, await escuta.AcceptTcpClientAsync(), _idPc.Fingerprint);
-            var canal = new ControlChannel(par.Stream);
-            canal.MessageReceived += e => { if (resposta(e) is { } r) _ = canal.SendAsync(r, default); };
-            _ = canal.RunAsync(default);
-            return canal;
-        }
+        var escuta = Escutar(ligacoes);
 
-        using var controle = await AtenderAsync(e => e.Type switch
+        // The phone answers each connection the PC dials with what that connection asks for.
+        using var controle = await AtenderAsync(escuta, e => e.Type switch
         {
-            "session.hello" => Envelope.Create("session.hello_ack",
-                new { trusted = true, deviceId = _idTelefone.DeviceId, displayName = "Telefone" }, e.Id),
+            "session.hello" => HelloAck(e),
             "transfer.offer" => Envelope.Create("transfer.response",
                 new { accept = true, transferId = e.Field("transferId"), bulkToken = "subida" }, e.Id),
             _ => null,
         });
         await conectado.Task.WaitAsync(TimeSpan.FromSeconds(15));
         var envio = _pc.SendFilesAsync(_idTelefone.DeviceId, [caminho]);
-        using var bulk = await AtenderAsync(e => Envelope.Error("unauthorized", "bulkToken desconhecido", false, e.Id));
+        using var bulk = await AtenderAsync(escuta, e => Envelope.Error("unauthorized", "bulkToken desconhecido", false, e.Id));
 
         Assert.NotNull(await envio.WaitAsync(TimeSpan.FromSeconds(15)));
         escuta.Stop();
@@ -189,35 +200,16 @@ public sealed class PareadoTests : IDisposable
         async Task<bool> Conectado() =>
             (await eventos.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(15))).Connected;
 
-        // The phone listens as the Android app does after a reboot, and answers the PC's hello.
-        async Task<ControlChannel> AtenderAsync(TcpListener escuta)
-        {
-            var par = await MutualTls.AcceptAsync(_idTelefone, await escuta.AcceptTcpClientAsync(), _idPc.Fingerprint);
-            var canal = new ControlChannel(par.Stream);
-            canal.MessageReceived += e => _ = canal.SendAsync(Envelope.Create("session.hello_ack",
-                new { trusted = true, deviceId = _idTelefone.DeviceId, displayName = "Telefone" }, e.Id), default);
-            _ = canal.RunAsync(default);
-            return canal;
-        }
-        TcpListener Escutar()
-        {
-            var escuta = new TcpListener(IPAddress.Loopback, 0);
-            escuta.Start();
-            ligacoes.Noticed(new DiscoveredDevice(new DiscoveryRecord(1, _idTelefone.DeviceId, _idTelefone.Fingerprint,
-                "Telefone", DevicePlatform.Android, ServiceRole.Host), "Telefone", [IPAddress.Loopback],
-                ((IPEndPoint)escuta.LocalEndpoint).Port));
-            return escuta;
-        }
-
-        var primeira = Escutar();
-        var sessao = AtenderAsync(primeira);
+        // The phone answers the PC's hello.
+        var primeira = Escutar(ligacoes);
+        var sessao = AtenderAsync(primeira, HelloAck);
         Assert.True(await Conectado());
         (await sessao).Close();
         primeira.Stop();
         Assert.False(await Conectado());
 
-        var segunda = Escutar();
-        sessao = AtenderAsync(segunda);
+        var segunda = Escutar(ligacoes);
+        sessao = AtenderAsync(segunda, HelloAck);
         Assert.True(await Conectado());
         (await sessao).Close();
         segunda.Stop();
