@@ -1,6 +1,7 @@
 using Avalonia;
 using Obvevo.App.Arrasto;
 using Obvevo.App.ViewModels;
+using Obvevo.Core.Identity;
 using Obvevo.Core.Protocol;
 using Obvevo.Core.Transfers;
 using Obvevo.Screen.Display;
@@ -139,6 +140,19 @@ public sealed class ArrastoTests
         var emA = a.EntradaDe(1, DragSide.Right, Celular);
         Assert.Equal((DragSide.Left, 0.0, 540 + 75 * a.DipPorMm, 1.0), (emA.Borda, emA.X, emA.Y, emA.Dentro));
         Assert.Equal(0.5, a.Fracao(DragSide.Top, 960));
+    }
+
+    [Fact]
+    public void TheDragListHoldsEachPhoneAndOnlyTheMacsThatDragWithThisComputer()
+    {
+        var ajustes = new ArrastoAjustes(null);
+        var painel = new ArrastoPainel(ajustes);
+        painel.Atualizar([.. new[] { ("tel", "android"), ("mac", "macos"), ("outro-mac", "macos") }
+            .Select(p => new TrustedPeer(p.Item1, "", p.Item1, p.Item2, DateTimeOffset.UnixEpoch))]);
+        Assert.Equal(["tel"], painel.Aparelhos.Select(a => a.DeviceId));
+
+        ajustes.Lembrar("mac");
+        Assert.Equal(["mac", "tel"], painel.Aparelhos.Select(a => a.DeviceId));
     }
 
     private static OrganizarAparelhos Organizar() => new(

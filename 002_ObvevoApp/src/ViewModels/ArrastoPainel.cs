@@ -35,7 +35,7 @@ public sealed partial class ArrastoPainel : ObservableObject
     /// <summary>Os que arrastam com este computador, em ordem, um por aparelho.</summary>
     internal static IReadOnlyList<TrustedPeer> QueArrastam(IEnumerable<TrustedPeer> pareados, ArranjoDasBordas arranjo)
         => pareados
-            .Where(EhCelular)
+            .Where(p => EhCelular(p) || (EhMac(p) && arranjo.EhComputador(p.DeviceId)))
             .GroupBy(p => p.DeviceId, StringComparer.Ordinal)
             .Select(g => g.OrderByDescending(p => p.PairedAt).First())
             .OrderBy(p => p.DisplayName, StringComparer.CurrentCultureIgnoreCase)
