@@ -81,6 +81,22 @@ public sealed class CoreTests : IDisposable
     }
 
     [Fact]
+    public void AHashThatOutlastsThePatienceStillLeavesTheRenameItsRetries()
+    {
+        byte[] conteudo = [1, 2, 3];
+        var oferta = new TransferOffer("t", "Telefone", [new OfferedFile("b.bin", 3, "application/octet-stream", "")], 3);
+        // A folder holding the final name for a moment makes the rename fail as a scanner's lock does,
+        // and any hash takes longer than one tick of patience.
+        var preso = Directory.CreateDirectory(Path.Combine(_pasta, "b.bin"));
+        using var entrada = new IncomingTransfer(oferta, _pasta) { EndPatience = TimeSpan.FromTicks(1) };
+        entrada.Log = linha => { if (linha.Contains("dar o nome definitivo falhou")) preso.Delete(); };
+
+        entrada.Write(new BulkChunk(0, 0, conteudo));
+        Assert.Equal(FileOutcome.Ok, entrada.Complete(0, System.Buffers.Text.Base64Url.EncodeToString(SHA256.HashData(conteudo)))?.Outcome);
+        Assert.Equal(conteudo, File.ReadAllBytes(Path.Combine(_pasta, "b.bin")));
+    }
+
+    [Fact]
     public async Task ControlChannelDeliversWholeFramesAndClosesOnACutOne()
     {
         var hello = Framing.Encode(FrameType.Control, Envelope.Create("session.hello", new { role = "control" }).ToBytes());

@@ -301,14 +301,15 @@ public sealed class IncomingTransfer : IDisposable
         // Called before the hash check, while the file still has its temporary name.
         AoFecharParcial?.Invoke(fim.Temporario);
 
-        // One stopwatch covers both the hash step and the rename, so EndPatience limits the whole
-        // close, not each step.
+        // One patience clock covers both the hash step and the rename, and it runs only during the
+        // waits after a failure.
         var relogio = Stopwatch.StartNew();
+        var preso = new Stopwatch();
         var nome = fim.Final;
 
         try
         {
-            var resultado = Insistir("conferir o hash", fim, relogio,
+            var resultado = Insistir("conferir o hash", fim, preso,
                 () => Conferir(fim.Temporario, fim.Sha));
 
             // A wrong hash is a verdict, not a failure: it goes into the receipts like any other
@@ -324,7 +325,7 @@ public sealed class IncomingTransfer : IDisposable
                 return corrompido;
             }
 
-            nome = Insistir("dar o nome definitivo", fim, relogio, () => Mover(fim));
+            nome = Insistir("dar o nome definitivo", fim, preso, () => Mover(fim));
 
             var destino = Path.Combine(_destino, nome);
             // The size is read back from disk after the move, so the receipt reports what is
@@ -396,7 +397,11 @@ public sealed class IncomingTransfer : IDisposable
                     $"tentativa {tentativas + 1} em {dormir.TotalMilliseconds:0} ms");
 
                 if (dormir > TimeSpan.Zero)
+                {
+                    relogio.Start();
                     Thread.Sleep(dormir);
+                    relogio.Stop();
+                }
 
                 // Waits double and stop at 2 s: 50, 100, 200, 400, 800, 1600, then 2000 ms each
                 // time.

@@ -257,12 +257,14 @@ public sealed class IncomingTransfer(TransferOffer oferta, string destino) : IDi
     {
         AoFecharParcial?.Invoke(fim.Temporario);
 
-        // Tudo que pode esbarrar no antivírus divide o mesmo prazo.
+        // Tudo que pode esbarrar no antivírus divide o mesmo prazo, que só corre nas esperas
+        // depois de uma falha.
         var relogio = Stopwatch.StartNew();
+        var preso = new Stopwatch();
         var final = fim.Final;
         try
         {
-            var veredito = Insistir("conferir o hash", fim, relogio,
+            var veredito = Insistir("conferir o hash", fim, preso,
                 () => Conferir(fim.Temporario, fim.Sha));
             if (veredito == FileOutcome.ChecksumMismatch)
             {
@@ -276,7 +278,7 @@ public sealed class IncomingTransfer(TransferOffer oferta, string destino) : IDi
                 return reciboDoHashErrado;
             }
 
-            final = Insistir("dar o nome definitivo", fim, relogio,
+            final = Insistir("dar o nome definitivo", fim, preso,
                 () => Mover(fim));
 
             var caminho = Path.Combine(destino, final);
@@ -341,7 +343,11 @@ public sealed class IncomingTransfer(TransferOffer oferta, string destino) : IDi
                     $"({ex.GetType().Name} 0x{ex.HResult:X8}: {ex.Message}); " +
                     $"tentativa {tentativas + 1} em {pausa.TotalMilliseconds:0} ms");
                 if (pausa > TimeSpan.Zero)
+                {
+                    relogio.Start();
                     Thread.Sleep(pausa);
+                    relogio.Stop();
+                }
                 espera = TimeSpan.FromTicks(Math.Min(espera.Ticks * 2, TimeSpan.FromSeconds(2).Ticks));
             }
         }
