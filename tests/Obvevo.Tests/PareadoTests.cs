@@ -111,6 +111,8 @@ public sealed class PareadoTests : IDisposable
     {
         var caminhos = Nomes.Select(nome => Path.Combine(_pasta, nome)).ToList();
         for (var i = 0; i < Nomes.Length; i++) File.WriteAllBytes(caminhos[i], Conteudos[i]);
+        var esperando = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        _pc.Log += linha => { if (linha.Contains("esperando o aparelho abrir")) esperando.TrySetResult(); };
         var (telefone, _) = await Telefone.AbrirAsync(_idTelefone, _pc.Port);
 
         var envio = _pc.SendFilesAsync(telefone.Id, caminhos);
@@ -118,6 +120,8 @@ public sealed class PareadoTests : IDisposable
         Assert.Equal(Nomes, oferta.Payload!["files"]!.AsArray().Select(f => (string?)f!["name"]));
         await telefone.Canal.SendAsync(Envelope.Create("transfer.response",
             new { accept = true, transferId = oferta.Field("transferId"), bulkToken = "subida" }, oferta.Id), default);
+        // The phone opens its byte channel once the PC waits for it, as the PC takes the token from the answer.
+        await esperando.Task.WaitAsync(TimeSpan.FromSeconds(10));
         var (bulk, _) = await Telefone.AbrirAsync(_idTelefone, _pc.Port, "bulk", "subida");
         // The channel delivers every chunk before the transfer.complete of the last file.
         var completos = new[] { await bulk.Proxima("transfer.complete"), await bulk.Proxima("transfer.complete") };
